@@ -1,0 +1,35 @@
+/*
+ * Lets an attached key processor see each key press, while the scroll viewer still applies its own
+ * key handling.
+ */
+using System.Windows.Input;
+using System.Windows.Controls;
+using TormeRa.Reader;
+
+namespace TormeRa.Controls
+{
+	public class KeyProcessorScrollViewer : ScrollViewer
+	{
+		public IKeyProcessor KeyProcessor
+		{
+			private get;
+			set;
+		}
+
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			bool flag = false;
+			if (this.KeyProcessor != null)
+			{
+				flag = this.KeyProcessor.ProcessKey(e.Key);
+			}
+			// The base handling runs whether or not the processor consumed the key, and the event
+			// is marked handled only afterwards.
+			base.OnKeyDown(e);
+			if (flag)
+			{
+				e.Handled = true;
+			}
+		}
+	}
+}

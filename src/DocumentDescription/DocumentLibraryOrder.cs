@@ -1,0 +1,10 @@
+namespace TormeRa.DocumentDescription
+{
+	public enum DocumentLibraryOrder
+	{
+		ByTitle,
+		ByAuthor,
+		ByAddedDate,
+		ByExpiredDate
+	}
+}

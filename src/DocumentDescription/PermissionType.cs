@@ -1,0 +1,9 @@
+namespace TormeRa.DocumentDescription
+{
+	public enum PermissionType: uint
+	{
+		Display,
+		Print,
+		Excerpt
+	}
+}

@@ -1,0 +1,9 @@
+namespace TormeRa.Infractructure
+{
+    public enum AcquisitionMethodType
+    {
+        InternalDownload,
+        Sideload,
+        ExternalDownload
+    }
+}

@@ -1,0 +1,8 @@
+namespace TormeRa.Infractructure
+{
+	public enum AnnotationOrder
+	{
+		ByLocation,
+		ByDate
+	}
+}

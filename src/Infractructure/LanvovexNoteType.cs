@@ -1,0 +1,10 @@
+namespace TormeRa.Infractructure
+{
+	public enum LanvovexNoteType
+	{
+		position,
+		bookmarks,
+		notes,
+		highlight,
+	};
+}

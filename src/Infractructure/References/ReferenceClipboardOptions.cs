@@ -1,0 +1,12 @@
+using System;
+
+namespace TormeRa.Infractructure.References
+{
+	[Flags]
+	public enum ReferenceClipboardOptions
+	{
+		Excerts = 1,
+		Citations = 2,
+		References = 4
+	};
+}

@@ -1,0 +1,8 @@
+namespace TormeRa.Infractructure.References
+{
+	public enum ReferenceStyle
+	{
+		APA,
+		Harvard
+	}
+}

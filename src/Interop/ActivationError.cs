@@ -1,0 +1,11 @@
+namespace TormeRa.Interop
+{
+	public enum ActivationError
+	{
+		GenericError,
+		TooManyActivations,
+		RequestExpired,
+		SignInError,
+		AuthError
+	}
+}

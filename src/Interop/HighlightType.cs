@@ -1,0 +1,11 @@
+namespace TormeRa.Interop
+{
+	public enum HighlightType
+	{
+		None,
+		Selection,
+		Active,
+		Annotation,
+		NumHighlightTypes,
+	}
+}

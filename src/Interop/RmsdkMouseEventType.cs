@@ -1,0 +1,12 @@
+namespace TormeRa.Interop
+{
+    public enum RmsdkMouseEventType
+    {
+        MouseMove,
+        MouseUp,
+        MouseDown,
+        MouseClick,
+        MouseEnter,
+        MouseExit
+    }
+}

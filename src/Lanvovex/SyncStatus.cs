@@ -1,0 +1,10 @@
+namespace TormeRa.Lanvovex
+{
+	public enum SyncStatus
+	{
+		MarkForCreate,
+		MarkForUpdate,
+		MarkForDelete,
+		Synced
+	}
+}

@@ -1,0 +1,7 @@
+namespace TormeRa.NetMessaging
+{
+	public enum ClientCommandType
+	{
+		UpdateLink
+	}
+}

@@ -1,0 +1,8 @@
+namespace TormeRa.Pages
+{
+	public enum ConfirmationDialogs
+	{
+		Delete,
+		Return
+	}
+}

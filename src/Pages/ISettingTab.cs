@@ -1,0 +1,7 @@
+namespace TormeRa.Pages
+{
+    public interface ISettingTab
+    {
+        bool IsVisible { get; set; }
+    }
+}

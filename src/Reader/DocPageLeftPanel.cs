@@ -1,0 +1,11 @@
+namespace TormeRa.Reader
+{
+    public enum DocPageLeftPanel
+    {
+        Contents,
+        References,
+        Notes,
+        BookInfo,
+        Search
+    }
+}

@@ -1,0 +1,8 @@
+namespace TormeRa.Reader
+{
+    public enum ErrorCode
+    {
+		Unknown,
+		FailureToCopyDocumentToLibrary
+    }
+}

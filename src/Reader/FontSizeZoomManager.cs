@@ -1,0 +1,57 @@
+using TormeRa.DocumentDescription;
+using TormeRa.Pages;
+
+namespace TormeRa.Reader
+{
+    public class FontSizeZoomManager
+        : ZoomManager
+    {
+        private const int c_fontSizeDelta = 1;
+
+        public static int FontSizeDelta
+        {
+            get { return c_fontSizeDelta; }
+        }
+
+        public FontSizeZoomManager(ZoomManager previousZoomManager, Document document, IDocumentPage documentPage)
+            : base(previousZoomManager, document, documentPage)
+        {
+        }
+
+        protected override ZoomModes? InitializeZoomMode()
+        {
+            return null;
+        }
+
+        protected override void UpdateZoomModeIndicator(ZoomManager previousZoomManager)
+        {
+            m_documentPage.UpdateZoomModeCheck(previousZoomManager == null ? (ZoomModes?)null : previousZoomManager.ZoomMode, null);
+        }
+
+        public override void UpdatePageRender()
+        {
+        }
+
+        public override void SwitchZoomLevel(string zoomLevelStr)
+        {
+        }
+
+        public override void ResizeImage()
+        {
+        }
+
+        public override void IncreaseZoomLevel(int numberOfSteps = 1)
+        {
+            m_documentPage.EnlargeFontSize();
+        }
+
+        public override void DecreaseZoomLevel(int numberOfSteps = 1)
+        {
+            m_documentPage.DecreaseFontSize();
+        }
+
+        public override void InitializeImage()
+        {
+        }
+    }
+}

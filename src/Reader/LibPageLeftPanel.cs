@@ -1,0 +1,7 @@
+namespace TormeRa.Reader
+{
+    public enum LibPageLeftPanel
+    {
+        NowReading
+    }
+}

@@ -1,0 +1,12 @@
+namespace TormeRa.ViewModels
+{
+    public class SearchGuard
+    {
+        public bool CurrentlySearching { get; set; }
+
+        public SearchGuard()
+        {
+            CurrentlySearching = false;
+        }
+    }
+}
