@@ -112,7 +112,7 @@ namespace TormeRa.DocumentDescription
         /// </summary>        
         /// <param name="isRecreate">Whether a recreate has happened - meaning that the existing settings and observers should be retained</param>
         /// <returns>success flag</returns>
-        public bool Create(DocumentLibraryItem libraryItem, bool isRecreate)
+        public bool Create(DocumentLibraryItem libraryItem, bool isRecreate = false)
         {
             log.Info("Document.Create() - isRecreate:" + isRecreate);
             DocumentLoader loader = new DocumentLoader(libraryItem.Uri.ToString(), libraryItem.TypeCharacteristics.GetMimeType(), false, libraryItem.Password, ErrorCallback);

@@ -1,6 +1,5 @@
 namespace TormeRa.DocumentDescription
 {
-    using global::TormeRa.Common;
     using global::TormeRa.Infractructure;
     using global::TormeRa.Interop;
     using global::TormeRa.Settings;

@@ -4,6 +4,9 @@ namespace TormeRa.Infractructure
     {
         InternalDownload,
         Sideload,
-        ExternalDownload
+        ExternalDownload,
+        Web,
+        Store,
+        CutAndDrop
     }
 }

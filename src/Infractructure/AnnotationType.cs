@@ -4,6 +4,7 @@ namespace TormeRa.Infractructure
 	{
 		Bookmark,
 		Note,
-		Highlight
+		Highlight,
+		Unknown
 	}
 }

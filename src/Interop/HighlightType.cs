@@ -7,5 +7,6 @@ namespace TormeRa.Interop
 		Active,
 		Annotation,
 		NumHighlightTypes,
+		Default,
 	}
 }

@@ -48,7 +48,7 @@ namespace TormeRa.Interop
         }
         #endregion
 
-        public RmsdkErrorAction (string errorCode, T error, Action<string[], IntPtr> errorAction, Func<bool> errorActionFailed, bool repeatableErrorAction, bool isIgnorable)
+        public RmsdkErrorAction (string errorCode, T error, Action<string[], IntPtr> errorAction, Func<bool> errorActionFailed = null, bool repeatableErrorAction = false, bool isIgnorable = false)
         {
             m_errorCode = errorCode;
             m_error = error;

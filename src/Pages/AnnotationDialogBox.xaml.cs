@@ -67,7 +67,7 @@ namespace TormeRa.Pages
         protected virtual void OnLoaded(object sender, RoutedEventArgs e)
         {
             ExcerptText.Text = m_currentAnnotation.GetName(m_viewModel);
-            StackPanelHighlightColor.Visibility = m_currentAnnotation.Type == Annotation.AnnotationType.Highlight
+            StackPanelHighlightColor.Visibility = m_currentAnnotation.Type == Infractructure.AnnotationType.Highlight
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             

@@ -53,8 +53,8 @@ namespace TormeRa.Pages
             s_dialogTexts = new ConfirmationDialogText[2];
             // The table has length 2, so DeleteAnnotations and ReturnHome must cast to 0 or 1, or
             // the type initializer throws.
-            s_dialogTexts[(int)ConfirmationDialogs.DeleteAnnotations] = new ConfirmationDialogText("DeleteConfirmationTitle", "DeleteConfirmationMessage", "DeleteConfirmationDelete");
-            s_dialogTexts[(int)ConfirmationDialogs.ReturnHome] = new ConfirmationDialogText("ReturnConfirmationTitle", "ReturnConfirmationMessage", "ReturnConfirmationReturn");
+            s_dialogTexts[(int)ConfirmationDialogs.Delete] = new ConfirmationDialogText("DeleteConfirmationTitle", "DeleteConfirmationMessage", "DeleteConfirmationDelete");
+            s_dialogTexts[(int)ConfirmationDialogs.Return] = new ConfirmationDialogText("ReturnConfirmationTitle", "ReturnConfirmationMessage", "ReturnConfirmationReturn");
         }
 
         public ConfirmationDialogBox(ConfirmationDialogs dialog)

@@ -53,8 +53,8 @@ namespace TormeRa.Reader
         private ErrorHandler()
         {
             m_errorMessages = new string[Enum.GetValues(typeof(ErrorCode)).Length];
-            m_errorMessages[(int)ErrorCode.UnknownError] = App.GetString("UnknownErrorMessage");
-            m_errorMessages[(int)ErrorCode.FailureToCopyDocumentToLibraryError] = App.GetString("FailureToCopyDocumentToLibraryErrorMessage");
+            m_errorMessages[(int)ErrorCode.Unknown] = App.GetString("UnknownErrorMessage");
+            m_errorMessages[(int)ErrorCode.FailureToCopyDocumentToLibrary] = App.GetString("FailureToCopyDocumentToLibraryErrorMessage");
         }
 
         public static bool IsRmsdkWarningMessage(string fullErrorMsg)

@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using TormeRa.Interop;
-using TormeRa.Chrome;
 
 namespace TormeRa.Reader
 {

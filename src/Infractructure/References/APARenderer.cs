@@ -1,4 +1,3 @@
-using TormeRa.App.Infrastructure.Reference;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,10 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows.Input;
-using TormeRa.App.Infrastructure.Reference;
 using TormeRa.DocumentDescription;
 using TormeRa.Interop;
-using TormeRa.Services;
 using TormeRa.Settings;
 using TormeRa.ViewModels;
 

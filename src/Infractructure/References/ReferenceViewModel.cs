@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Text;
-using TormeRa.App.Infrastructure.Reference;
 using TormeRa.Pages;
 using TormeRa.ViewModels;
 

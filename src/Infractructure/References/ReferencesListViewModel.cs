@@ -4,8 +4,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using TormeRa.App.Infrastructure;
-using TormeRa.App.Infrastructure.Reference;
 using TormeRa.Lanvovex;
 using TormeRa.Pages;
 using TormeRa.Utilities;

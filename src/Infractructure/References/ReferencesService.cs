@@ -7,7 +7,6 @@ using SQLite.Net;
 using SQLite.Net.Async;
 using SQLite.Net.Platform.Win32;
 using SQLite.Net.Interop;
-using TormeRa.App.Infrastructure.Reference;
 using TormeRa.Settings;
 
 namespace TormeRa.Infractructure.References

@@ -3,7 +3,6 @@ using System.Text;
 using System.Windows.Input;
 using TormeRa.Utilities;
 using TormeRa.ViewModels;
-using TormeRa.App.Infrastructure;
 using TormeRa.Pages;
 
 // ReSharper disable once CheckNamespace

@@ -14,7 +14,7 @@ using SQLite.Net.Attributes;
 using System;
 using System.Net;
 
-namespace TormeRa.App.Infrastructure.Reference
+namespace TormeRa.Infractructure.References
 {
     /// <summary>
     /// Apart from the public setters of IdDatabase and HaveAuthors, state changes only through the

@@ -1,7 +1,0 @@
-namespace TormeRa.Pages
-{
-    public interface ISettingTab
-    {
-        bool IsVisible { get; set; }
-    }
-}
