@@ -18,7 +18,7 @@ namespace TormeRa.Pages
     /// <summary>
     /// Interaction logic for PdfSettingsDialogBox.xaml
     /// </summary>
-    public partial class PdfSettingsDialogBox
+    public partial class PdfSettingsDialogBox : Controls.SettingsDialogBox
     {
         #region Constructors and Destructors
 

@@ -16,7 +16,7 @@ namespace TormeRa.Pages
     /// <summary>
     /// Interaction logic for SimpleAuthorizationDialogBox.xaml
     /// </summary>
-    public partial class SimpleAuthorizationDialogBox
+    public partial class SimpleAuthorizationDialogBox : Controls.AuthorizationDialogBox
     {
         private bool _isCreateAccountHidden;
 
