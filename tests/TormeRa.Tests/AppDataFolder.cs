@@ -10,6 +10,8 @@ namespace TormeRa.Tests
     /// </summary>
     public sealed class AppDataFolder : IDisposable
     {
+        private readonly string m_previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
         public AppDataFolder()
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tormera-tests-" + Guid.NewGuid());
@@ -21,6 +23,7 @@ namespace TormeRa.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", m_previous);
             Directory.Delete(Path, true);
         }
     }
