@@ -46,7 +46,7 @@ namespace TormeRa.Infractructure.References
 
       var converter = new Converters.DateToReferenceHarvardDescriptionConverter();
 
-      var bookAccessed = (string)converter.Convert(reference.DateAccessed, null, null, new CultureInfo("en-uk"));
+      var bookAccessed = (string)converter.Convert(reference.DateAccessed, null, null, new CultureInfo("en-GB"));
       if (!string.IsNullOrEmpty(bookAccessed))
       {
         bookAccessed = string.Format("(Accessed: {0}).", bookAccessed);
