@@ -78,7 +78,7 @@ namespace TormeRa.Pages
             m_speechReader.ReadingFinished += (sender, e) => m_viewModel.StopReadingText();
 
             ImageScrollViewer.KeyProcessor = this;
-            ImageScrollViewer.AddHandler(ScrollBar.ScrollEvent, new System.Windows.Controls.Primitives.ScrollEventHandler(OnScrollBarScroll));
+            ImageScrollViewer.AddHandler(ScrollBar.ScrollEvent, new System.Windows.Controls.Primitives.ScrollEventHandler(OnScrollBarScroll), true);
 
             SolidColorBrush selectedBrush = SystemColors.HighlightBrush;
             m_leftPanelController.AddLeftPanelItem(DocPageLeftPanel.Contents, new GridLeftPanelItem(ContentsPanel, ContentsButtonBorder, LeftPanelTitle, "DocPageContentsTitle", selectedBrush));
@@ -276,6 +276,7 @@ namespace TormeRa.Pages
         {
             log.Info("OpenLibraryItem: " + docLibraryItem.Name);
             m_viewModel.StopReadingTextCommand.Execute(null);
+            m_viewModel.DisablePositionChanges();
             m_viewModel.SaveLastReadPosition();
             m_viewModel.UnloadBook();
             m_libraryItem = null;
@@ -291,8 +292,8 @@ namespace TormeRa.Pages
             m_viewModel.SaveFirstReadDate();
             ApplyExternalActivationLocation();
             m_viewModel.UpdateScrollBarVisibility();
-            ShowSearchResultsList(false, false);
             NoSearchResultsTextBlock.Visibility = Visibility.Collapsed;
+            MoreSearchResultsButton.Visibility = Visibility.Collapsed;
             BookReadingStartTime = DateTime.UtcNow;
             return true;
         }
@@ -763,6 +764,7 @@ namespace TormeRa.Pages
         {
             DocumentLibraryItem libraryItem = m_libraryItem;
             m_viewModel.StopReadingTextCommand.Execute(null);
+            m_viewModel.DisablePositionChanges();
             m_libraryItem = null;
             m_locator.LibraryViewModel.DeleteBook(libraryItem);
             NavigationServiceHelper.Navigate(App.Instance.LibraryPage);

@@ -31,7 +31,6 @@ namespace TormeRa.SpeechRead
                 return;
             }
 
-            m_synthesizer.SetOutputToDefaultAudioDevice();
             m_synthesizer.SpeakAsync(text);
         }
 
