@@ -843,6 +843,7 @@ namespace TormeRa.Pages
         public async Task HandleProtocolActivation(string protocol)
         {
             ExternalActivation = ExternalActivationParser.Parser(protocol);
+            ExternalActivationLocation = ExternalActivation?.ExternalActivationLocation;
 
             if (ExternalActivation != null)
             {
@@ -860,6 +861,7 @@ namespace TormeRa.Pages
                     {
                         // Cancelling the activation process
                         ExternalActivation = null;
+                        ExternalActivationLocation = null;
                     }
                 }
                 else
@@ -894,6 +896,11 @@ namespace TormeRa.Pages
             if (LibraryViewModel.NowReadingItem != null)
             {
                 bool isTheSameBook = await HandleBookWhenSameBookAlreadyOpened();
+                if (isTheSameBook)
+                {
+                    DocumentPage.ApplyExternalActivationLocation();
+                    NavigationServiceHelper.Navigate(DocumentPage);
+                }
 
                 // If the book is already opened, there is no need to ask user to continue
                 canContinue = !isTheSameBook;

@@ -19,6 +19,7 @@ using NLog;
 using TormeRa.Controls;
 using TormeRa.DocumentDescription;
 using TormeRa.Infractructure;
+using TormeRa.Infractructure.ExternalActivation;
 using TormeRa.Interop;
 using TormeRa.Reader;
 using TormeRa.Settings;
@@ -323,11 +324,11 @@ namespace TormeRa.Pages
         }
 
         /// <summary>
-        /// A tormera:// link names a location or a page; it applies once, to the book it opened.
+        /// A tormera:// link names a location or a page; it applies once, to the book it opens.
         /// </summary>
-        private void ApplyExternalActivationLocation()
+        public void ApplyExternalActivationLocation()
         {
-            var location = App.Instance.ExternalActivationLocation ?? App.Instance.ExternalActivation?.ExternalActivationLocation;
+            ExternalActivationLocation location = App.Instance.ExternalActivationLocation;
             App.Instance.ExternalActivationLocation = null;
             if (location == null)
             {
