@@ -299,16 +299,17 @@ namespace TormeRa.Pages
             return true;
         }
 
+        /// <summary>
+        /// Full screen keeps the command bar (its button leaves full screen) and hides the side panel.
+        /// </summary>
         public void EnterFullScreen()
         {
-            CommandBar.Visibility = Visibility.Collapsed;
             LeftPanelButtons.Visibility = Visibility.Collapsed;
             LeftPanel.Visibility = Visibility.Collapsed;
         }
 
         public void ExitFullScreen()
         {
-            CommandBar.Visibility = Visibility.Visible;
             LeftPanelButtons.Visibility = Visibility.Visible;
             LeftPanel.Visibility = Visibility.Visible;
         }
@@ -316,7 +317,7 @@ namespace TormeRa.Pages
         public bool ProcessKey(Key key)
         {
             // Keys typed in a text box (search) are not page turns.
-            if (!m_viewModel.IsDocumentLoaded || m_libraryItem == null || Keyboard.FocusedElement is TextBoxBase)
+            if (m_libraryItem == null || Keyboard.FocusedElement is TextBoxBase)
             {
                 return false;
             }
