@@ -16,7 +16,6 @@ namespace TormeRa.DocumentDescription
         private readonly string m_date;
         private readonly string m_excerpt;
 
-        public Annotation Annotation { get { return m_annotation; } }
         public AnnotationType Type { get { return m_annotation.Type; } }
         public string PageName { get { return m_pageName; } }
         public string Date { get { return m_date; } }

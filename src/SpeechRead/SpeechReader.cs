@@ -59,7 +59,7 @@ namespace TormeRa.SpeechRead
         /// <summary>
         /// A paused synthesizer keeps its queue until resumed, so it is resumed before cancelling.
         /// </summary>
-        public void Stop()
+        private void Stop()
         {
             if (m_synthesizer.State == SynthesizerState.Paused)
             {
