@@ -193,6 +193,7 @@ namespace TormeRa.Pages
 
             SetupLogging();
 
+            DeviceApi.Host = LanvovexHost;
             DeviceApi.LoginStatusChanged += OnDeviceApiLoginStatusChanged;
 
             app.Run();
@@ -950,6 +951,10 @@ namespace TormeRa.Pages
 
         public static bool IsDebugServer = false;
 
-        public static string LanvovexHost = IsDebugServer ? "testapp.bookshelf.example" : "app.bookshelf.example";
+        /// <summary>
+        /// The web service's host: the appSettings key LanvovexHost (host[:port]) where it is given.
+        /// </summary>
+        public static string LanvovexHost = ConfigurationManager.AppSettings["LanvovexHost"] ??
+            (IsDebugServer ? "testapp.bookshelf.example" : "app.bookshelf.example");
     }
 }

@@ -22,7 +22,6 @@ namespace TormeRa.Pages
     using Microsoft.Win32;
     using TormeRa.Settings;
 
-    using TormeRa.Lanvovex.WebApi;
     using TormeRa.Lanvovex.RequestStructures;
 
     /// <summary>

@@ -11,7 +11,6 @@ namespace TormeRa.Pages
     using System.Net;
     using System.Windows;
 
-    using TormeRa.Lanvovex.WebApi;
     using System.Windows.Threading;
     using System.Diagnostics;
 
