@@ -352,8 +352,8 @@ namespace LanvovexServer
                 case "POST graphapi/createlanvovexpage":
                     if (session == null || !session.DriveSignedIn) return Response.Unauthorized;
                     return CreateNotebookPage(r, session.Account, JObject.Parse(r.Body));
-                case "GET notebook":
-                    var page = m_state.NotebookPages.FirstOrDefault(p => (string)p["pageId"] == Segment(1));
+                case "GET notebook/page":
+                    var page = m_state.NotebookPages.FirstOrDefault(p => (string)p["pageId"] == Segment(2));
                     return page == null ? Response.NotFound : Response.Html($"{page["section"]} / {page["pagename"]}\n\n{page["excerpt"]}\n\n{page["notetext"]}\n\n{page["citelink"]}");
                 case "GET graphapi/dropauth":
                     if (session != null)
@@ -365,6 +365,8 @@ namespace LanvovexServer
                         }
                     }
                     return Response.Json(new { message = "Signed out of the cloud drive" });
+                case "GET account/forgotpassword":
+                    return Response.Html("The stand-in server resets no password: create another account.");
                 case "GET winapp/version":
                     return UpdateCheck(r.Query.TryGetValue("current", out var current) ? current : "0.0");
                 case "GET winapp/latest":
@@ -533,7 +535,7 @@ namespace LanvovexServer
             Save();
             var section = Uri.EscapeDataString((string)note["section"] ?? "Notes");
             var name = Uri.EscapeDataString((string)note["pagename"] ?? pageId);
-            var webUrl = $"https://{r.Host}/notebook/{pageId}";
+            var webUrl = $"https://{r.Host}/notebook/page/{pageId}";
             return Response.Json(new
             {
                 links = new

@@ -170,6 +170,27 @@ namespace TormeRa.Tests
         }
 
         [Fact]
+        public void CallLogsInAgainWhenTheServerNoLongerKnowsTheSession()
+        {
+            m_standIn.SignInNewAccount();
+            Assert.True(DeviceApi.Login());
+            var oldSession = DeviceApi.CurrentSessionId;
+            var restarted = new LanvovexServer.LanvovexServer(m_standIn.Server.Folder);
+            restarted.Start(0);
+            DeviceApi.Host = "localhost:" + restarted.Port;
+            try
+            {
+                Assert.NotNull(DeviceApi.GetUserBooks());
+                Assert.NotEqual(oldSession, DeviceApi.CurrentSessionId);
+            }
+            finally
+            {
+                restarted.Stop();
+                DeviceApi.Host = "localhost:" + m_standIn.Server.Port;
+            }
+        }
+
+        [Fact]
         public void ErrorReportIsSent()
         {
             var report = new LanvovexErrorReport { ReportId = "krwin-20260101-1200-123456", ErrorSummary = "NullReferenceException @ Open", DateTimeUtc = DateTime.UtcNow };
