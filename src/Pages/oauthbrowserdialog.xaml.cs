@@ -2,8 +2,8 @@
  * Hosts an embedded browser that opens the sign-in proxy page once the window has loaded. It then
  * inspects the local path of every navigation for a success or an error marker. On either marker
  * it sets IsAuthenticated and DialogResult and closes the dialog. A "noDeviceSession" error
- * triggers a fresh DeviceApi login and sends the browser back to the same authUrl. authUrl is
- * built once on Loaded and reused for that retry.
+ * triggers a fresh DeviceApi login and sends the browser back to authUrl, built anew with the new
+ * session id.
  */
 using TormeRa.Lanvovex;
 using NLog;
@@ -170,8 +170,10 @@ namespace TormeRa.Pages
                             this.Close();
                             return;
                         }
-                        // Navigating to authUrl again starts the flow over; this handler then
-                        // checks the new navigations as before.
+                        // Navigating to authUrl again, with the new session id, starts the flow over;
+                        // this handler then checks the new navigations as before.
+                        this.authUrl = string.Format("https://{0}{1}?sid={2}", App.LanvovexHost,
+                            App.GetString("OAuthAuthProxyURL"), DeviceApi.CurrentSessionId);
                         log.Debug(" - have new DeviceAPI session, sending browser to MS auth again: " + this.authUrl);
                         // This will retrigger a new navigate thru authUrl
                         this.BrowserPanel.Navigate(new Uri(this.authUrl));
