@@ -19,7 +19,7 @@ namespace TormeRa.Tests
     public sealed class StandInServer : IDisposable
     {
         private readonly string m_userId = PersistentSettings.Instance.LanvovexUserId;
-        private readonly object m_password = PersistentSettings.Instance.LanvovexPassword;
+        private readonly string m_password = PersistentSettings.Instance.LanvovexPassword;
 
         public LanvovexServer.LanvovexServer Server { get; }
 
