@@ -529,6 +529,11 @@ namespace TormeRa.Pages
             m_flashWindowHelper = new FlashWindowHelper(this);
 
             RegisterUriScheme();
+
+            // The library view model reads App.LibraryPage when the locator makes it, so the page is set first
+            LibraryPage = new LibraryPage();
+            LibraryPage.DataContext = LibraryViewModel;
+            NavigationServiceHelper.Navigate(LibraryPage);
         }
 
         /// <summary>
