@@ -930,6 +930,10 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     {
                         HandleExternalActivationUrl(externalActivationUrl);
                     }
+                    else if (externalActivation is ExternalActivationIdentifier)
+                    {
+                        await HandleExternalActivationIdentifier((ExternalActivationIdentifier)externalActivation);
+                    }
                 }
             }
         }
@@ -960,6 +964,44 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             }
             finally {
                 ((App)Application.Current).ExternalActivation = null;
+            }
+        }
+
+        /// <summary>
+        /// Opens the library's book whose server id is the link's identifier, downloading it first
+        /// when it is still on the cloud bookshelf.
+        /// </summary>
+        private async Task HandleExternalActivationIdentifier(ExternalActivationIdentifier externalActivationIdentifier)
+        {
+            try
+            {
+                LibraryItem libraryItem = GetBookFromLanvovexId(externalActivationIdentifier.Identifier);
+                if (libraryItem == null) {
+                    App.DisplaySimpleMessage("Library_ExternalLinkInvalidTitle", "Library_ExternalLinkInvalidMessage");
+                    return;
+                }
+                if (libraryItem is LanvovexCloudLibraryItem) {
+                    FulfillCloudItem((LanvovexCloudLibraryItem)libraryItem);
+                    libraryItem = GetBookFromLanvovexId(externalActivationIdentifier.Identifier);
+                }
+                // A failed download has told the user already and leaves the cloud item
+                if (libraryItem != null && !(libraryItem is LanvovexCloudLibraryItem)) {
+                    await OpenBook(libraryItem);
+                }
+            }
+            catch (Exception e) {
+                log.Error(e, "LibraryViewModel - HandleExternalActivationIdentifier");
+            }
+            finally {
+                ((App)Application.Current).ExternalActivation = null;
+            }
+        }
+
+        private LibraryItem GetBookFromLanvovexId(int id) {
+            lock(itemLock) {
+                return m_itemsNoSortNoFilter.FirstOrDefault(i =>
+                    (i is DocumentLibraryItem && ((DocumentLibraryItem)i).LanvovexBook != null && ((DocumentLibraryItem)i).LanvovexBook.id == id)
+                    || (i is LanvovexCloudLibraryItem && ((LanvovexCloudLibraryItem)i).LanvovexBook.id == id));
             }
         }
 
