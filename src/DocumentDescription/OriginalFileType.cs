@@ -15,7 +15,7 @@ namespace TormeRa.DocumentDescription
 
 		public bool MatchExtension(string filename)
 		{
-			return filename.EndsWith(this.m_extension);
+			return filename.EndsWith(this.m_extension, StringComparison.InvariantCultureIgnoreCase);
 		}
 
 		public bool MatchMimeType(string contentType)
