@@ -46,7 +46,7 @@ namespace TormeRa.Pages
             // The authorization tab is always added first, at index 0.
             settingTabs.Add(new AuthorizationSettingTab(AuthorizationTab, DeauthorizationTab));
 
-            if (!String.IsNullOrEmpty("MessageServerUrl"))
+            if (!String.IsNullOrEmpty(App.GetString("MessageServerUrl")))
             {
                 TabList.Items.Add(App.GetString("UpdateTab"));
                 settingTabs.Add(new RegularSettingTab(UpdatesTab));

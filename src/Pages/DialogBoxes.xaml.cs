@@ -14,7 +14,7 @@ using TormeRa.ViewModels;
 
 namespace TormeRa.Pages
 {
-    public partial class ReferencesDialogBox
+    public partial class ReferencesDialogBox : Controls.ReaderDialog
     {
         private readonly ReaderViewModel _readerViewModel;
 

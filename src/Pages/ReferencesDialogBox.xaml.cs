@@ -13,7 +13,7 @@ using System;
 
 namespace TormeRa.Pages
 {
-    public partial class ReferenceDialogBox
+    public partial class ReferenceDialogBox : Controls.ReaderDialog
     {
         private AddReferenceViewModel AddReferenceViewModel {
             get { return (AddReferenceViewModel)DataContext; }
