@@ -27,6 +27,7 @@ namespace TormeRa.Pages
         {
             InitializeComponent();
             graphApi = gph;
+            DataContext = graphApi;
         }
 
         /// <summary>
