@@ -60,9 +60,11 @@ namespace TormeRa.Controls
 			return true;
 		}
 
+		/// <summary>
+		/// Each dialog shows its own message.
+		/// </summary>
 		public virtual void DisplayNoInternetConnection()
 		{
-			DisplayWarningMessage("NotConnectedTitle", "NotConnectedMessage");
 		}
 
 		public void CloseDialog()
