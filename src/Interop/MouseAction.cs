@@ -1,0 +1,7 @@
+namespace TormeRa.Interop
+{
+	public enum MouseAction
+	{
+		ButtonUp
+	}
+}
