@@ -31,7 +31,10 @@ namespace TormeRa.Tests
             foreach (var use in FindKeyUses(src))
             {
                 XElement value;
-                if (!resources.TryGetValue(use.Key, out value))
+                // A page's own FindResource also sees the resources of its markup.
+                if (!resources.TryGetValue(use.Key, out value) && use.Kind == null && File.Exists(use.Markup))
+                    value = XDocument.Load(use.Markup).Descendants().FirstOrDefault(e => (string)e.Attribute(s_xaml + "Key") == use.Key);
+                if (value == null)
                     missing.Add(use.Key + " (" + use.Where + ")");
                 else if (use.Kind != null && value.Name.LocalName != use.Kind)
                     missing.Add(use.Key + " is a " + value.Name.LocalName + ", wanted " + use.Kind + " (" + use.Where + ")");
@@ -44,7 +47,7 @@ namespace TormeRa.Tests
 
         private class KeyUse
         {
-            public string Key, Kind, Where;
+            public string Key, Kind, Where, Markup;
         }
 
         private static IEnumerable<KeyUse> FindKeyUses(string src)
@@ -72,7 +75,7 @@ namespace TormeRa.Tests
                         else if (method.EndsWith("FindResource"))
                             kind = null;
                         foreach (Match literal in s_literal.Matches(arguments[i]))
-                            yield return new KeyUse { Key = literal.Groups[1].Value, Kind = kind, Where = where + " " + method };
+                            yield return new KeyUse { Key = literal.Groups[1].Value, Kind = kind, Where = where + " " + method, Markup = file.EndsWith(".xaml.cs") ? file.Substring(0, file.Length - 3) : null };
                     }
                 }
 
