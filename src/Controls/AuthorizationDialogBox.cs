@@ -1,6 +1,6 @@
 /*
  * Base of the sign-in dialogs (SimpleAuthorizationDialogBox, AddAccountDialogBox). It gives the
- * dialog an AuthorizationViewModel, starts the vendor list, and on OK checks the connection and the
+ * dialog an AuthorizationViewModel, and on OK checks the connection and the
  * dialog's own conditions before closing with IsAuthenticatedCancelled cleared; any other way of
  * closing counts as cancelled. AuthorizationDialogController then reads LoginId, Password and
  * VendorId and activates the account.
@@ -34,7 +34,6 @@ namespace TormeRa.Controls
 			// A created account signs in at once with the e-mail and password just entered.
 			viewModel.AccountCreate += (sender, e) => OnOkClick(sender, null);
 			viewModel.CheckExternalActivation();
-			viewModel.PopulateSignInDescriptors(Dispatcher);
 			DataContext = viewModel;
 		}
 

@@ -67,6 +67,7 @@ namespace TormeRa.Pages
             InitializeComponent();
 
             Initialize();
+            ViewModel.PopulateSignInDescriptors(Dispatcher);
 
             // No activation infos means no account exists yet. The existing-accounts list is then
             // collapsed and the window is set to a fixed height of 344, so the collapsed list
