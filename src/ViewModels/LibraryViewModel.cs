@@ -855,6 +855,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             string acsmFile = DeviceApi.DownloadFulfillmentFile(kitem.LanvovexBook);
             if(acsmFile==null) {
                 log.Warn("Failed to get acsm file for item");
+                m_progressBar.Done();
                 App.Instance.Fulfiller.CurrentFulfillmentLanvovexBook = null;
                 App.DisplaySimpleMessage("NotDocumentFileTitle","NotDocumentFileMessage");
                 return;
@@ -878,6 +879,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             }
             log.Info("Successfully created AcsmOriginalFile - call AddOriginalFile()");
             origFile.AddOriginalFile();
+            m_progressBar.Done();
 
             log.Debug("Finished LibraryViewModel mainthread code");
         }
