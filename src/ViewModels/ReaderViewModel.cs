@@ -763,6 +763,8 @@ namespace TormeRa.ViewModels
             m_libraryItem.TypeCharacteristics.CreateImage(this, DocumentPage, m_zoomManager);
 
             DocumentPageManager = Document.PageManager;
+            DocumentPageManager.UpdatePageRenderMethod = UpdatePageRender;
+            DocumentPageManager.BeforePageChangeMethod = BeforePageChange;
             DocumentPageManager.NavigateToBookmark(bookmark, false);
 
             ApplyFontSizeSetting();
