@@ -123,7 +123,7 @@ namespace TormeRa.DocumentDescription
                 return false;
             }
 
-            Unload();
+            Unload(isRecreate);
                        
             m_doc = loaderDocument;
             m_loader = loader;                                    
@@ -150,9 +150,12 @@ namespace TormeRa.DocumentDescription
             return true;
         }
 
-        public void Unload()
+        public void Unload(bool isRecreate = false)
         {
-            Unloading?.Invoke(this, EventArgs.Empty);
+            if (!isRecreate)
+            {
+                Unloading?.Invoke(this, EventArgs.Empty);
+            }
 
             log.Debug("Unload(): Disposing of native renderer + document objects");
             if (m_renderer != IntPtr.Zero)
