@@ -678,11 +678,14 @@ namespace TormeRa.Interop
         }
 
         /// <summary>
-        /// Nothing is laid out, so no point hits the text.
+        /// Nothing is laid out: a point hits the current page's text in proportion to its height on the screen.
         /// </summary>
         public Location HitTest(IntPtr renderer, double x, double y)
         {
-            return new Location(IntPtr.Zero);
+            Renderer r = Get<Renderer>(renderer);
+            int length = r.Book.Pages[r.Page].Length;
+            double fraction = r.Viewport.Height > 0 ? Math.Min(Math.Max(y / r.Viewport.Height, 0), 1) : 0;
+            return NewLocation(r.Book, r.Page, (int)(fraction * length));
         }
 
         public int GetLinkCount(IntPtr renderer)
