@@ -321,6 +321,9 @@ namespace TormeRa.DocumentDescription
 				{
 					this.SetupEpubPageNames();
 				}
+
+				// The pages named by a number, not by a literal (e.g. "xii" or "Cover")
+				this.TotalPagesNoLiteral = this._dictionaryPageNames.Values.Concat(this._listEpubPageNames.Select(p => p.Name)).Count(name => int.TryParse(name, out _));
 			}
 		}
 
