@@ -282,6 +282,7 @@ namespace TormeRa.Pages
             m_viewModel.UnloadBook();
             m_libraryItem = null;
             BookReadingStartTime = null;
+            DisplayBackButton(null);
 
             if (!await m_viewModel.CreateDocument(docLibraryItem))
             {
