@@ -1044,6 +1044,7 @@ namespace TormeRa.ViewModels
 
         public void UnloadBook()
         {
+            RemoveTextSelection();
             ReferencesListViewModel.Unload();
 
             if (m_libraryItem != null && m_libraryItem.AnnotationFile != null)
