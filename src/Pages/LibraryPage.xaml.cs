@@ -72,18 +72,13 @@ namespace TormeRa.Pages
         }
 
         /// <summary>
-        /// Opens what a file association or the command line hands over: a tormera:// link, a link
-        /// command, a book file (added as Add book adds it) or an ACSM voucher (fulfilled as Open ACSM does).
+        /// Opens what a file association or the command line hands over (App.SignalExternalCommandLineArgs
+        /// takes tormera:// links itself): a link command, a book file (added as Add book adds it) or an
+        /// ACSM voucher (fulfilled as Open ACSM does).
         /// </summary>
-        public async void ProcessCommandLineArgument(string commandLine)
+        public void ProcessCommandLineArgument(string commandLine)
         {
             log.Info("ProcessCommandLineArgument: " + commandLine);
-
-            if (commandLine.StartsWith(App.UriScheme + "://"))
-            {
-                await App.Instance.HandleProtocolActivation(commandLine);
-                return;
-            }
 
             FennovanLinkCommand linkCommand = FennovanLinkCommand.CreateInstance(commandLine, ViewModel, Dispatcher, false);
             if (linkCommand != null)
