@@ -51,7 +51,7 @@ namespace TormeRa.Pages
         {
             // If you add a ConfirmationDialog enum elements (see ConfirmationDialog.cs), you will need to add the matching Text here
             s_dialogTexts = new ConfirmationDialogText[2];
-            // The table has length 2, so DeleteAnnotations and ReturnHome must cast to 0 or 1, or
+            // The table has length 2, so Delete and Return must cast to 0 or 1, or
             // the type initializer throws.
             s_dialogTexts[(int)ConfirmationDialogs.Delete] = new ConfirmationDialogText("DeleteConfirmationTitle", "DeleteConfirmationMessage", "DeleteConfirmationDelete");
             s_dialogTexts[(int)ConfirmationDialogs.Return] = new ConfirmationDialogText("ReturnConfirmationTitle", "ReturnConfirmationMessage", "ReturnConfirmationReturn");
