@@ -64,7 +64,7 @@ namespace TormeRa.Lanvovex
         public static bool IsConnected => CurrentSessionId != null && m_sessionUserId == PersistentSettings.Instance.LanvovexUserId;
 
         public static bool HaveCredentials => !string.IsNullOrEmpty(PersistentSettings.Instance.LanvovexUserId) &&
-            !string.IsNullOrEmpty(PersistentSettings.Instance.LanvovexPassword?.ToString());
+            !string.IsNullOrEmpty(PersistentSettings.Instance.LanvovexPassword);
 
         public static bool Login()
         {
@@ -78,7 +78,7 @@ namespace TormeRa.Lanvovex
                 }
                 try
                 {
-                    var request = new LoginRequest { username = m_sessionUserId, password = PersistentSettings.Instance.LanvovexPassword.ToString() };
+                    var request = new LoginRequest { username = m_sessionUserId, password = PersistentSettings.Instance.LanvovexPassword };
                     using (var response = Send(HttpMethod.Post, c_loginPath, request))
                     {
                         if (response.StatusCode != HttpStatusCode.Unauthorized && !response.IsSuccessStatusCode)
