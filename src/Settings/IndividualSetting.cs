@@ -36,6 +36,14 @@ namespace TormeRa.Settings
             return EqualityComparer<T>.Default.Equals(value, DefaultSetting);
         }
 
+        /// <summary>
+        /// Only a setting changed from its default needs to be written into the style sheet (ICssSetting)
+        /// </summary>
+        public bool IsCssStringNeeded
+        {
+            get { return !IsDefaultValue(Setting); }
+        }
+
         public void ResetToDefault()
         {
             Setting = DefaultSetting;

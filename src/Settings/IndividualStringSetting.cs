@@ -5,14 +5,6 @@ namespace TormeRa.Settings
     /// </summary>
     public abstract class IndividualStringSetting : IndividualSetting<string>
     {
-        /// <summary>
-        /// Only a setting changed from its default needs to be written into the style sheet
-        /// </summary>
-        public virtual bool IsCssStringNeeded
-        {
-            get { return !IsDefaultValue(Setting); }
-        }
-
         protected override string ConvertFromString(string valueStr)
         {
             return valueStr;

@@ -28,11 +28,6 @@ namespace TormeRa.Settings
             get { return "lineSpacing"; }
         }
 
-        public bool IsCssStringNeeded
-        {
-            get { return !IsDefaultValue(Setting); }
-        }
-
         public string CreateCssString()
         {
             return "line-height: " + (c_defaultLineHeightPercent + Setting * c_lineHeightStepPercent) + "%;";

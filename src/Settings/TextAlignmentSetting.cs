@@ -17,11 +17,6 @@ namespace TormeRa.Settings
             get { return "textAlignment"; }
         }
 
-        public bool IsCssStringNeeded
-        {
-            get { return !IsDefaultValue(Setting); }
-        }
-
         protected override TextAlignment ConvertFromString(string valueStr)
         {
             TextAlignment value = (TextAlignment)Enum.Parse(typeof(TextAlignment), valueStr);
