@@ -1,7 +1,9 @@
 // STAND-IN for the native reading/DRM engine behind NativeCommandExecutor (not rebuilt here):
 // how the stand-in reads a book. An EPUB gives its package metadata, one page of plain text per
-// spine item and the table of contents of its navigation document or NCX; a PDF gives the plain
-// strings of its Info dictionary, one empty page per page object and the size of its first MediaBox.
+// spine item and the table of contents of its navigation document or NCX; an EPUB under a licence
+// (META-INF/rights.xml) or with encrypted spine items is protected, and its text is not read. A PDF,
+// read through PdfPig, gives its Info title and author, each page's text, its outline as the table
+// of contents and the size of its first page; one with a user password opens with that password.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,6 +14,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Xml.Linq;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+using UglyToad.PdfPig.Exceptions;
+using UglyToad.PdfPig.Outline;
 
 namespace TormeRa.Interop
 {
@@ -36,13 +42,18 @@ namespace TormeRa.Interop
             public Size PageSize = s_defaultPageSize;
             public bool IsReflowable;
             public bool IsRightToLeft;
+            public bool IsProtected;
+            public string Password;
 
             public Book()
             {
                 Toc = new TocEntry { Book = this };
             }
 
-            public void Read(string path)
+            /// <summary>
+            /// False when the book is a PDF that Password does not open.
+            /// </summary>
+            public bool Read(string path)
             {
                 var head = new byte[4];
                 using (var file = File.OpenRead(path))
@@ -52,7 +63,14 @@ namespace TormeRa.Interop
 
                 if (Encoding.ASCII.GetString(head) == "%PDF")
                 {
-                    ReadPdf(File.ReadAllText(path, Encoding.GetEncoding(28591)));
+                    try
+                    {
+                        ReadPdf(path);
+                    }
+                    catch (PdfDocumentEncryptedException)
+                    {
+                        return false;
+                    }
                 }
                 else
                 {
@@ -62,10 +80,11 @@ namespace TormeRa.Interop
                     }
                 }
 
-                if (Pages.Count == 0)
+                if (Pages.Count == 0 && !IsProtected)
                 {
                     throw new InvalidDataException("The book has no pages.");
                 }
+                return true;
             }
 
             private void ReadEpub(ZipArchive zip)
@@ -91,10 +110,17 @@ namespace TormeRa.Interop
                 XElement spine = package.Descendants(opf + "spine").First();
                 IsRightToLeft = (string)spine.Attribute("page-progression-direction") == "rtl";
 
-                var pageOfPath = new Dictionary<string, int>();
-                foreach (XElement itemref in spine.Elements(opf + "itemref"))
+                var spinePaths = spine.Elements(opf + "itemref")
+                    .Select(itemref => ResolvePath(packagePath, (string)manifest[(string)itemref.Attribute("idref")].Attribute("href"))).ToList();
+                IsProtected = zip.GetEntry("META-INF/rights.xml") != null || spinePaths.Intersect(EncryptedPaths(zip)).Any();
+                if (IsProtected)
                 {
-                    string path = ResolvePath(packagePath, (string)manifest[(string)itemref.Attribute("idref")].Attribute("href"));
+                    return;
+                }
+
+                var pageOfPath = new Dictionary<string, int>();
+                foreach (string path in spinePaths)
+                {
                     pageOfPath[path] = Pages.Count;
                     Pages.Add(PlainText(ReadString(zip, path)));
                 }
@@ -178,6 +204,17 @@ namespace TormeRa.Interop
                 return string.Join("/", parts);
             }
 
+            /// <summary>
+            /// The zip entry names that META-INF/encryption.xml names as encrypted.
+            /// </summary>
+            private static IEnumerable<string> EncryptedPaths(ZipArchive zip)
+            {
+                XNamespace xmlenc = "http://www.w3.org/2001/04/xmlenc#";
+                return zip.GetEntry("META-INF/encryption.xml") == null ? Enumerable.Empty<string>()
+                    : ReadXml(zip, "META-INF/encryption.xml").Descendants(xmlenc + "CipherReference")
+                        .Select(reference => Uri.UnescapeDataString((string)reference.Attribute("URI")).TrimStart('/'));
+            }
+
             private static string ReadString(ZipArchive zip, string path)
             {
                 using (var reader = new StreamReader(zip.GetEntry(path).Open()))
@@ -200,41 +237,41 @@ namespace TormeRa.Interop
                 return Regex.Replace(text, @" ?\n\s*", "\n").Trim() + "\n";
             }
 
-            private void ReadPdf(string pdf)
+            private void ReadPdf(string path)
             {
-                int pages = Regex.Matches(pdf, @"/Type\s*/Page\b").Count;
-                if (pages == 0)
+                using (PdfDocument pdf = PdfDocument.Open(path, new ParsingOptions { Password = Password }))
                 {
-                    pages = Regex.Matches(pdf, @"/Count\s+(\d+)").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).DefaultIfEmpty(0).Max();
-                }
-                Pages.AddRange(Enumerable.Repeat("", pages));
-
-                Match box = Regex.Match(pdf, @"/MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s*\]");
-                if (box.Success)
-                {
-                    Func<int, double> number = i => double.Parse(box.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
-                    PageSize = new Size(Math.Abs(number(3) - number(1)), Math.Abs(number(4) - number(2)));
-                }
-
-                // Strings of an encrypted file are not plain.
-                Match info = Regex.Match(pdf, @"/Info\s+(\d+)\s+(\d+)\s+R");
-                if (!info.Success || pdf.Contains("/Encrypt"))
-                {
-                    return;
-                }
-                Match dictionary = Regex.Match(pdf, @"(?<!\d)" + info.Groups[1].Value + @"\s+" + info.Groups[2].Value + @"\s+obj([\s\S]*?)endobj");
-                foreach (var key in new[] { "Title", "Author" })
-                {
-                    Match value = Regex.Match(dictionary.Groups[1].Value, "/" + key + @"\s*\(((?:\\.|[^\\)])*)\)");
-                    if (value.Success)
+                    foreach (var page in pdf.GetPages())
                     {
-                        string text = Regex.Replace(value.Groups[1].Value, @"\\(.)", "$1");
-                        if (text.StartsWith("\u00FE\u00FF"))
-                        {
-                            text = Encoding.BigEndianUnicode.GetString(Encoding.GetEncoding(28591).GetBytes(text.Substring(2)));
-                        }
-                        Metadata[key == "Title" ? "DC.title" : "DC.creator"] = text;
+                        Pages.Add(ContentOrderTextExtractor.GetText(page));
                     }
+                    var first = pdf.GetPage(1);
+                    PageSize = new Size(first.Width, first.Height);
+
+                    if (pdf.Information.Title != null)
+                    {
+                        Metadata["DC.title"] = pdf.Information.Title;
+                    }
+                    if (pdf.Information.Author != null)
+                    {
+                        Metadata["DC.creator"] = pdf.Information.Author;
+                    }
+
+                    Bookmarks bookmarks;
+                    if (pdf.TryGetBookmarks(out bookmarks))
+                    {
+                        ReadOutline(bookmarks.Roots, Toc);
+                    }
+                }
+            }
+
+            private void ReadOutline(IEnumerable<BookmarkNode> nodes, TocEntry parent)
+            {
+                foreach (BookmarkNode node in nodes)
+                {
+                    var entry = new TocEntry { Book = this, Title = node.Title, Page = node is DocumentBookmarkNode ? ((DocumentBookmarkNode)node).PageNumber - 1 : -1 };
+                    parent.Children.Add(entry);
+                    ReadOutline(node.Children, entry);
                 }
             }
         }

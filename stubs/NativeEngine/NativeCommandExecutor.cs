@@ -2,7 +2,8 @@
 // documents, locations, text, navigation and rendering. Handles are keys of a table of plain
 // objects. A location is a position in a book (page, character offset in the page's text); its
 // bookmark and CFI string is "#epubcfi(/6/{2 * (page + 1)}!/4:{offset})". A screen is one page.
-// Nothing is laid out: pages render blank (white), there are no links and no text boxes.
+// Nothing is laid out: pages render blank (white), there are no links, and the text of a page runs
+// down the screen, its offsets in proportion to the height (HitTest and a range's boxes).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,8 @@ namespace TormeRa.Interop
         private const int c_loadComplete = 2;
         private const int c_loadError = 3;
         private const int c_shortBuffer = -2147024774;
+        private const string c_passwordError = "W_PDF_STD_SECURITY_PASSWORD";
+        private const string c_licenceError = "E_ADEPT_CORE_USER_NOT_ACTIVATED";
 
         private readonly Dictionary<IntPtr, object> m_objects = new Dictionary<IntPtr, object>();
         private long m_lastHandle;
@@ -111,13 +114,34 @@ namespace TormeRa.Interop
             IntPtr document = Add(book);
             loadStateCallback(c_loadIncomplete);
 
+            string error = null;
             try
             {
-                book.Read(new Uri(uri).LocalPath);
+                // A PDF that wants a password asks for one and is read again with the one given.
+                while (!book.Read(new Uri(uri).LocalPath))
+                {
+                    book.Password = null;
+                    passwordRequiredCallback(document);
+                    if (book.Password == null)
+                    {
+                        book.Errors.Add(c_passwordError + " " + uri);
+                        errorListChangeCallback(document);
+                        loadStateCallback(c_loadError);
+                        return document;
+                    }
+                }
+                if (book.IsProtected)
+                {
+                    error = c_licenceError + " " + uri;
+                }
             }
             catch (Exception ex)
             {
-                string error = (ex is FileNotFoundException || ex is DirectoryNotFoundException ? "E_IO_FILE_NOT_FOUND " : "E_IO_BAD_FILE ") + uri;
+                error = (ex is FileNotFoundException || ex is DirectoryNotFoundException ? "E_IO_FILE_NOT_FOUND " : "E_IO_BAD_FILE ") + uri;
+            }
+
+            if (error != null)
+            {
                 book.Errors.Add(error);
                 IntPtr errorPtr = Marshal.StringToHGlobalAnsi(error);
                 try
@@ -142,10 +166,11 @@ namespace TormeRa.Interop
         }
 
         /// <summary>
-        /// The stand-in opens no protected files, so it needs no password.
+        /// The password the next read of the document tries; null gives the load up.
         /// </summary>
         public void SetDocumentPassword(IntPtr document, string password)
         {
+            Get<Book>(document).Password = password;
         }
 
         public void UpdateErrorList(IntPtr document)
@@ -621,17 +646,24 @@ namespace TormeRa.Interop
 
         #region highlights, boxes, links and mouse
 
+        /// <summary>
+        /// The highlight is kept under the range's index; a range without one gets one below zero,
+        /// apart from the indexes the program gives (0 and up).
+        /// </summary>
         public void AddHighlight(IntPtr renderer, Range range)
         {
             Renderer r = Get<Renderer>(renderer);
             Position beginning = Get<Position>(range.Beginning);
             Position end = Get<Position>(range.End);
-            r.Highlights.Add(++r.LastHighlight, new Highlight
+            if (!range.IsFull)
+            {
+                range.Index = --r.LastHighlight;
+            }
+            r.Highlights[range.Index] = new Highlight
             {
                 Beginning = new Position(beginning.Book, beginning.Page, beginning.Offset),
                 End = new Position(end.Book, end.Page, end.Offset)
-            });
-            range.Index = r.LastHighlight;
+            };
         }
 
         public void SetHighlightColor(IntPtr renderer, Range range, System.Drawing.Color color)
@@ -654,11 +686,31 @@ namespace TormeRa.Interop
         }
 
         /// <summary>
-        /// Nothing is laid out, so a range covers no boxes.
+        /// The range's part on the current page is one box across the screen, between the heights
+        /// that HitTest maps to its first and last offsets.
         /// </summary>
         public IntPtr GetRangeInfo(IntPtr renderer, IntPtr beginning, IntPtr end)
         {
-            return Add(new RECT[0]);
+            Renderer r = Get<Renderer>(renderer);
+            Position from = Get<Position>(beginning);
+            Position to = Get<Position>(end);
+            if (r.Page < from.Page || r.Page > to.Page)
+            {
+                return Add(new RECT[0]);
+            }
+
+            int length = r.Book.Pages[r.Page].Length;
+            Func<int, double> height = offset => length > 0 ? offset * r.Viewport.Height / length : 0;
+            return Add(new[]
+            {
+                new RECT
+                {
+                    left = 0,
+                    top = (int)Math.Floor(height(r.Page == from.Page ? from.Offset : 0)),
+                    right = (int)r.Viewport.Width,
+                    bottom = (int)Math.Ceiling(height(r.Page == to.Page ? to.Offset : length))
+                }
+            });
         }
 
         public int GetBoxNum(IntPtr rangeInfo)

@@ -2,9 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using TormeRa.DocumentDescription;
 using TormeRa.Interop;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace TormeRa.Tests
@@ -26,7 +33,7 @@ namespace TormeRa.Tests
             Directory.Delete(m_folder, true);
         }
 
-        private string WriteEpub()
+        private string WriteEpub(params KeyValuePair<string, string>[] extraFiles)
         {
             string path = Path.Combine(m_folder, "book.epub");
             using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
@@ -49,6 +56,10 @@ namespace TormeRa.Tests
                         + "<p>The cat sat on the mat.</p><p>A dog ran&#160;past the CAT.</p></body></html>",
                     ["OEBPS/text/two.xhtml"] = "<html xmlns='http://www.w3.org/1999/xhtml'><body><h1>Two</h1><p>No more felines here, only a concatenation.</p></body></html>",
                 };
+                foreach (var file in extraFiles)
+                {
+                    files[file.Key] = file.Value;
+                }
                 foreach (var file in files)
                 {
                     using (var writer = new StreamWriter(zip.CreateEntry(file.Key).Open()))
@@ -63,12 +74,13 @@ namespace TormeRa.Tests
         private string WritePdf()
         {
             string path = Path.Combine(m_folder, "paper.pdf");
-            File.WriteAllText(path, "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n"
-                + "2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 >> endobj\n"
-                + "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] >> endobj\n"
-                + "4 0 obj << /Type /Page /Parent 2 0 R >> endobj\n5 0 obj << /Type/Page /Parent 2 0 R >> endobj\n"
-                + "6 0 obj << /Title (A Paper \\(draft\\)) /Author (Bo Writer) >> endobj\n"
-                + "trailer << /Root 1 0 R /Info 6 0 R >>\n%%EOF\n", Encoding.ASCII);
+            var builder = new PdfDocumentBuilder();
+            builder.DocumentInformation.Title = "A Paper (draft)";
+            builder.DocumentInformation.Author = "Bo Writer";
+            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            builder.AddPage(PageSize.A4).AddText("The first page tells of cats.", 12, new PdfPoint(50, 700), font);
+            builder.AddPage(PageSize.A4).AddText("The second page tells of dogs.", 12, new PdfPoint(50, 700), font);
+            File.WriteAllBytes(path, builder.Build());
             return path;
         }
 
@@ -82,7 +94,7 @@ namespace TormeRa.Tests
 
         [Theory]
         [InlineData("epub", "The Cat Book", "Ann Author", "Small Press", 2)]
-        [InlineData("pdf", "A Paper (draft)", "Bo Writer", "", 3)]
+        [InlineData("pdf", "A Paper (draft)", "Bo Writer", "", 2)]
         public void ImportedBookGivesItsMetadataAndPageCount(string type, string title, string author, string publisher, long pages)
         {
             string path = type == "epub" ? WriteEpub() : WritePdf();
@@ -108,6 +120,157 @@ namespace TormeRa.Tests
                 Assert.Equal(0, NativeCommandExecutor.Instance.CompareLocations(end, back));
                 Assert.Equal(end.Page, back.Page);
             }
+        }
+
+        [Fact]
+        public void PdfGivesEachPagesTextToSearch()
+        {
+            IntPtr document = Load(WritePdf(), "application/pdf");
+            NativeCommandExecutor engine = NativeCommandExecutor.Instance;
+
+            Range hit;
+            using (Location beginning = engine.GetBeginning(document))
+            using (Location end = engine.GetEnd(document))
+            {
+                Assert.True(engine.FindText(document, beginning, end, SearchFlags.None, "DOGS", out hit));
+                var text = new StringBuilder(engine.GetTextSize(document, beginning, hit.Beginning) + 2);
+                engine.GetText(document, beginning, hit.Beginning, text, text.Capacity);
+                Assert.Contains("The first page tells of cats.", text.ToString());
+            }
+            Assert.Equal(1, (int)hit.Beginning.Page);
+            hit.Dispose();
+            engine.DisposeDocument(document);
+        }
+
+        private class EngineLoad
+        {
+            public IntPtr Document;
+            public int State;
+            public int PasswordRequests;
+            public readonly List<string> Errors = new List<string>();
+        }
+
+        /// <summary>
+        /// Loads through the engine with callbacks as DocumentLoader's, whose password and licence
+        /// handlers reach WPF (no test loads them under Mono): each password request is answered
+        /// with the next of the passwords, then with null, which gives the load up.
+        /// </summary>
+        private static EngineLoad LoadThroughEngine(string path, string mimeType, params string[] passwords)
+        {
+            NativeCommandExecutor engine = NativeCommandExecutor.Instance;
+            var load = new EngineLoad();
+            bool exceptionHappened;
+            load.Document = engine.CreateDocument(new Uri(path).ToString(), mimeType, state => load.State = state,
+                (error, document) => load.Errors.Add(Marshal.PtrToStringAnsi(error)),
+                document => engine.SetDocumentPassword(document, ++load.PasswordRequests <= passwords.Length ? passwords[load.PasswordRequests - 1] : null),
+                document =>
+                {
+                    int last = engine.GetNumErrors(document) - 1;
+                    var error = new StringBuilder(engine.GetErrorAtSize(document, last) + 2);
+                    engine.GetErrorAt(document, last, error, error.Capacity);
+                    load.Errors.Add(error.ToString());
+                },
+                out exceptionHappened);
+            return load;
+        }
+
+        /// <summary>
+        /// The error DocumentLoader's own error actions take the engine's error message for.
+        /// </summary>
+        private static DocLoadError? LoaderErrorFor(string message)
+        {
+            var loader = new DocumentLoader("file:///book.epub", "application/epub+zip", true);
+            var actions = (DocLoadErrorActionDictionary)typeof(DocumentLoader)
+                .GetField("m_errorActionDictionary", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(loader);
+            return actions.GetErrorAction(message)?.Error;
+        }
+
+        [Fact]
+        public void PdfWithAUserPasswordIsAskedForItAndOpensWithTheRightOne()
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "locked.pdf");
+
+            foreach (var refused in new[] { new string[0], new[] { "wrong" } })
+            {
+                EngineLoad load = LoadThroughEngine(path, "application/pdf", refused);
+                Assert.Equal(refused.Length + 1, load.PasswordRequests);
+                Assert.Equal(3, load.State);
+                Assert.Equal(DocLoadError.PasswordRequired, LoaderErrorFor(load.Errors.Single()));
+                NativeCommandExecutor.Instance.DisposeDocument(load.Document);
+            }
+
+            EngineLoad opened = LoadThroughEngine(path, "application/pdf", "wrong", "secret");
+            Assert.Equal(new[] { 2, 2 }, new[] { opened.PasswordRequests, opened.State });
+            Assert.Empty(opened.Errors);
+            Assert.Equal(1, new DocumentPrivateData(opened.Document, new FileInfo(path), null).PageCount);
+            NativeCommandExecutor.Instance.DisposeDocument(opened.Document);
+        }
+
+        [Theory]
+        [InlineData("META-INF/rights.xml", "<rights/>")]
+        [InlineData("META-INF/encryption.xml", "<encryption xmlns='urn:oasis:names:tc:opendocument:xmlns:container'>"
+            + "<EncryptedData xmlns='http://www.w3.org/2001/04/xmlenc#'><CipherData><CipherReference URI='OEBPS/text/two.xhtml'/>"
+            + "</CipherData></EncryptedData></encryption>")]
+        public void ProtectedEpubGetsTheLicenceErrorAndShowsNoText(string name, string content)
+        {
+            EngineLoad load = LoadThroughEngine(WriteEpub(new KeyValuePair<string, string>(name, content)), "application/epub+zip");
+
+            Assert.Equal(3, load.State);
+            Assert.Equal(DocLoadError.AddAccountRequired, LoaderErrorFor(load.Errors.Single()));
+            Assert.Equal(0, NativeCommandExecutor.Instance.GetPageCount(load.Document));
+            NativeCommandExecutor.Instance.DisposeDocument(load.Document);
+        }
+
+        [Fact]
+        public void SelectedRangeHasTheBoxThatHitTestMapsBackIntoIt()
+        {
+            IntPtr document = Load(WriteEpub(), "application/epub+zip");
+            NativeCommandExecutor engine = NativeCommandExecutor.Instance;
+            IntPtr renderer = engine.CreateRenderer(document, null, null);
+            engine.SetViewport(renderer, 400, 600);
+
+            Range hit;
+            using (Location beginning = engine.GetBeginning(document))
+            using (Location end = engine.GetEnd(document))
+            {
+                Assert.True(engine.FindText(document, beginning, end, SearchFlags.None, "dog ran", out hit));
+            }
+            IntPtr rangeInfo = engine.GetRangeInfo(renderer, hit.Beginning, hit.End);
+            Assert.Equal(1, engine.GetBoxNum(rangeInfo));
+            NativeCommandExecutor.RECT box = engine.GetBox(rangeInfo, 0).Value;
+            engine.ReleaseRangeInfo(rangeInfo);
+
+            using (Location inside = engine.HitTest(renderer, box.left + 1, (box.top + box.bottom) / 2.0))
+            {
+                Assert.True(engine.CompareLocations(hit.Beginning, inside) <= 0 && engine.CompareLocations(inside, hit.End) <= 0);
+            }
+            engine.NextScreen(renderer);
+            rangeInfo = engine.GetRangeInfo(renderer, hit.Beginning, hit.End);
+            Assert.Equal(0, engine.GetBoxNum(rangeInfo));
+            engine.ReleaseRangeInfo(rangeInfo);
+            hit.Dispose();
+            engine.DisposeRenderer(renderer);
+            engine.DisposeDocument(document);
+        }
+
+        [Fact]
+        public void HighlightIsRemovedUnderTheIndexTheProgramGaveIt()
+        {
+            IntPtr document = Load(WriteEpub(), "application/epub+zip");
+            NativeCommandExecutor engine = NativeCommandExecutor.Instance;
+            IntPtr renderer = engine.CreateRenderer(document, null, null);
+            var annotation = new Range(engine.GetBeginning(document), engine.GetEnd(document)) { HighlightType = HighlightType.Annotation, Index = 0 };
+            var selection = new Range(engine.GetBeginning(document), engine.GetEnd(document)) { HighlightType = HighlightType.Selection };
+
+            engine.AddHighlight(renderer, annotation);
+            engine.AddHighlight(renderer, selection);
+            engine.RemoveHighlight(renderer, annotation);
+
+            Assert.Equal(0, annotation.Index);
+            Assert.Throws<KeyNotFoundException>(() => engine.NavigateToHighlight(renderer, annotation));
+            engine.NavigateToHighlight(renderer, selection);
+            engine.DisposeRenderer(renderer);
+            engine.DisposeDocument(document);
         }
 
         [Fact]
