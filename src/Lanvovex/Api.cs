@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using NLog;
 using System.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using TormeRa.Infractructure;
 using TormeRa.Lanvovex.RequestStructures;
 using TormeRa.Pages;
@@ -40,14 +41,14 @@ namespace TormeRa.Lanvovex
         private static readonly Logger log = LogManager.GetCurrentClassLogger();
         // Certificates are checked as for the program's other requests, by ServicePointManager's rule where one is set
         // (Mono's HttpClient doesn't follow it by itself).
-        private static readonly HttpClient m_client = new HttpClient(new HttpClientHandler
+        private static readonly HttpClient s_client = new HttpClient(new HttpClientHandler
         {
             ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
                 ServicePointManager.ServerCertificateValidationCallback?.Invoke(request, certificate, chain, errors) ?? errors == SslPolicyErrors.None
         }) { Timeout = TimeSpan.FromSeconds(60) };
-        private static readonly object m_loginLock = new object();
-        private static string m_sessionUserId;
-        private static bool m_credentialsValid = true;
+        private static readonly object s_loginLock = new object();
+        private static string s_sessionUserId;
+        private static bool s_credentialsValid = true;
 
         /// <summary>
         /// Raised with true or false when the server comes to accept or refuse the stored credentials.
@@ -61,24 +62,24 @@ namespace TormeRa.Lanvovex
 
         public static string CurrentSessionId { get; private set; }
 
-        public static bool IsConnected => CurrentSessionId != null && m_sessionUserId == PersistentSettings.Instance.LanvovexUserId;
+        public static bool IsConnected => CurrentSessionId != null && s_sessionUserId == PersistentSettings.Instance.LanvovexUserId;
 
         public static bool HaveCredentials => !string.IsNullOrEmpty(PersistentSettings.Instance.LanvovexUserId) &&
             !string.IsNullOrEmpty(PersistentSettings.Instance.LanvovexPassword);
 
         public static bool Login()
         {
-            lock (m_loginLock)
+            lock (s_loginLock)
             {
                 CurrentSessionId = null;
-                m_sessionUserId = PersistentSettings.Instance.LanvovexUserId;
+                s_sessionUserId = PersistentSettings.Instance.LanvovexUserId;
                 if (!HaveCredentials)
                 {
                     return false;
                 }
                 try
                 {
-                    var request = new LoginRequest { username = m_sessionUserId, password = PersistentSettings.Instance.LanvovexPassword };
+                    var request = new LoginRequest { username = s_sessionUserId, password = PersistentSettings.Instance.LanvovexPassword };
                     using (var response = Send(HttpMethod.Post, c_loginPath, request))
                     {
                         if (response.StatusCode != HttpStatusCode.Unauthorized && !response.IsSuccessStatusCode)
@@ -100,9 +101,9 @@ namespace TormeRa.Lanvovex
             }
 
             bool valid = CurrentSessionId != null;
-            if (valid != m_credentialsValid)
+            if (valid != s_credentialsValid)
             {
-                m_credentialsValid = valid;
+                s_credentialsValid = valid;
                 LoginStatusChanged?.Invoke(null, valid);
             }
             return valid;
@@ -180,13 +181,23 @@ namespace TormeRa.Lanvovex
         /// </summary>
         public static string CreateNote(LanvovexBook lanvovexBook, LanvovexNote localNote)
         {
-            var json = Call(HttpMethod.Post, string.Format(c_bookPartPath, lanvovexBook.id, "notes"), localNote);
+            var json = Call(HttpMethod.Post, string.Format(c_bookPartPath, lanvovexBook.id, "notes"), ServerNote(localNote));
             return json == null ? null : JsonConvert.DeserializeObject<CreateNoteResult>(json).id.ToString();
         }
 
         public static bool UpdateNote(LanvovexBook lanvovexBook, LanvovexNote localNote)
         {
-            return Call(HttpMethod.Put, string.Format(c_notePath, lanvovexBook.id, localNote.id), localNote) != null;
+            return Call(HttpMethod.Put, string.Format(c_notePath, lanvovexBook.id, localNote.id), ServerNote(localNote)) != null;
+        }
+
+        /// <summary>
+        /// The note as the server keeps it: its time in Unix seconds, where the local row keeps .NET ticks (UTC).
+        /// </summary>
+        private static JObject ServerNote(LanvovexNote localNote)
+        {
+            JObject note = JObject.FromObject(localNote);
+            note["time"] = Epoch.ToEpoch(new DateTime(long.Parse(localNote.time), DateTimeKind.Utc)).ToString();
+            return note;
         }
 
         public static bool DeleteNote(LanvovexBook lanvovexBook, LanvovexNote localNote)
@@ -253,7 +264,7 @@ namespace TormeRa.Lanvovex
                 request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8);
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             }
-            return m_client.SendAsync(request).GetAwaiter().GetResult();
+            return s_client.SendAsync(request).GetAwaiter().GetResult();
         }
 
         private static string ReadContent(HttpResponseMessage response)

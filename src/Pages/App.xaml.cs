@@ -881,6 +881,11 @@ namespace TormeRa.Pages
                         NavigationServiceHelper.Navigate(Instance.LibraryPage);
                         await LibraryViewModel.HandleProtocolActivation();
                     }
+                    else
+                    {
+                        ExternalActivation = null;
+                        ExternalActivationLocation = null;
+                    }
                 }
             }
             else

@@ -290,6 +290,7 @@ namespace TormeRa.Pages
             }
 
             m_libraryItem = docLibraryItem;
+            m_viewModel.ApplyFontSizeSetting();
             m_viewModel.NavigateToLastReadPosition();
             m_viewModel.SaveFirstReadDate();
             ApplyExternalActivationLocation();
@@ -664,7 +665,7 @@ namespace TormeRa.Pages
             {
                 FileName = string.Join("_", m_viewModel.Title.Split(Path.GetInvalidFileNameChars())) + ".txt",
                 DefaultExt = ".txt",
-                Filter = "Text files (*.txt)|*.txt"
+                Filter = App.GetString("ExportAnnotationFileDialogFilter")
             };
             if (saveFileDialog.ShowDialog(ContainingWindow) == true)
             {

@@ -161,12 +161,12 @@ namespace TormeRa.Pages
 
         public void EnterFullScreen()
         {
-            FullScreenButton.Content = "Exit full screen";
+            FullScreenButton.Content = App.GetString("ExitFullScreen");
         }
 
         public void ExitFullScreen()
         {
-            FullScreenButton.Content = "Full screen";
+            FullScreenButton.Content = App.GetString("FullScreen");
         }
 
         private void OpenItem(DocumentListBoxItem item)

@@ -158,6 +158,7 @@ namespace TormeRa.Reader
         {
             m_downloadProgressDialogBox.Close();
             m_downloadProgressDialogBox = null;
+            App.Instance.ExternalActivationLocation = null;
             if (wasError)
             {
                 App.DisplaySimpleMessage("DonwloadProgressErrorTitle", "DownloadProgressErrorMessage");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using TormeRa.Infractructure.References;
@@ -56,10 +57,21 @@ namespace TormeRa.Settings
             set { SetValue("lanvovexUserId", value); }
         }
 
+        /// <summary>
+        /// Kept protected for the current user (Windows data protection), never as clear text
+        /// </summary>
         public string LanvovexPassword
         {
-            get { return GetValue("lanvovexPassword"); }
-            set { SetValue("lanvovexPassword", value); }
+            get
+            {
+                string value = GetValue("lanvovexPassword");
+                return value == null ? null : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+            }
+            set
+            {
+                SetValue("lanvovexPassword", value == null ? null :
+                    Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser)));
+            }
         }
 
         public string PrimaryUserId

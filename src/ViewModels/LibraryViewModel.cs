@@ -955,6 +955,8 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     if (AskDownloadBook()) {
                         string acsmPath = AcsmService.SaveAcsmToTemporaryFolder(fileName, acsmResult.Item3);
                         OpenOrFulfillAndReadFile(acsmPath);
+                    } else {
+                        ((App)Application.Current).ExternalActivationLocation = null;
                     }
                 } else {
                     await OpenBook(libraryItem);
@@ -962,6 +964,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             }
             catch (Exception e) {
                 log.Error(e, "LibraryViewModel - HandleExternalActivationAcsm");
+                ((App)Application.Current).ExternalActivationLocation = null;
                 App.DisplaySimpleMessage("Library_ErrorAccessingAcsmTitle", "Library_ErrorAccessingAcsmMessage");
             }
             finally {
@@ -995,7 +998,9 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                 log.Error(e, "LibraryViewModel - HandleExternalActivationIdentifier");
             }
             finally {
+                // The book's open is awaited above: a location still here belongs to no book.
                 ((App)Application.Current).ExternalActivation = null;
+                ((App)Application.Current).ExternalActivationLocation = null;
             }
         }
 
@@ -1020,6 +1025,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             catch (Exception e)
             {
                 log.Error(e, "LibraryViewModel - HandleExternalActivationUrl");
+                ((App)Application.Current).ExternalActivationLocation = null;
             }
             finally
             {

@@ -113,11 +113,13 @@ namespace TormeRa.Tests
             var book = new LanvovexBook { id = 5 };
             var other = new LanvovexBook { id = 6 };
 
-            var first = new LanvovexNote { noteText = "first", colour = "FF0000", startPosCfi = "/6/4" };
-            var second = new LanvovexNote { noteText = "second", colour = "00FF00" };
+            // A local row keeps its time as .NET ticks; the server keeps Unix seconds.
+            string ticks = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc).Ticks.ToString();
+            var first = new LanvovexNote { noteText = "first", colour = "FF0000", startPosCfi = "/6/4", time = ticks };
+            var second = new LanvovexNote { noteText = "second", colour = "00FF00", time = ticks };
             first.id = int.Parse(DeviceApi.CreateNote(book, first));
             second.id = int.Parse(DeviceApi.CreateNote(book, second));
-            Assert.NotNull(DeviceApi.CreateNote(other, new LanvovexNote { noteText = "elsewhere" }));
+            Assert.NotNull(DeviceApi.CreateNote(other, new LanvovexNote { noteText = "elsewhere", time = ticks }));
 
             first.noteText = "changed";
             Assert.True(DeviceApi.UpdateNote(book, first));
@@ -130,6 +132,8 @@ namespace TormeRa.Tests
             Assert.Equal("changed", note.noteText);
             Assert.Equal("/6/4", note.startPosCfi);
             Assert.Equal(5, note.book);
+            Assert.Equal("1709294400", note.time);
+            Assert.Equal(ticks, first.time);
         }
 
         [Fact]

@@ -54,11 +54,14 @@ namespace TormeRa.Tests
             {
                 var settings = new PersistentSettings(filename);
                 settings.LanvovexUserId = "reader@example.com";
+                settings.LanvovexPassword = "s3cret-word";
                 settings.LastZoomMode = ZoomModes.FitToWidth;
                 byte[] key = settings.EncryptionKey;
 
                 var reopened = new PersistentSettings(filename);
                 Assert.Equal("reader@example.com", reopened.LanvovexUserId);
+                Assert.DoesNotContain("s3cret-word", File.ReadAllText(filename));
+                Assert.Equal("s3cret-word", reopened.LanvovexPassword);
                 Assert.Equal(ZoomModes.FitToWidth, reopened.LastZoomMode);
                 Assert.Equal(key, reopened.EncryptionKey);
                 Assert.Equal(32, key.Length);
