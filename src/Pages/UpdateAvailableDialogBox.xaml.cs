@@ -28,7 +28,7 @@ namespace TormeRa.Pages {
 
         public UpdateAvailableDialogBox(WinAppVersion version) {
             InitializeComponent();
-            m_updateUrl = string.Format("http://{0}/winapp/latest",App.LanvovexHost);
+            m_updateUrl = string.Format("https://{0}/winapp/latest",App.LanvovexHost);
             m_dispatcher = Dispatcher.CurrentDispatcher;
             m_version = version;
             MessageTextBlock.Text = version.ChangeLog;
