@@ -146,11 +146,11 @@ namespace TormeRa.Pages
             {
                 // An error page...
                 var err = "UnknownError";
-                // The path must run at least two characters past the marker length to carry an
+                // The path must run at least two characters past the marker's end to carry an
                 // error code, e.g. "/graphAPI/authError/noDeviceSession/" gives pos 0, the
                 // substring starts at 0+19+1=20 and yields "noDeviceSession/", trimmed to
                 // "noDeviceSession"; a shorter path keeps "UnknownError".
-                if (url.Length > (OAuthBrowserDialog.c_errPathLength + 1))
+                if (url.Length > (pos + OAuthBrowserDialog.c_errPathLength + 1))
                 {
                     // It's in the form error=message
                     err = url.Substring(pos + c_errPathLength + 1).TrimEnd('/');
