@@ -40,11 +40,11 @@ namespace TormeRa.Pages
             // Get the selected item from the DirListBox
             var theItem = (sender as ListBox).SelectedItem as GraphApiDriveEntry;
 
-            // Blur the dialog view to confirm a change in the selection 
-            BlurDialog(true);
-
             if (theItem == null)
                 return;
+
+            // Blur the dialog view to confirm a change in the selection 
+            BlurDialog(true);
 
             if (!theItem.IsFolder)
             {   // Receive an URL to download a files content
