@@ -99,9 +99,9 @@ namespace TormeRa.Pages
             }
             else
             {
-                // Without italics, the text is written into the current selection rather than
-                // rebuilding the document.
-                richTextBox.Selection.Text = plainText;
+                // Without italics, the document is rebuilt as one paragraph holding the text.
+                richTextBox.Document.Blocks.Clear();
+                richTextBox.Document.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(plainText)));
             }
         }
         private static string ExtractString(string text, string startTag, string endTag)
