@@ -15,7 +15,7 @@ namespace TormeRa.Controls
 			ProgressRing progressRing = values[1] as ProgressRing;
 			// Expects the value first and the ring second. For example, value 50 with a range of 0
 			// to 100 gives 179.9995, and a full value stays just under 360.
-			return 359.99899999999997 * (progress / (progressRing.Maximum - progressRing.Minimum));
+			return 359.99899999999997 * ((progress - progressRing.Minimum) / (progressRing.Maximum - progressRing.Minimum));
 		}
 
 		public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
