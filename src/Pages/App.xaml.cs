@@ -731,8 +731,12 @@ namespace TormeRa.Pages
 
                 Application.Current.Shutdown();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The dialog could not be shown (e.g. from a background thread): the program still
+                // shuts down, on its own thread.
+                log.Error(ex, @"Could not display the exception dialog");
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => Application.Current.Shutdown()));
             }
         }
 
