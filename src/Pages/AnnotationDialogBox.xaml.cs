@@ -127,6 +127,9 @@ namespace TormeRa.Pages
 
         private void OnCancelClick(object sender, RoutedEventArgs e)
         {
+            // Nothing was saved, so the shared annotation gets back its starting colour and note.
+            m_currentAnnotation.HighlightColor = m_previousHighlightColor;
+            m_currentAnnotation.Content = m_previousHighlightContent;
             Close();
         }
 
