@@ -105,6 +105,7 @@ namespace TormeRa.Pages {
         }
 
         private void OnInstallerDownloadCompleted(object sender, AsyncCompletedEventArgs e) {
+            ((WebClient) sender).Dispose();
             m_downloadProgressDialogBox.Close();
             m_downloadProgressDialogBox = null;
             if (e.Cancelled) {
