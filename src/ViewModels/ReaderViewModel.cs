@@ -724,6 +724,7 @@ namespace TormeRa.ViewModels
             catch (Exception ex)
             {
                 log.Info("ReaderViewModel.CreateDocument 2: " + ex.Message);
+                return false;
             }
 
             m_libraryItem.AnnotationFile.AnnotationsUpdate += OnAnnotationFileAnnotationsUpdate;
