@@ -1036,15 +1036,18 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
 
         private void RefreshBooks()
         {
-            m_items.Clear();
-            foreach (LibraryItem currentLibraryItem in m_itemsNoSortNoFilter.ToArray())
+            lock (itemLock)
             {
-                AddBookToDisplayIfMeetCriteria(currentLibraryItem);
+                m_items.Clear();
+                foreach (LibraryItem currentLibraryItem in m_itemsNoSortNoFilter.ToArray())
+                {
+                    AddBookToDisplayIfMeetCriteria(currentLibraryItem);
+                }
+
+                m_items.Sort(m_documentLibraryItemComparer);
+
+                HasNoBook = !m_items.Any();
             }
-
-            m_items.Sort(m_documentLibraryItemComparer);
-
-            HasNoBook = !m_items.Any();
 
             NotifyPropertyChanged("Thumbnails");
         }
