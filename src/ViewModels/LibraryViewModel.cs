@@ -397,7 +397,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
         /// Is called from outside to request a forced reload of the cloud bookshelf.
         /// </summary>
         public void ClearCloudBooks() {
-            RefreshItems(isRefreshForced: false);
+            RefreshItems(isRefreshForced: true);
         }
 
         public void PerformAddBookCommand()
