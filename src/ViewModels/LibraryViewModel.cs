@@ -180,16 +180,18 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
 
             lock(itemLock) {
                 m_itemsNoSortNoFilter.Clear();
+                titlesLoaded.Clear();
+                docItemsById.Clear();
             }
-            titlesLoaded.Clear();
-            docItemsById.Clear();
             // Add all native files
             foreach (string recordFile in Directory.GetFiles(AppSettings.ContentRecordsPath, "*" + ContentRecord.Extension))
             {
                 try {
                     DocumentLibraryItem newItem = new DocumentLibraryItem(Path.Combine(Path.GetDirectoryName(recordFile), Path.GetFileNameWithoutExtension(recordFile)));
-                    RegisterDocItem(newItem);
-                    m_itemsNoSortNoFilter.Add(newItem);
+                    lock (itemLock) {
+                        RegisterDocItem(newItem);
+                        m_itemsNoSortNoFilter.Add(newItem);
+                    }
                 } catch (Exception) {
                     // Swallow exception
                 }
@@ -294,17 +296,19 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     LanvovexBook[] bla = bl.ToArray();
                     foreach(LanvovexBook kb in bla) {
                         string resId = kb.resourceid;
-                        if(!string.IsNullOrEmpty(resId) && docItemsById.ContainsKey(resId)) {
-                            log.Debug("Book is loaded, attaching to docItem: {0} {1} - {2} '{3}' ({4})",kb.resourceid,kb.id,kb.isbn,kb.title,kb.publisher);
-                            docItemsById[resId].LanvovexBook = kb;
-                            continue;
-                        }
-                        string formatName = kb.format.Equals("pdf",StringComparison.InvariantCultureIgnoreCase) ? App.GetString("PdfTypeName") : App.GetString("EPubTypeName");
-                        string tkey = titleKeyForTitleFormat(kb.title,formatName);
-                        if(tkey != null && titlesLoaded.ContainsKey(tkey)) {
-                            log.Warn("Cloud item with title_format already local - linking on theory that this is from earlier version: {0} {1} '{2}' ({3}) tkey: {4}",kb.id,kb.isbn,kb.title,kb.publisher, tkey);
-                            titlesLoaded[tkey].LanvovexBook = kb;
-                            continue;
+                        lock(itemLock) {
+                            if(!string.IsNullOrEmpty(resId) && docItemsById.ContainsKey(resId)) {
+                                log.Debug("Book is loaded, attaching to docItem: {0} {1} - {2} '{3}' ({4})",kb.resourceid,kb.id,kb.isbn,kb.title,kb.publisher);
+                                docItemsById[resId].LanvovexBook = kb;
+                                continue;
+                            }
+                            string formatName = kb.format.Equals("pdf",StringComparison.InvariantCultureIgnoreCase) ? App.GetString("PdfTypeName") : App.GetString("EPubTypeName");
+                            string tkey = titleKeyForTitleFormat(kb.title,formatName);
+                            if(tkey != null && titlesLoaded.ContainsKey(tkey)) {
+                                log.Warn("Cloud item with title_format already local - linking on theory that this is from earlier version: {0} {1} '{2}' ({3}) tkey: {4}",kb.id,kb.isbn,kb.title,kb.publisher, tkey);
+                                titlesLoaded[tkey].LanvovexBook = kb;
+                                continue;
+                            }
                         }
                         LanvovexCloudLibraryItem kct = new LanvovexCloudLibraryItem(kb);
                         lock(itemLock) {
@@ -524,13 +528,15 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             newLibraryItem.Save();
 
             // 14 Aug 2019 - track book mappings
-            if(newLibraryItem is DocumentLibraryItem) {
-                DocumentLibraryItem ldoc = newLibraryItem as DocumentLibraryItem;
-                string titleKey = titleKeyForLibraryDoc(ldoc);
-                if(titleKey!=null && !titlesLoaded.ContainsKey(titleKey)) { titlesLoaded.Add(titleKey,ldoc); }
-                string resId = ldoc.ResourceId;
-                if(resId!=null && !docItemsById.ContainsKey(resId)) {
-                    docItemsById.Add(resId,ldoc);
+            lock(itemLock) {
+                if(newLibraryItem is DocumentLibraryItem) {
+                    DocumentLibraryItem ldoc = newLibraryItem as DocumentLibraryItem;
+                    string titleKey = titleKeyForLibraryDoc(ldoc);
+                    if(titleKey!=null && !titlesLoaded.ContainsKey(titleKey)) { titlesLoaded.Add(titleKey,ldoc); }
+                    string resId = ldoc.ResourceId;
+                    if(resId!=null && !docItemsById.ContainsKey(resId)) {
+                        docItemsById.Add(resId,ldoc);
+                    }
                 }
             }
 
