@@ -746,7 +746,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     LibraryItem dupe = m_itemsNoSortNoFilter.FirstOrDefault(i => i is LanvovexCloudLibraryItem && (i as LanvovexCloudLibraryItem).LanvovexBook.id==di.LanvovexBook.id);
                     if(dupe!=null) {
                         log.Debug("Deleting cloud item that dupes loaded library item (by id "+di.LanvovexBook.id+")");
-                        DeleteBook(dupe);
+                        lock(itemLock) { m_itemsNoSortNoFilter.Remove(dupe); RefreshBooks(); }
                         hasCleaned = true;
                     }
                 } else if(di.ContentRecord!=null && di.ContentRecord.Metadata!=null) { // If a normal epub book, use uuid
@@ -755,7 +755,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     if(dupe!=null) {
                         log.Debug("Deleting cloud item that dupes loaded library item (by UUID " + uuid + ")");
                         log.Warn("ID should have worked before UUID fallback...");
-                        DeleteBook(dupe);
+                        lock(itemLock) { m_itemsNoSortNoFilter.Remove(dupe); RefreshBooks(); }
                         hasCleaned = true;
                     }
                 }
@@ -765,7 +765,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                 if(dupe!=null) {
                     log.Debug("Deleting cloud item that dupes loaded library item by title+format");
                     log.Warn("Other options should have worked first");
-                    DeleteBook(dupe);
+                    lock(itemLock) { m_itemsNoSortNoFilter.Remove(dupe); RefreshBooks(); }
                 }
             }
         }
