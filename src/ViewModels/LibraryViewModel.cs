@@ -821,6 +821,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             }
             catch (Exception e) {
                 log.Error(e, "Exception while trying to create a DocumentLibraryItem when replacing an UnloadedDocumentLibraryItem.");
+                NativeCommandExecutor.Instance.DisposeDocument(documentHandle);
                 return null;
             }
 
