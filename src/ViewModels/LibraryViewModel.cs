@@ -885,7 +885,13 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                 RefreshBooks();
             }
             log.Info("Successfully created AcsmOriginalFile - call AddOriginalFile()");
-            origFile.AddOriginalFile();
+            if(!origFile.AddOriginalFile()) {
+                // Not fulfilled: the book stays on the cloud bookshelf
+                lock(itemLock) {
+                    m_itemsNoSortNoFilter.Add(kitem);
+                    RefreshBooks();
+                }
+            }
             m_progressBar.Done();
 
             log.Debug("Finished LibraryViewModel mainthread code");
