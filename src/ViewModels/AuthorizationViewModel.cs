@@ -284,6 +284,7 @@ namespace TormeRa.ViewModels
                     httpWebResponse = vendorListRequest.GetResponse() as HttpWebResponse;
                     if (httpWebResponse.StatusCode != HttpStatusCode.OK)
                     {
+                        httpWebResponse.Close();
                         dispatcher.Invoke(new Action(DisplayNotConnectedDialogBox));
                         return;
                     }
@@ -291,6 +292,7 @@ namespace TormeRa.ViewModels
                 catch (Exception ex)
                 {
                     log.Error(ex, "Exception while tyring to retrieve the list of Vendor IDs.");
+                    (ex as WebException)?.Response?.Close();
                     dispatcher.Invoke(new Action(DisplayNotConnectedDialogBox));
                     return;
                 }
@@ -298,7 +300,12 @@ namespace TormeRa.ViewModels
                 // DTDs are skipped and no resolver is set, so the parser fetches nothing external
                 // while it reads the response.
                 XmlReaderSettings readerSettings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                XElement xmlSignInMethods = XDocument.Load(XmlReader.Create(httpWebResponse.GetResponseStream(), readerSettings)).Root.Element(s_adeptNamespace + "signInMethods");
+                XElement xmlSignInMethods;
+                using (httpWebResponse)
+                using (XmlReader reader = XmlReader.Create(httpWebResponse.GetResponseStream(), readerSettings))
+                {
+                    xmlSignInMethods = XDocument.Load(reader).Root.Element(s_adeptNamespace + "signInMethods");
+                }
 
                 // If the response has no signInMethods element, the task ends with no dialog and
                 // no change notice, and the list stays empty.
