@@ -2,11 +2,11 @@
  * Backs the sign-in dialog: it loads the list of e-book vendors from a remote XML service, exposes
  * their names for display and handles account creation. PopulateSignInDescriptors starts a
  * background task that downloads and parses the list into m_signInDescriptors, then raises change
- * notices for Vendors and AreSignInDescriptorsLoaded on the UI dispatcher. If the download fails,
- * the task instead shows a not-connected message through AuthorizationDialogBox and closes the
- * dialog. CheckExternalActivation sets the guest-skip option and the prompt text from how the app
- * was started. CreateAccountCommand checks the entered fields, runs account creation off the UI
- * thread, and then either raises AccountCreate or shows an error.
+ * notices for Vendors and AreSignInDescriptorsLoaded on the UI dispatcher. If the download fails or
+ * its list can't be read, the task instead shows a not-connected message through
+ * AuthorizationDialogBox and closes the dialog. CheckExternalActivation sets the guest-skip option
+ * and the prompt text from how the app was started. CreateAccountCommand checks the entered fields,
+ * runs account creation off the UI thread, and then either raises AccountCreate or shows an error.
  */
 using System;
 using System.Collections.Generic;
@@ -307,10 +307,11 @@ namespace TormeRa.ViewModels
                     xmlSignInMethods = XDocument.Load(reader).Root.Element(s_adeptNamespace + "signInMethods");
                 }
 
-                // If the response has no signInMethods element, the task ends with no dialog and
-                // no change notice, and the list stays empty.
+                // If the response has no signInMethods element, the list stays empty and the task
+                // shows the not-connected message, as for a failed download.
                 if (xmlSignInMethods == null)
                 {
+                    dispatcher.Invoke(new Action(DisplayNotConnectedDialogBox));
                     return;
                 }
 
@@ -333,9 +334,9 @@ namespace TormeRa.ViewModels
             }
             catch (Exception ex)
             {
-                // Parse failures are only logged. Entries added before the failure stay in the
-                // list, but no change notice is raised for them.
+                // Parse failures show the not-connected message, as a failed download does.
                 log.Error(ex, "Exception while parsing the XML response from Adobe about eBook vendors.");
+                dispatcher.Invoke(new Action(DisplayNotConnectedDialogBox));
             }
         }
 
