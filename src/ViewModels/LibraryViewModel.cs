@@ -180,16 +180,18 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
 
             lock(itemLock) {
                 m_itemsNoSortNoFilter.Clear();
+                titlesLoaded.Clear();
+                docItemsById.Clear();
             }
-            titlesLoaded.Clear();
-            docItemsById.Clear();
             // Add all native files
             foreach (string recordFile in Directory.GetFiles(AppSettings.ContentRecordsPath, "*" + ContentRecord.Extension))
             {
                 try {
                     DocumentLibraryItem newItem = new DocumentLibraryItem(Path.Combine(Path.GetDirectoryName(recordFile), Path.GetFileNameWithoutExtension(recordFile)));
-                    RegisterDocItem(newItem);
-                    m_itemsNoSortNoFilter.Add(newItem);
+                    lock (itemLock) {
+                        RegisterDocItem(newItem);
+                        m_itemsNoSortNoFilter.Add(newItem);
+                    }
                 } catch (Exception) {
                     // Swallow exception
                 }
@@ -294,17 +296,19 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     LanvovexBook[] bla = bl.ToArray();
                     foreach(LanvovexBook kb in bla) {
                         string resId = kb.resourceid;
-                        if(!string.IsNullOrEmpty(resId) && docItemsById.ContainsKey(resId)) {
-                            log.Debug("Book is loaded, attaching to docItem: {0} {1} - {2} '{3}' ({4})",kb.resourceid,kb.id,kb.isbn,kb.title,kb.publisher);
-                            docItemsById[resId].LanvovexBook = kb;
-                            continue;
-                        }
-                        string formatName = kb.format.Equals("pdf",StringComparison.InvariantCultureIgnoreCase) ? App.GetString("PdfTypeName") : App.GetString("EPubTypeName");
-                        string tkey = titleKeyForTitleFormat(kb.title,formatName);
-                        if(tkey != null && titlesLoaded.ContainsKey(tkey)) {
-                            log.Warn("Cloud item with title_format already local - linking on theory that this is from earlier version: {0} {1} '{2}' ({3}) tkey: {4}",kb.id,kb.isbn,kb.title,kb.publisher, tkey);
-                            titlesLoaded[tkey].LanvovexBook = kb;
-                            continue;
+                        lock(itemLock) {
+                            if(!string.IsNullOrEmpty(resId) && docItemsById.ContainsKey(resId)) {
+                                log.Debug("Book is loaded, attaching to docItem: {0} {1} - {2} '{3}' ({4})",kb.resourceid,kb.id,kb.isbn,kb.title,kb.publisher);
+                                docItemsById[resId].LanvovexBook = kb;
+                                continue;
+                            }
+                            string formatName = kb.format.Equals("pdf",StringComparison.InvariantCultureIgnoreCase) ? App.GetString("PdfTypeName") : App.GetString("EPubTypeName");
+                            string tkey = titleKeyForTitleFormat(kb.title,formatName);
+                            if(tkey != null && titlesLoaded.ContainsKey(tkey)) {
+                                log.Warn("Cloud item with title_format already local - linking on theory that this is from earlier version: {0} {1} '{2}' ({3}) tkey: {4}",kb.id,kb.isbn,kb.title,kb.publisher, tkey);
+                                titlesLoaded[tkey].LanvovexBook = kb;
+                                continue;
+                            }
                         }
                         LanvovexCloudLibraryItem kct = new LanvovexCloudLibraryItem(kb);
                         lock(itemLock) {
@@ -397,7 +401,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
         /// Is called from outside to request a forced reload of the cloud bookshelf.
         /// </summary>
         public void ClearCloudBooks() {
-            RefreshItems(isRefreshForced: false);
+            RefreshItems(isRefreshForced: true);
         }
 
         public void PerformAddBookCommand()
@@ -524,13 +528,15 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             newLibraryItem.Save();
 
             // 14 Aug 2019 - track book mappings
-            if(newLibraryItem is DocumentLibraryItem) {
-                DocumentLibraryItem ldoc = newLibraryItem as DocumentLibraryItem;
-                string titleKey = titleKeyForLibraryDoc(ldoc);
-                if(titleKey!=null && !titlesLoaded.ContainsKey(titleKey)) { titlesLoaded.Add(titleKey,ldoc); }
-                string resId = ldoc.ResourceId;
-                if(resId!=null && !docItemsById.ContainsKey(resId)) {
-                    docItemsById.Add(resId,ldoc);
+            lock(itemLock) {
+                if(newLibraryItem is DocumentLibraryItem) {
+                    DocumentLibraryItem ldoc = newLibraryItem as DocumentLibraryItem;
+                    string titleKey = titleKeyForLibraryDoc(ldoc);
+                    if(titleKey!=null && !titlesLoaded.ContainsKey(titleKey)) { titlesLoaded.Add(titleKey,ldoc); }
+                    string resId = ldoc.ResourceId;
+                    if(resId!=null && !docItemsById.ContainsKey(resId)) {
+                        docItemsById.Add(resId,ldoc);
+                    }
                 }
             }
 
@@ -740,7 +746,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     LibraryItem dupe = m_itemsNoSortNoFilter.FirstOrDefault(i => i is LanvovexCloudLibraryItem && (i as LanvovexCloudLibraryItem).LanvovexBook.id==di.LanvovexBook.id);
                     if(dupe!=null) {
                         log.Debug("Deleting cloud item that dupes loaded library item (by id "+di.LanvovexBook.id+")");
-                        DeleteBook(dupe);
+                        lock(itemLock) { m_itemsNoSortNoFilter.Remove(dupe); RefreshBooks(); }
                         hasCleaned = true;
                     }
                 } else if(di.ContentRecord!=null && di.ContentRecord.Metadata!=null) { // If a normal epub book, use uuid
@@ -749,7 +755,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                     if(dupe!=null) {
                         log.Debug("Deleting cloud item that dupes loaded library item (by UUID " + uuid + ")");
                         log.Warn("ID should have worked before UUID fallback...");
-                        DeleteBook(dupe);
+                        lock(itemLock) { m_itemsNoSortNoFilter.Remove(dupe); RefreshBooks(); }
                         hasCleaned = true;
                     }
                 }
@@ -759,7 +765,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                 if(dupe!=null) {
                     log.Debug("Deleting cloud item that dupes loaded library item by title+format");
                     log.Warn("Other options should have worked first");
-                    DeleteBook(dupe);
+                    lock(itemLock) { m_itemsNoSortNoFilter.Remove(dupe); RefreshBooks(); }
                 }
             }
         }
@@ -815,6 +821,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             }
             catch (Exception e) {
                 log.Error(e, "Exception while trying to create a DocumentLibraryItem when replacing an UnloadedDocumentLibraryItem.");
+                NativeCommandExecutor.Instance.DisposeDocument(documentHandle);
                 return null;
             }
 
@@ -878,7 +885,13 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                 RefreshBooks();
             }
             log.Info("Successfully created AcsmOriginalFile - call AddOriginalFile()");
-            origFile.AddOriginalFile();
+            if(!origFile.AddOriginalFile()) {
+                // Not fulfilled: the book stays on the cloud bookshelf
+                lock(itemLock) {
+                    m_itemsNoSortNoFilter.Add(kitem);
+                    RefreshBooks();
+                }
+            }
             m_progressBar.Done();
 
             log.Debug("Finished LibraryViewModel mainthread code");
@@ -1036,15 +1049,18 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
 
         private void RefreshBooks()
         {
-            m_items.Clear();
-            foreach (LibraryItem currentLibraryItem in m_itemsNoSortNoFilter.ToArray())
+            lock (itemLock)
             {
-                AddBookToDisplayIfMeetCriteria(currentLibraryItem);
+                m_items.Clear();
+                foreach (LibraryItem currentLibraryItem in m_itemsNoSortNoFilter.ToArray())
+                {
+                    AddBookToDisplayIfMeetCriteria(currentLibraryItem);
+                }
+
+                m_items.Sort(m_documentLibraryItemComparer);
+
+                HasNoBook = !m_items.Any();
             }
-
-            m_items.Sort(m_documentLibraryItemComparer);
-
-            HasNoBook = !m_items.Any();
 
             NotifyPropertyChanged("Thumbnails");
         }
