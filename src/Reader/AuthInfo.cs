@@ -135,6 +135,7 @@ namespace TormeRa.Reader
         public void Deactivate()
         {
             log.Info("Deactivating authorizer / clearing activation info");
+            m_currentActivationCompletionHandler = null;
             NativeCommandExecutor.Instance.Deactivate(m_nativeAuthorizer);
             m_activationInfos.Clear();
             Settings.PersistentSettings.Instance.PrimaryUserId = string.Empty;
@@ -227,7 +228,7 @@ namespace TormeRa.Reader
             log.Info("RMS event-> WorkflowsDone handler");
             if (m_currentError != null && !m_currentError.WasHandled)
             {
-                m_currentActivationCompletionHandler.FailureHandler.Invoke(m_currentError);
+                m_currentActivationCompletionHandler?.FailureHandler.Invoke(m_currentError);
                 m_currentError.SetErrorAsHandled();
             }
             else if (m_currentError == null && workflows == c_activateWorkflow)
