@@ -108,9 +108,10 @@ namespace TormeRa.Reader
         {
             log.Info("Fulfill() byte array");
 
-            // Cleared before the native call so a success from an earlier run cannot be reported
-            // for this one.
+            // Cleared before the native call so a success or an error from an earlier run or
+            // attempt cannot be reported for this one.
             m_fulfillmentSucceeded = false;
+            m_currentError = null;
             // The bytes are stored before the native call because a callback may retry through
             // Fulfill() or TryNextUserID with the same content.
             m_currentBytes = bytes;
