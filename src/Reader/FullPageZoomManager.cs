@@ -100,10 +100,10 @@ namespace TormeRa.Reader
         {
             Size currentNaturalSize = m_document.GetCurrentNaturalSize();
 
-            double widthDifferential = m_documentPage.ImageDrawingAreaSize.Width - currentNaturalSize.Width;
-            double heightDifferential = m_documentPage.ImageDrawingAreaSize.Height - currentNaturalSize.Height;
+            double widthRatio = m_documentPage.ImageDrawingAreaSize.Width / currentNaturalSize.Width;
+            double heightRatio = m_documentPage.ImageDrawingAreaSize.Height / currentNaturalSize.Height;
 
-            if (widthDifferential < heightDifferential)
+            if (widthRatio < heightRatio)
             {
                 m_zoomFactor = m_documentPage.ImageDrawingAreaSize.Width / currentNaturalSize.Width;
             }
