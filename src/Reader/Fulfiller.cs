@@ -134,12 +134,12 @@ namespace TormeRa.Reader
             {
                m_progressBar.SetText(App.GetString("ProgressBarStatusFulfilling"), -1);
             }
+            // Read errors, such as a missing file, propagate to the caller.
+            byte[] bytes = File.ReadAllBytes(filename);
             // The acquisition type is set on the library for the length of the call, so a book
             // that the library adds from its callbacks during fulfillment is tagged with it. It is
             // cleared right after, so later additions fall back to the library's default.
             App.Instance.Library.SetAcquisitionMethodType(acquisitionMethodType);
-            // Read errors, such as a missing file, propagate to the caller.
-            byte[] bytes = File.ReadAllBytes(filename);
             bool toReturn = Fulfill(bytes);
             App.Instance.Library.ResetAcquisitionMethodType();
 
@@ -364,6 +364,7 @@ namespace TormeRa.Reader
             if(title != lastTitle)
             {
                 displayTitle = translateTitle(title);
+                lastTitle = title;
             }
 
             log.Debug("RMS event -> ReportWorkflowProgress: workflow:{0}, title:{1}, progress:{2:0.0#}", workflow, title, progress);
