@@ -42,12 +42,18 @@ namespace TormeRa.Reader
 
         public override void IncreaseZoomLevel(int numberOfSteps = 1)
         {
-            m_documentPage.EnlargeFontSize();
+            for (int i = 0; i < numberOfSteps; i++)
+            {
+                m_documentPage.EnlargeFontSize();
+            }
         }
 
         public override void DecreaseZoomLevel(int numberOfSteps = 1)
         {
-            m_documentPage.DecreaseFontSize();
+            for (int i = 0; i < numberOfSteps; i++)
+            {
+                m_documentPage.DecreaseFontSize();
+            }
         }
 
         public override void InitializeImage()
