@@ -17,7 +17,7 @@ namespace TormeRa.Reader
         }
 
         public LibPageLeftPanelController()
-            : base(Enum.GetValues(typeof(DocPageLeftPanel)).Length)
+            : base(Enum.GetValues(typeof(LibPageLeftPanel)).Length)
         {
         }
 
