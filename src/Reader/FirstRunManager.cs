@@ -54,6 +54,7 @@ namespace TormeRa.Reader
             catch (System.Exception ex)
             {
                 log.Error(ex, "Exception while reading the Registry.");
+                exceptionOnReadingRegistry = true;
             }
 
             if (!RunFirstRunExperienceSet(m_nonSkippableExperiences, exceptionOnReadingRegistry))
