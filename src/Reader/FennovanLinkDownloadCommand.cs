@@ -67,10 +67,10 @@ namespace TormeRa.Reader
             if (originalFile == null)
             {
                 log.Debug("Preflighting (HEAD req) {0}:", m_target);
-                var request = System.Net.WebRequest.Create(m_target);
-                request.Method = "HEAD";
                 try
                 {
+                    var request = System.Net.WebRequest.Create(m_target);
+                    request.Method = "HEAD";
                     using (var response = request.GetResponse())
                     {
                         var resp = response as System.Net.HttpWebResponse;
