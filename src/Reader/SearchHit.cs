@@ -86,12 +86,14 @@ namespace TormeRa.Reader
                     string text = doc.GetText(currentRange);
                     if (text == null)
                     {
+                        previousLocation.Dispose();
                         break;
                     }
 
                     if (text.Contains(".") == true)
                     {
                         sentenceFinder = currentPreviousLocation;
+                        previousLocation.Dispose();
                         break;
                     }
 
@@ -123,11 +125,13 @@ namespace TormeRa.Reader
 
             if (charCount <= 0)
             {
+                currentPreviousLocation.Dispose();
                 return string.Empty;
             }
 
             Range range = new TormeRa.Interop.Range(locationToUse, location);
             string prefixText = RemoveWhiteSpacesFromExcerpt(doc.GetText(range));
+            currentPreviousLocation.Dispose();
             prefixText = prefixText.TrimStart(s_whitespaceChars);
             if (prefixText.Length >= 2)
             {
@@ -156,6 +160,7 @@ namespace TormeRa.Reader
                     string text = doc.GetText(currentRange);
                     if (text == null)
                     {
+                        nextLocation.Dispose();
                         break;
                     }
 
@@ -165,7 +170,9 @@ namespace TormeRa.Reader
             }
 
             Range range = new TormeRa.Interop.Range(location, currentNextLocation);
-            return RemoveWhiteSpacesFromExcerpt(doc.GetText(range)).TrimEnd(s_whitespaceChars);
+            string suffixText = RemoveWhiteSpacesFromExcerpt(doc.GetText(range)).TrimEnd(s_whitespaceChars);
+            currentNextLocation.Dispose();
+            return suffixText;
         }
 
         private string RemoveWhiteSpacesFromExcerpt(string excerpt)
