@@ -108,9 +108,10 @@ namespace TormeRa.Reader
         {
             log.Info("Fulfill() byte array");
 
-            // Cleared before the native call so a success from an earlier run cannot be reported
-            // for this one.
+            // Cleared before the native call so a success or an error from an earlier run or
+            // attempt cannot be reported for this one.
             m_fulfillmentSucceeded = false;
+            m_currentError = null;
             // The bytes are stored before the native call because a callback may retry through
             // Fulfill() or TryNextUserID with the same content.
             m_currentBytes = bytes;
@@ -133,12 +134,12 @@ namespace TormeRa.Reader
             {
                m_progressBar.SetText(App.GetString("ProgressBarStatusFulfilling"), -1);
             }
+            // Read errors, such as a missing file, propagate to the caller.
+            byte[] bytes = File.ReadAllBytes(filename);
             // The acquisition type is set on the library for the length of the call, so a book
             // that the library adds from its callbacks during fulfillment is tagged with it. It is
             // cleared right after, so later additions fall back to the library's default.
             App.Instance.Library.SetAcquisitionMethodType(acquisitionMethodType);
-            // Read errors, such as a missing file, propagate to the caller.
-            byte[] bytes = File.ReadAllBytes(filename);
             bool toReturn = Fulfill(bytes);
             App.Instance.Library.ResetAcquisitionMethodType();
 
@@ -363,6 +364,7 @@ namespace TormeRa.Reader
             if(title != lastTitle)
             {
                 displayTitle = translateTitle(title);
+                lastTitle = title;
             }
 
             log.Debug("RMS event -> ReportWorkflowProgress: workflow:{0}, title:{1}, progress:{2:0.0#}", workflow, title, progress);
