@@ -53,7 +53,7 @@ namespace TormeRa.DocumentDescription
                 var cloudCacheFile = Path.Combine(AppSettings.CloudCachePath, lanvovexId + c_bitmapExtension);
                 if (File.Exists(cloudCacheFile))
                 {
-                    File.Copy(cloudCacheFile, coverFile);
+                    File.Copy(cloudCacheFile, coverFile, true);
                 }
             }
 
