@@ -131,8 +131,10 @@ namespace TormeRa.Settings
                         if (tag == 0x6E616D65) // 'name'
                         {
                             byte[] table = new byte[length];
+                            long directoryPosition = fileStream.Position;
                             fileStream.Seek(offset, SeekOrigin.Begin);
                             binaryReader.Read(table, 0, table.Length);
+                            fileStream.Seek(directoryPosition, SeekOrigin.Begin);
 
                             int count = GetWord(table, 2);
                             int stringOffset = GetWord(table, 4);
