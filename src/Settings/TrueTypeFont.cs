@@ -198,6 +198,7 @@ namespace TormeRa.Settings
                         {
                             m_name = Path.GetFileNameWithoutExtension(filename);
                         }
+                        m_family = m_name;
                     }
                 }
             }
