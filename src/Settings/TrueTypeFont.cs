@@ -107,7 +107,7 @@ namespace TormeRa.Settings
                     int fontVersion = ReadDword(binaryReader);
                     if (fontVersion != c_appleTtf && fontVersion != c_windowsTtf && fontVersion != c_otfFont)
                     {
-                        return;
+                        throw new InvalidDataException("The file is not a True Type or OpenType font.");
                     }
 
                     //
