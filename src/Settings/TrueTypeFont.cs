@@ -154,7 +154,7 @@ namespace TormeRa.Settings
                                     int nameStart = GetWord(table, nameOffset + 10);
 
                                     nameStart += stringOffset;
-                                    if ((nameStart >= 0) && ((nameStart + nameSize) < table.Length))
+                                    if ((nameStart >= 0) && ((nameStart + nameSize) <= table.Length))
                                     {
                                         string subType = encoding.GetString(table, nameStart, nameSize);
                                         m_style = GetFontStyle(subType);
@@ -170,7 +170,7 @@ namespace TormeRa.Settings
                                     int nameSize = GetWord(table, nameOffset + 8);
                                     int nameStart = GetWord(table, nameOffset + 10);
                                     nameStart += stringOffset;
-                                    if ((nameStart >= 0) && ((nameStart + nameSize) < table.Length))
+                                    if ((nameStart >= 0) && ((nameStart + nameSize) <= table.Length))
                                     {
                                         m_family = encoding.GetString(table, nameStart, nameSize);
                                     }
@@ -184,7 +184,7 @@ namespace TormeRa.Settings
                                     int nameSize = GetWord(table, nameOffset + 8);
                                     int nameStart = GetWord(table, nameOffset + 10);
                                     nameStart += stringOffset;
-                                    if ((nameStart >= 0) && ((nameStart + nameSize) < table.Length))
+                                    if ((nameStart >= 0) && ((nameStart + nameSize) <= table.Length))
                                     {
                                         m_name = encoding.GetString(table, nameStart, nameSize);
                                     }
