@@ -663,6 +663,11 @@ namespace TormeRa.DocumentDescription
                 endIndex = (m_flatListOfTocItems.Count - 1);
             }
 
+            if (startIndex > endIndex)
+            {
+                return null;
+            }
+
             if (pagePosition < m_flatListOfTocItems[startIndex].PagePosition)
             {
                 return null;
