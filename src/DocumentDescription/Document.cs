@@ -86,6 +86,7 @@ namespace TormeRa.DocumentDescription
                 if (location == IntPtr.Zero)
                 {
                     log.Info("Is IntPtr.Zero - skip add, skip recurse");
+                    NativeCommandExecutor.Instance.DisposeTOCItem(depthChild);
                 }
                 else
                 {
