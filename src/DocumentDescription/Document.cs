@@ -526,8 +526,8 @@ namespace TormeRa.DocumentDescription
         public string GetCurrentPageText()
         {
             string currentText = string.Empty;
-            Location beginning = NativeCommandExecutor.Instance.GetScreenBeginning(m_renderer);
-            Location end = NativeCommandExecutor.Instance.GetScreenEnd(m_renderer);
+            using Location beginning = NativeCommandExecutor.Instance.GetScreenBeginning(m_renderer);
+            using Location end = NativeCommandExecutor.Instance.GetScreenEnd(m_renderer);
 
             if (beginning != null && end != null)
             {
