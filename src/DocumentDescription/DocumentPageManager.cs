@@ -453,6 +453,7 @@ namespace TormeRa.DocumentDescription
 						}
 
 						locationInDocument = location.Page;
+						location.Dispose();
 						break;
 					}
 				}
