@@ -241,6 +241,13 @@ namespace TormeRa.DocumentDescription
             }
             else
             {
+                if (this.m_scrollPauseTimer.Enabled)
+                {
+                    // When pause, cancel the wheel, and exit, no flip
+                    eventHandler.MarkEventAsHandled();
+                    return;
+                }
+
                 // If there is not a vertical scroll bar, we must flip pages
                 if (eventHandler.IsScrollDown)
                 {
@@ -251,6 +258,9 @@ namespace TormeRa.DocumentDescription
                     readerViewModel.PreviousScreen.Execute(null);
                 }
                 eventHandler.MarkEventAsHandled();
+
+                //We start scroll pause timer to prevent fast devices to generate too much scroll events
+                this.m_scrollPauseTimer.Enabled = true;
             }
         }
     }
