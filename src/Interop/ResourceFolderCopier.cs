@@ -89,8 +89,10 @@ namespace TormeRa.Interop
                     {
                         File.Copy(commonDataFilePath, localAppDataFilePath);
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        this.log.Error(ex, "Exception while trying to copy the resource file " + commonDataFilePath);
+                    }
                 }
             }
         }
