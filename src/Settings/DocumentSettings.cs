@@ -14,6 +14,8 @@ namespace TormeRa.Settings
     //
     public abstract class DocumentSettings
     {
+        private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
+
         private readonly ReaderViewModel m_readerViewModel;
         private readonly IDocumentPage m_documentPage;
 
@@ -137,7 +139,10 @@ namespace TormeRa.Settings
 
                 ReloadDocument();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                log.Error(ex, "Exception while writing the style file or reloading the document.");
+            }
         }
 
         /// <summary>
