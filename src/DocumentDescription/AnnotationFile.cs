@@ -175,7 +175,7 @@ namespace TormeRa.DocumentDescription
                                                 date: (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow,
                                                 page: annotation.Page).ConfigureAwait(true);
 
-            this.AddAnnotation(lanvovexNote.LocalId, annotation.HighlightColor, startPos, endPos, except, annotation.Content, (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow, annotation.Page);
+            this.AddAnnotation(lanvovexNote.LocalId, annotation.HighlightColor, startPos, endPos, except, annotation.Content, (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow, annotation.Page, _isPdf && string.IsNullOrEmpty(endPos) ? annotation.SurfaceInfo : string.Empty);
             this.SyncAnnotations();
         }
 
