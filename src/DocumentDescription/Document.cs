@@ -86,6 +86,7 @@ namespace TormeRa.DocumentDescription
                 if (location == IntPtr.Zero)
                 {
                     log.Info("Is IntPtr.Zero - skip add, skip recurse");
+                    NativeCommandExecutor.Instance.DisposeTOCItem(depthChild);
                 }
                 else
                 {
@@ -525,8 +526,8 @@ namespace TormeRa.DocumentDescription
         public string GetCurrentPageText()
         {
             string currentText = string.Empty;
-            Location beginning = NativeCommandExecutor.Instance.GetScreenBeginning(m_renderer);
-            Location end = NativeCommandExecutor.Instance.GetScreenEnd(m_renderer);
+            using Location beginning = NativeCommandExecutor.Instance.GetScreenBeginning(m_renderer);
+            using Location end = NativeCommandExecutor.Instance.GetScreenEnd(m_renderer);
 
             if (beginning != null && end != null)
             {
@@ -661,6 +662,11 @@ namespace TormeRa.DocumentDescription
             if (endIndex == -1)
             {
                 endIndex = (m_flatListOfTocItems.Count - 1);
+            }
+
+            if (startIndex > endIndex)
+            {
+                return null;
             }
 
             if (pagePosition < m_flatListOfTocItems[startIndex].PagePosition)

@@ -107,7 +107,7 @@ namespace TormeRa.Settings
                     int fontVersion = ReadDword(binaryReader);
                     if (fontVersion != c_appleTtf && fontVersion != c_windowsTtf && fontVersion != c_otfFont)
                     {
-                        return;
+                        throw new InvalidDataException("The file is not a True Type or OpenType font.");
                     }
 
                     //
@@ -131,8 +131,10 @@ namespace TormeRa.Settings
                         if (tag == 0x6E616D65) // 'name'
                         {
                             byte[] table = new byte[length];
+                            long directoryPosition = fileStream.Position;
                             fileStream.Seek(offset, SeekOrigin.Begin);
                             binaryReader.Read(table, 0, table.Length);
+                            fileStream.Seek(directoryPosition, SeekOrigin.Begin);
 
                             int count = GetWord(table, 2);
                             int stringOffset = GetWord(table, 4);
@@ -152,7 +154,7 @@ namespace TormeRa.Settings
                                     int nameStart = GetWord(table, nameOffset + 10);
 
                                     nameStart += stringOffset;
-                                    if ((nameStart >= 0) && ((nameStart + nameSize) < table.Length))
+                                    if ((nameStart >= 0) && ((nameStart + nameSize) <= table.Length))
                                     {
                                         string subType = encoding.GetString(table, nameStart, nameSize);
                                         m_style = GetFontStyle(subType);
@@ -168,7 +170,7 @@ namespace TormeRa.Settings
                                     int nameSize = GetWord(table, nameOffset + 8);
                                     int nameStart = GetWord(table, nameOffset + 10);
                                     nameStart += stringOffset;
-                                    if ((nameStart >= 0) && ((nameStart + nameSize) < table.Length))
+                                    if ((nameStart >= 0) && ((nameStart + nameSize) <= table.Length))
                                     {
                                         m_family = encoding.GetString(table, nameStart, nameSize);
                                     }
@@ -182,7 +184,7 @@ namespace TormeRa.Settings
                                     int nameSize = GetWord(table, nameOffset + 8);
                                     int nameStart = GetWord(table, nameOffset + 10);
                                     nameStart += stringOffset;
-                                    if ((nameStart >= 0) && ((nameStart + nameSize) < table.Length))
+                                    if ((nameStart >= 0) && ((nameStart + nameSize) <= table.Length))
                                     {
                                         m_name = encoding.GetString(table, nameStart, nameSize);
                                     }
@@ -196,6 +198,7 @@ namespace TormeRa.Settings
                         {
                             m_name = Path.GetFileNameWithoutExtension(filename);
                         }
+                        m_family = m_name;
                     }
                 }
             }
