@@ -147,16 +147,16 @@ namespace TormeRa.Infractructure
 
         public int compareTo(EpubNode epubNode)
         {
-            if (characterOffset != 0 && epubNode.getCharacterOffset() != 0 && characterOffset != epubNode.getCharacterOffset())
+            if (characterOffset != epubNode.getCharacterOffset())
                 return characterOffset.CompareTo(epubNode.getCharacterOffset());
 
-            if (spatialOffsetY != 0 && epubNode.getSpatialOffsetY() != 0 && spatialOffsetY != epubNode.getSpatialOffsetY())
+            if (spatialOffsetY != epubNode.getSpatialOffsetY())
                 return spatialOffsetY.CompareTo(epubNode.getSpatialOffsetY());
 
-            if (spatialOffsetX != 0 && epubNode.getSpatialOffsetX() != 0 && spatialOffsetX != epubNode.getSpatialOffsetX())
+            if (spatialOffsetX != epubNode.getSpatialOffsetX())
                 return spatialOffsetX.CompareTo(epubNode.getSpatialOffsetX());
 
-            if (temporalOffset != 0 && epubNode.getTemporalOffset() != 0 && temporalOffset != epubNode.getTemporalOffset())
+            if (temporalOffset != epubNode.getTemporalOffset())
                 return temporalOffset.CompareTo(epubNode.getTemporalOffset());
 
             return 0;

@@ -22,6 +22,9 @@ namespace TormeRa.Tests
         [InlineData("/6/6!/4/2:1", "/6/4!/4/10:30", 1)]
         [InlineData("/6/4!/4/10/2", "/6/4!/4/10", 1)]
         [InlineData("/6/4!/4@10:20", "/6/4!/4@10:40", -1)]
+        [InlineData("/6/4!/4/10:0", "/6/4!/4/10:12", -1)]
+        [InlineData("/6/4!/4/10:12", "/6/4!/4/10:0", 1)]
+        [InlineData("/6/4!/4@10:0", "/6/4!/4@10:40", -1)]
         public void ComparesByStepsThenDepthThenOffset(string left, string right, int expected)
         {
             Assert.Equal(expected, new EpubCfi(left).compareTo(new EpubCfi(right)));
