@@ -47,6 +47,15 @@ namespace TormeRa.Tests
             Assert.Contains("<i>The Art of Things: A Guide</i>", reference.ReferenceOutputWithHtmlTag);
         }
 
+        [Theory]
+        [InlineData("Smith, John Paul", "J P")]
+        [InlineData("Smith, J. P.", "J P")]
+        [InlineData("Smith, JP", "J P")]
+        public void EachInitialOfTheGivenNamesIsKept(string authors, string expectedInitials)
+        {
+            Assert.Equal(expectedInitials, string.Join(" ", AuthorProcessor.ProcessAuthors(authors)[0].Initials));
+        }
+
         [Fact]
         public void ReferencesAreKeptInOrderOfAuthorOrTitleThenYearThenPage()
         {

@@ -26,7 +26,7 @@ namespace TormeRa.Infractructure.References
     private static Regex HYPHENATED_NAME_PATTERN = new Regex(@"^((?:[A-Z][a-z]+-\w+(?:-\w+)*))$", RegexOptions.Compiled);
     private static Regex COMMENT_PATTERN = new Regex(@"([\(\[\{][^\)\]\}]+[\)\]\}])", RegexOptions.Compiled);
     private static Regex SURNAMES_PATTERN = new Regex(@"([\(\[\{].+[\)\]\}])");
-    private static Regex INITIAL_PATTERN = new Regex(@"^([A-Z]).?$", RegexOptions.Compiled);
+    private static Regex INITIAL_PATTERN = new Regex(@"^([A-Z])\.?$", RegexOptions.Compiled);
     private static Regex PARCELED_INITIALS_PATTERN = new Regex(@"^([A-Z]+)$", RegexOptions.Compiled);
     private static Regex PARCELED_DOTTINITIALS_PATTERN = new Regex(@"^([A-Z].+)$", RegexOptions.Compiled);
 
