@@ -54,15 +54,17 @@ namespace TormeRa.Infractructure
                 };
 
                 // Make sure we measure time spent on page for at least 1 second
-                _timerPageRead = new Timer(TimerCallback, pageReadEvent, TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(-1));
+                Timer timerPageRead = null;
+                timerPageRead = new Timer(state => TimerCallback(timerPageRead, state), pageReadEvent, TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(-1));
+                _timerPageRead = timerPageRead;
             });
         }
 
-        private async void TimerCallback(object parameter)
+        private async void TimerCallback(Timer timer, object parameter)
         {
-            // Dispose the timer
-            _timerPageRead.Dispose();
-            _timerPageRead = null;
+            // Dispose the timer, and forget it unless a later page has already replaced it
+            timer.Dispose();
+            Interlocked.CompareExchange(ref _timerPageRead, null, timer);
 
             var pageReadEvent = (LanvovexEventPageRead)parameter;
             try
@@ -72,6 +74,10 @@ namespace TormeRa.Infractructure
             catch (OperationCanceledException)
             {
                 //Cancelled the request because more pages have been read
+            }
+            catch (Exception exception)
+            {
+                _log.Error(exception, "Exception while storing a page-read event.");
             }
         }
 
@@ -146,9 +152,16 @@ namespace TormeRa.Infractructure
             {
                 _timer.Change(-1, -1);
 
-                await ProcessPageReadEvents();
-                await ProcessCopyEvents();
-                await ProcessSearchEvents();
+                try
+                {
+                    await ProcessPageReadEvents();
+                    await ProcessCopyEvents();
+                    await ProcessSearchEvents();
+                }
+                catch (Exception exception)
+                {
+                    _log.Error(exception, "Exception while sending the events.");
+                }
 
                 _timer.Change(TimeSpan.FromMinutes(TimerElapsedTimeInMinutes), TimeSpan.FromMinutes(TimerElapsedTimeInMinutes));
             }
