@@ -176,7 +176,11 @@ namespace TormeRa.Infractructure
                 var eventsToSend = lanvovexEventPageReads.Take(EventsBatchSize).ToList();
 
                 var json = JsonConvert.SerializeObject(eventsToSend);
-                Lanvovex.DeviceApi.SendEvents("log", json);
+                if (!Lanvovex.DeviceApi.SendEvents("log", json))
+                {
+                    // Kept for the next tick
+                    return;
+                }
 
                 lanvovexEventPageReads.RemoveRange(0, eventsToSend.Count);
 
@@ -199,7 +203,11 @@ namespace TormeRa.Infractructure
                 var json = JsonConvert.SerializeObject(eventsToSend.Select(
                     lanvovexEventCopyForDatabase => new LanvovexEventCopy(lanvovexEventCopyForDatabase)).ToList());
 
-                Lanvovex.DeviceApi.SendEvents("events", json);
+                if (!Lanvovex.DeviceApi.SendEvents("events", json))
+                {
+                    // Kept for the next tick
+                    return;
+                }
 
                 lanvovexEventCopiesForDatabase.RemoveRange(0, eventsToSend.Count);
 
@@ -222,7 +230,11 @@ namespace TormeRa.Infractructure
                 var json = JsonConvert.SerializeObject(eventsToSend.Select(
                     lanvovexEventSearchForDatabase => new LanvovexEventSearch(lanvovexEventSearchForDatabase)).ToList());
 
-                Lanvovex.DeviceApi.SendEvents("events", json);
+                if (!Lanvovex.DeviceApi.SendEvents("events", json))
+                {
+                    // Kept for the next tick
+                    return;
+                }
 
                 eventSearchForDatabases.RemoveRange(0, eventsToSend.Count);
 

@@ -206,11 +206,12 @@ namespace TormeRa.Lanvovex
         }
 
         /// <summary>
-        /// Sends a JSON array of events of one kind ("log" for pages read, "events" for the others).
+        /// Sends a JSON array of events of one kind ("log" for pages read, "events" for the others); false when the
+        /// server did not take them.
         /// </summary>
-        public static void SendEvents(string kind, string json)
+        public static bool SendEvents(string kind, string json)
         {
-            Call(HttpMethod.Post, string.Format(c_eventsPath, kind), json, false);
+            return Call(HttpMethod.Post, string.Format(c_eventsPath, kind), json, false) != null;
         }
 
         public static bool SendErrorReport(LanvovexErrorReport report)
