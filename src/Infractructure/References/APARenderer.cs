@@ -28,9 +28,9 @@ namespace TormeRa.Infractructure.References
 
       if (!String.IsNullOrEmpty(reference.Subtitle))
       {
-        if (!bookTitle.EndsWith(reference.Subtitle))
+        if (String.IsNullOrEmpty(bookTitle) || !bookTitle.EndsWith(reference.Subtitle))
         {
-          bookTitle = bookTitle + ": " + reference.Subtitle;
+          bookTitle = String.IsNullOrEmpty(bookTitle) ? reference.Subtitle : bookTitle + ": " + reference.Subtitle;
         }
       }
 
@@ -144,9 +144,9 @@ namespace TormeRa.Infractructure.References
 
       if (!String.IsNullOrEmpty(reference.Subtitle))
       {
-        if (!bookTitle.EndsWith(reference.Subtitle))
+        if (String.IsNullOrEmpty(bookTitle) || !bookTitle.EndsWith(reference.Subtitle))
         {
-          bookTitle = bookTitle + ": " + reference.Subtitle;
+          bookTitle = String.IsNullOrEmpty(bookTitle) ? reference.Subtitle : bookTitle + ": " + reference.Subtitle;
         }
       }
 

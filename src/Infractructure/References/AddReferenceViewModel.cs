@@ -98,9 +98,9 @@ namespace TormeRa.Infractructure.References
         var result = _bookTitle;
         if (!string.IsNullOrEmpty(_bookSubtitle))
         {
-          if (!result.EndsWith(_bookSubtitle))
+          if (string.IsNullOrEmpty(result) || !result.EndsWith(_bookSubtitle))
           {
-            result = result + ": " + _bookSubtitle;
+            result = string.IsNullOrEmpty(result) ? _bookSubtitle : result + ": " + _bookSubtitle;
           }
         }
         return result;

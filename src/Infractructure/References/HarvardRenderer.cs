@@ -28,9 +28,9 @@ namespace TormeRa.Infractructure.References
 
       if (!String.IsNullOrEmpty(reference.Subtitle))
       {
-        if (!bookTitle.EndsWith(reference.Subtitle))
+        if (String.IsNullOrEmpty(bookTitle) || !bookTitle.EndsWith(reference.Subtitle))
         {
-          bookTitle = bookTitle + ": " + reference.Subtitle;
+          bookTitle = String.IsNullOrEmpty(bookTitle) ? reference.Subtitle : bookTitle + ": " + reference.Subtitle;
         }
       }
 
@@ -163,9 +163,9 @@ namespace TormeRa.Infractructure.References
       var subtitle = reference.Subtitle;
       if (!string.IsNullOrEmpty(subtitle))
       {
-        if (!bookTitle.EndsWith(subtitle))
+        if (string.IsNullOrEmpty(bookTitle) || !bookTitle.EndsWith(subtitle))
         {
-          bookTitle = bookTitle + ": " + subtitle;
+          bookTitle = string.IsNullOrEmpty(bookTitle) ? subtitle : bookTitle + ": " + subtitle;
         }
       }
 
