@@ -28,7 +28,7 @@ namespace TormeRa.Infractructure.References
     private static Regex SURNAMES_PATTERN = new Regex(@"([\(\[\{].+[\)\]\}])");
     private static Regex INITIAL_PATTERN = new Regex(@"^([A-Z])\.?$", RegexOptions.Compiled);
     private static Regex PARCELED_INITIALS_PATTERN = new Regex(@"^([A-Z]+)$", RegexOptions.Compiled);
-    private static Regex PARCELED_DOTTINITIALS_PATTERN = new Regex(@"^([A-Z].+)$", RegexOptions.Compiled);
+    private static Regex PARCELED_DOTTINITIALS_PATTERN = new Regex(@"^([A-Z](?:\.[A-Z])+\.?)$", RegexOptions.Compiled);
 
     private static String[] TITLES_TO_REMOVE = new String[]
     {
@@ -115,7 +115,7 @@ namespace TormeRa.Infractructure.References
         firstPiecesCompound[1] = RemoveTitles(titlesPair.Key);
         if (titlesFound.Any())
         {
-          author.Suffix += string.Join(" ", titlesFound);
+          author.Suffix += (string.IsNullOrEmpty(author.Suffix) ? "" : " ") + string.Join(" ", titlesFound);
         }
         var cleaned = SURNAMES_PATTERN.Replace(firstPiecesCompound[1], "").Trim();
         firstPiecesCompound[1] = cleaned;
@@ -132,7 +132,7 @@ namespace TormeRa.Infractructure.References
       secondPart = RemoveTitles(secondPart);
       if (titlesFound.Any())
       {
-        author.Suffix += string.Join(" ", titlesFound);
+        author.Suffix += (string.IsNullOrEmpty(author.Suffix) ? "" : " ") + string.Join(" ", titlesFound);
       }
 
       var names = secondPart.Split(' ');
@@ -180,9 +180,10 @@ namespace TormeRa.Infractructure.References
       var lowerName = fullname.ToLower();
       foreach (var title in TITLES_TO_REMOVE)
       {
-        if (lowerName.Contains(title))
+        if ((" " + lowerName + " ").Contains(" " + title + " "))
         {
-          var titleIndex = lowerName.IndexOf(title, StringComparison.Ordinal);
+          // the title standing as a word of its own, not the same letters inside an earlier word
+          var titleIndex = (" " + lowerName + " ").IndexOf(" " + title + " ", StringComparison.Ordinal);
           var removeStart = titleIndex + title.Length;
           if (titleIndex == 0 || fullnameBuilder[titleIndex - 1] == ' ')
           {
@@ -209,9 +210,10 @@ namespace TormeRa.Infractructure.References
       var titlesFound = new List<string>();
       foreach (var title in TITLES_TO_KEEP)
       {
-        if (lowerName.Contains(title))
+        if ((" " + lowerName + " ").Contains(" " + title + " "))
         {
-          var titleIndex = lowerName.IndexOf(title, StringComparison.Ordinal);
+          // the title standing as a word of its own, not the same letters inside an earlier word
+          var titleIndex = (" " + lowerName + " ").IndexOf(" " + title + " ", StringComparison.Ordinal);
           var removeStart = titleIndex + title.Length;
           if (titleIndex == 0 || fullnameBuilder[titleIndex - 1] == ' ')
           {
