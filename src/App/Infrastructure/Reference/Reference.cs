@@ -140,9 +140,9 @@ namespace TormeRa.Infractructure.References
         [JsonIgnore]
         public string CitationOutputNoTag
         {
-            // Removes only the italic markers and does no HTML encoding. CitationOutput must have
+            // Removes the italic and link markers and does no HTML encoding. CitationOutput must have
             // been set through SetOutputs, because Replace is called on it.
-            get { return CitationOutput.Replace(ItalicStartTag, "").Replace(ItalicEndTag, ""); }
+            get { return CitationOutput.Replace(ItalicStartTag, "").Replace(ItalicEndTag, "").Replace(LinkStartTag, "").Replace(LinkEndTag, ""); }
         }
 
         /// <summary>
@@ -180,22 +180,22 @@ namespace TormeRa.Infractructure.References
         }
         
         /// <summary>
-        /// Expects text that is already HTML-encoded. The href is the text between the first link
-        /// start marker and the first link end marker, and that same text stays as the visible link
+        /// Expects text that is already HTML-encoded. Each link's href is the text between its link
+        /// start marker and the next link end marker, and that same text stays as the visible link
         /// text: "see " + LinkStartTag + "site/p" + LinkEndTag becomes see &lt;a
         /// href="site/p"&gt;site/p&lt;/a&gt;. The end marker must follow the start marker, or
         /// Substring gets a negative length and throws.
         /// </summary>
         private static string AddHtmlTags(string htmlContent)
         {
-            if (htmlContent.Contains(LinkStartTag))
+            while (htmlContent.Contains(LinkStartTag))
             {
                 int start = htmlContent.IndexOf(LinkStartTag);
                 int end = htmlContent.IndexOf(LinkEndTag);
 
                 string fullLink = htmlContent.Substring(start + LinkStartTag.Length, end - (start + LinkStartTag.Length));
 
-                htmlContent = htmlContent.Replace(LinkStartTag, string.Format("<a href=\"{0}\">", fullLink)).Replace(LinkEndTag, "</a>");
+                htmlContent = htmlContent.Substring(0, start) + string.Format("<a href=\"{0}\">{0}</a>", fullLink) + htmlContent.Substring(end + LinkEndTag.Length);
             }
 
             // Italic markers are replaced everywhere, whether or not a link was found.
@@ -323,7 +323,7 @@ namespace TormeRa.Infractructure.References
                         words += "-" + unitsMap[number % 10];
                 }
             }
-            return words;
+            return words.TrimEnd();
         }
 
 
