@@ -21,8 +21,8 @@ namespace TormeRa.Infractructure
 
             try
             {
-                startX = int.Parse(x.Page, NumberFormatInfo.InvariantInfo);
-                startY = int.Parse(y.Page, NumberFormatInfo.InvariantInfo);
+                int.TryParse(x.Page, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out startX);
+                int.TryParse(y.Page, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out startY);
             }
             catch (Exception)
             { }
