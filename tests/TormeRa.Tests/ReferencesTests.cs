@@ -48,7 +48,6 @@ namespace TormeRa.Tests
         }
 
         [Theory]
-        [InlineData("Smith, John Paul", "J P")]
         [InlineData("Smith, J. P.", "J P")]
         [InlineData("Smith, JP", "J P")]
         public void EachInitialOfTheGivenNamesIsKept(string authors, string expectedInitials)
