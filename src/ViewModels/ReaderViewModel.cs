@@ -165,7 +165,7 @@ namespace TormeRa.ViewModels
         {
             log.Info("Command> PerformCreateBookmark");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, null);
-            Annotation newAnnotation = Document.CreateAnnotation(null, "#FFC400", surfaceInfo);
+            Annotation newAnnotation = Document.CreateAnnotation(null, HighlightColorUtility.LanvovexHighlightYellowColor, surfaceInfo);
             newAnnotation.UpdateContent("Bookmark");
             DocumentPage.DisplayBookmarkToast(newAnnotation.GetHumanReadablePageNumber(this));
             await AddAnnotation(newAnnotation);
@@ -264,48 +264,48 @@ namespace TormeRa.ViewModels
         {
             log.Info("Command> PerformHighlightYellowCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, "#FFC400", surfaceInfo));
+            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightYellowColor, surfaceInfo));
 
-            RemoveSelectionAndHighlight("#FFC400");
+            RemoveSelectionAndHighlight(HighlightColorUtility.LanvovexHighlightYellowColor);
         }
 
         private async void PerformHighlightPurpleCommand()
         {
             log.Info("Command> PerformHighlightPurpleCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, "#6E3391", surfaceInfo));
-            RemoveSelectionAndHighlight("#6E3391");
+            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightPurpleColor, surfaceInfo));
+            RemoveSelectionAndHighlight(HighlightColorUtility.LanvovexHighlightPurpleColor);
         }
 
         private async void PerformHighlightGreenCommand()
         {
             log.Info("Command> PerformHighlightGreenCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, "#8FCA45", surfaceInfo));
-            RemoveSelectionAndHighlight("#8FCA45");
+            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightGreenColor, surfaceInfo));
+            RemoveSelectionAndHighlight(HighlightColorUtility.LanvovexHighlightGreenColor);
         }
 
         private async void PerformHighlightPinkCommand()
         {
             log.Info("Command> PerformHighlightPinkCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, "#EA3896", surfaceInfo));
-            RemoveSelectionAndHighlight("#EA3896");
+            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightPinkColor, surfaceInfo));
+            RemoveSelectionAndHighlight(HighlightColorUtility.LanvovexHighlightPinkColor);
         }
 
         private async void PerformHighlightBlueCommand()
         {
             log.Info("Command> PerformHighlightBlueCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, "#82CCFD", surfaceInfo));
-            RemoveSelectionAndHighlight("#82CCFD");
+            await AddAnnotation(Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightBlueColor, surfaceInfo));
+            RemoveSelectionAndHighlight(HighlightColorUtility.LanvovexHighlightBlueColor);
         }
 
         private void PerformNoteCommand()
         {
             log.Info("Command> PerformNoteCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            AnnotationDialogBox annotationDialogBox = new AnnotationDialogBox(this, Document.CreateAnnotation(m_selectedText.Range, "#FFC400", surfaceInfo), true);
+            AnnotationDialogBox annotationDialogBox = new AnnotationDialogBox(this, Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightYellowColor, surfaceInfo), true);
             annotationDialogBox.Owner = DocumentPage.ContainingWindow;
             annotationDialogBox.ShowDialog();
 
@@ -318,7 +318,7 @@ namespace TormeRa.ViewModels
         {
             log.Info("Command> PerformReferenceCommand");
             var surfaceInfo = GetSelectionSurfaceInfo(Width, Height, SelectedRectangles);
-            ReferenceDialogBox referenceDialogBox = new ReferenceDialogBox(this, Document.CreateAnnotation(m_selectedText.Range, "#FFC400", surfaceInfo));
+            ReferenceDialogBox referenceDialogBox = new ReferenceDialogBox(this, Document.CreateAnnotation(m_selectedText.Range, HighlightColorUtility.LanvovexHighlightYellowColor, surfaceInfo));
             referenceDialogBox.Owner = DocumentPage.ContainingWindow;
 
             referenceDialogBox.ShowDialog();
