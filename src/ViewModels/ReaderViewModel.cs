@@ -864,8 +864,8 @@ namespace TormeRa.ViewModels
             log.Info("NavigateToBookMark: " + bookmark);
             // the bookmark comes from the search function and it is possible
             // that there is extra information to the right that we need to remove
-            string bookmarkBackup = bookmark.Split(new[] { " : " }, StringSplitOptions.RemoveEmptyEntries)[0];
-            DocumentPageManager.NavigateToBookmark(bookmarkBackup, true);
+            string plainBookmark = bookmark.Split(new[] { " : " }, StringSplitOptions.RemoveEmptyEntries)[0];
+            DocumentPageManager.NavigateToBookmark(plainBookmark, true);
             UpdateLocationIndicators();
         }
 
@@ -1144,8 +1144,8 @@ namespace TormeRa.ViewModels
             this.CanPlayReadingText = false;
             this.CanStopReadingText = true;
 
-            string selectedText = Document.GetCurrentPageText();
-            RequestReadText?.Invoke(this, selectedText);
+            string pageText = Document.GetCurrentPageText();
+            RequestReadText?.Invoke(this, pageText);
         }
 
         public void PlayReadTextCommandBehavior()
