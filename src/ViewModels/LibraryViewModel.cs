@@ -1,4 +1,32 @@
-namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Reader; using TormeRa.Infractructure; using TormeRa.DocumentDescription; using TormeRa.Interop; using TormeRa.Infractructure.ExternalActivation; using TormeRa.Settings; using Microsoft.Win32; using Newtonsoft.Json; using System.Collections.Generic; using System; using System.IO; using System.Linq; using System.Threading.Tasks; using System.Windows; using System.Windows.Input; using System.Threading; using System.Windows.Media.Imaging; using System.Windows.Threading; using System.Net; using System.Text; using TormeRa.Lanvovex; using System.Windows.Media; public class LibraryViewModel : ViewModelBase {
+namespace TormeRa.ViewModels
+{
+    using NLog;
+    using TormeRa.Pages;
+    using TormeRa.Reader;
+    using TormeRa.Infractructure;
+    using TormeRa.DocumentDescription;
+    using TormeRa.Interop;
+    using TormeRa.Infractructure.ExternalActivation;
+    using TormeRa.Settings;
+    using Microsoft.Win32;
+    using Newtonsoft.Json;
+    using System.Collections.Generic;
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Threading.Tasks;
+    using System.Windows;
+    using System.Windows.Input;
+    using System.Threading;
+    using System.Windows.Media.Imaging;
+    using System.Windows.Threading;
+    using System.Net;
+    using System.Text;
+    using TormeRa.Lanvovex;
+    using System.Windows.Media;
+
+    public class LibraryViewModel : ViewModelBase
+    {
         private readonly Logger log = LogManager.GetCurrentClassLogger();
         private const string c_repeatedNameSuffix = "_c";
 
