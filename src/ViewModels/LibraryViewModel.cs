@@ -717,13 +717,13 @@ namespace TormeRa.ViewModels
             if(origFile is AcsmOriginalFile) {
                 log.Debug("Pre-checking ACSM file for already-loaded UUID");
                 try {
-                    byte[] a1 = File.ReadAllBytes(filename);
-                    string a2 = Encoding.UTF8.GetString(a1);
-                    int startPos = a2.IndexOf("<resource>");
+                    byte[] acsmBytes = File.ReadAllBytes(filename);
+                    string acsmText = Encoding.UTF8.GetString(acsmBytes);
+                    int startPos = acsmText.IndexOf("<resource>");
                     if(startPos>0) {
                         startPos = startPos + "<resource>".Length;
-                        int endPos = a2.IndexOf("</resource>",startPos);
-                        string resId = a2.Substring(startPos,endPos-startPos);
+                        int endPos = acsmText.IndexOf("</resource>",startPos);
+                        string resId = acsmText.Substring(startPos,endPos-startPos);
                         if(docItemsById.ContainsKey(resId)) {
                             log.Info("UUID {0} already exists in library (doc item) - blocking ACSM intake",resId);
                             App.DisplaySimpleMessage("DupeFulfillmentTitle","DupeFulfillmentMessage");
