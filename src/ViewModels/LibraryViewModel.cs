@@ -319,10 +319,9 @@ namespace TormeRa.ViewModels
                         return;
                     }
                     log.Info("{0} books returned for {1} (id:{2}); ",lanvovexBookList.total,lanvovexBookList.username,lanvovexBookList.userid);
-                    List<LanvovexBook> bl = lanvovexBookList.books;
-                    lanvovexBooksByUuid = bl.Where(b => !string.IsNullOrEmpty(b.resourceid)).ToDictionary(b => b.resourceid);
-                    LanvovexBook[] bla = bl.ToArray();
-                    foreach(LanvovexBook kb in bla) {
+                    List<LanvovexBook> books = lanvovexBookList.books;
+                    lanvovexBooksByUuid = books.Where(b => !string.IsNullOrEmpty(b.resourceid)).ToDictionary(b => b.resourceid);
+                    foreach(LanvovexBook kb in books.ToArray()) {
                         string resId = kb.resourceid;
                         lock(itemLock) {
                             if(!string.IsNullOrEmpty(resId) && docItemsById.ContainsKey(resId)) {
@@ -363,7 +362,7 @@ namespace TormeRa.ViewModels
         /// <param name="kid">Lanvovex book id (integer) as string.</param>
         /// <returns>ImageSource for the cover, which is used in LibraryThumbnail.xaml.</returns>
         private ImageSource GetCoverImage(string kid) {
-            string filename = Path.Combine(AppSettings.CloudCachePath,kid.ToString()+".png");
+            string filename = Path.Combine(AppSettings.CloudCachePath,kid+".png");
             bool needsRefetch = false;
             if(File.Exists(filename)) {
                 try {
@@ -1119,7 +1118,7 @@ namespace TormeRa.ViewModels
         {
             if (documentLibraryItem.LanvovexBook != null && !documentLibraryItem.LanvovexBook.IsPdf && _isInternetAvailable)
             {
-                var fullPath = $"{Path.Combine(AppSettings.EpubPageNamesPath, $"{documentLibraryItem.LanvovexBook.id.ToString()}.json")}";
+                var fullPath = Path.Combine(AppSettings.EpubPageNamesPath, $"{documentLibraryItem.LanvovexBook.id}.json");
                 if (!File.Exists(fullPath))
                 {
                     var epubPageNamesJson = DeviceApi.GetEpubPageNames(documentLibraryItem.LanvovexBook);
