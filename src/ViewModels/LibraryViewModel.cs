@@ -1,4 +1,32 @@
-namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Reader; using TormeRa.Infractructure; using TormeRa.DocumentDescription; using TormeRa.Interop; using TormeRa.Infractructure.ExternalActivation; using TormeRa.Settings; using Microsoft.Win32; using Newtonsoft.Json; using System.Collections.Generic; using System; using System.IO; using System.Linq; using System.Threading.Tasks; using System.Windows; using System.Windows.Input; using System.Threading; using System.Windows.Media.Imaging; using System.Windows.Threading; using System.Net; using System.Text; using TormeRa.Lanvovex; using System.Windows.Media; public class LibraryViewModel : ViewModelBase {
+namespace TormeRa.ViewModels
+{
+    using NLog;
+    using TormeRa.Pages;
+    using TormeRa.Reader;
+    using TormeRa.Infractructure;
+    using TormeRa.DocumentDescription;
+    using TormeRa.Interop;
+    using TormeRa.Infractructure.ExternalActivation;
+    using TormeRa.Settings;
+    using Microsoft.Win32;
+    using Newtonsoft.Json;
+    using System.Collections.Generic;
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Threading.Tasks;
+    using System.Windows;
+    using System.Windows.Input;
+    using System.Threading;
+    using System.Windows.Media.Imaging;
+    using System.Windows.Threading;
+    using System.Net;
+    using System.Text;
+    using TormeRa.Lanvovex;
+    using System.Windows.Media;
+
+    public class LibraryViewModel : ViewModelBase
+    {
         private readonly Logger log = LogManager.GetCurrentClassLogger();
         private const string c_repeatedNameSuffix = "_c";
 
@@ -291,10 +319,9 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
                         return;
                     }
                     log.Info("{0} books returned for {1} (id:{2}); ",lanvovexBookList.total,lanvovexBookList.username,lanvovexBookList.userid);
-                    List<LanvovexBook> bl = lanvovexBookList.books;
-                    lanvovexBooksByUuid = bl.Where(b => !string.IsNullOrEmpty(b.resourceid)).ToDictionary(b => b.resourceid);
-                    LanvovexBook[] bla = bl.ToArray();
-                    foreach(LanvovexBook kb in bla) {
+                    List<LanvovexBook> books = lanvovexBookList.books;
+                    lanvovexBooksByUuid = books.Where(b => !string.IsNullOrEmpty(b.resourceid)).ToDictionary(b => b.resourceid);
+                    foreach(LanvovexBook kb in books.ToArray()) {
                         string resId = kb.resourceid;
                         lock(itemLock) {
                             if(!string.IsNullOrEmpty(resId) && docItemsById.ContainsKey(resId)) {
@@ -335,7 +362,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
         /// <param name="kid">Lanvovex book id (integer) as string.</param>
         /// <returns>ImageSource for the cover, which is used in LibraryThumbnail.xaml.</returns>
         private ImageSource GetCoverImage(string kid) {
-            string filename = Path.Combine(AppSettings.CloudCachePath,kid.ToString()+".png");
+            string filename = Path.Combine(AppSettings.CloudCachePath,kid+".png");
             bool needsRefetch = false;
             if(File.Exists(filename)) {
                 try {
@@ -689,13 +716,13 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
             if(origFile is AcsmOriginalFile) {
                 log.Debug("Pre-checking ACSM file for already-loaded UUID");
                 try {
-                    byte[] a1 = File.ReadAllBytes(filename);
-                    string a2 = Encoding.UTF8.GetString(a1);
-                    int startPos = a2.IndexOf("<resource>");
+                    byte[] acsmBytes = File.ReadAllBytes(filename);
+                    string acsmText = Encoding.UTF8.GetString(acsmBytes);
+                    int startPos = acsmText.IndexOf("<resource>");
                     if(startPos>0) {
                         startPos = startPos + "<resource>".Length;
-                        int endPos = a2.IndexOf("</resource>",startPos);
-                        string resId = a2.Substring(startPos,endPos-startPos);
+                        int endPos = acsmText.IndexOf("</resource>",startPos);
+                        string resId = acsmText.Substring(startPos,endPos-startPos);
                         if(docItemsById.ContainsKey(resId)) {
                             log.Info("UUID {0} already exists in library (doc item) - blocking ACSM intake",resId);
                             App.DisplaySimpleMessage("DupeFulfillmentTitle","DupeFulfillmentMessage");
@@ -1091,7 +1118,7 @@ namespace TormeRa.ViewModels { using NLog; using TormeRa.Pages; using TormeRa.Re
         {
             if (documentLibraryItem.LanvovexBook != null && !documentLibraryItem.LanvovexBook.IsPdf && _isInternetAvailable)
             {
-                var fullPath = $"{Path.Combine(AppSettings.EpubPageNamesPath, $"{documentLibraryItem.LanvovexBook.id.ToString()}.json")}";
+                var fullPath = Path.Combine(AppSettings.EpubPageNamesPath, $"{documentLibraryItem.LanvovexBook.id}.json");
                 if (!File.Exists(fullPath))
                 {
                     var epubPageNamesJson = DeviceApi.GetEpubPageNames(documentLibraryItem.LanvovexBook);
