@@ -25,7 +25,7 @@ namespace TormeRa.Reader
 
         protected override void UpdateZoomModeIndicator(ZoomManager previousZoomManager)
         {
-            m_documentPage.UpdateZoomModeCheck(previousZoomManager == null ? (ZoomModes?)null : previousZoomManager.ZoomMode, null);
+            m_documentPage.UpdateZoomModeCheck(previousZoomManager == null ? null : previousZoomManager.ZoomMode, null);
         }
 
         public override void UpdatePageRender()

@@ -31,7 +31,7 @@ namespace TormeRa.Reader
 
         protected override void UpdateZoomModeIndicator(ZoomManager previousZoomManager)
         {
-            m_documentPage.UpdateZoomModeCheck(previousZoomManager == null ? (ZoomModes?)null : previousZoomManager.ZoomMode, ZoomMode);
+            m_documentPage.UpdateZoomModeCheck(previousZoomManager == null ? null : previousZoomManager.ZoomMode, ZoomMode);
         }
 
         public override void UpdatePageRender()
@@ -82,7 +82,7 @@ namespace TormeRa.Reader
                 throw new ArgumentException(string.Format("The specified zoom level ({0:0.00}) has not been implemented.", zoomFactor));
             }
 
-            SwitchZoomMode((ZoomModes)(ZoomModes.ZoomLevel0 + index));
+            SwitchZoomMode(ZoomModes.ZoomLevel0 + index);
 
         }
 

@@ -40,7 +40,7 @@ namespace TormeRa.Reader
         {
             m_range = range;
 
-            m_page = (int)NativeCommandExecutor.Instance.GetPagePositionFromLocation((IntPtr)m_range.Beginning);
+            m_page = (int)NativeCommandExecutor.Instance.GetPagePositionFromLocation(m_range.Beginning);
             m_pageName = doc.PageManager.GetPageNameFromLocation(m_range.Beginning);
 
             int prefixCharacterCount;
