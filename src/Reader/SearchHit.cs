@@ -62,8 +62,7 @@ namespace TormeRa.Reader
             excerptTextBlock.Inlines.Add(new Bold(BuildFormattedRun(m_searchText, c_excerptFontSize)));
             excerptTextBlock.Inlines.Add(BuildFormattedRun(m_suffixText, c_excerptFontSize));
 
-            SearchResultContent content = new SearchResultContent(excerptTextBlock, m_range.Beginning);//Excerpt, Page and Location
-            return content;
+            return new SearchResultContent(excerptTextBlock, m_range.Beginning);//Excerpt, Page and Location
         }
 
         private string GetPrefixExcerptText(Location location, Document doc, out int charCount)
