@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using TormeRa.DocumentDescription;
+using TormeRa.Infractructure;
 using TormeRa.Interop;
 using TormeRa.Pages;
 using System.Windows.Controls;
@@ -156,7 +157,7 @@ namespace TormeRa.Reader
       m_currentHighlightedResult = i;
       m_searchHits[m_currentHighlightedResult].Range.HighlightType = HighlightType.Selection;
 
-      m_doc.HighlightRange(m_searchHits[m_currentHighlightedResult].Range, "#FFC400");
+      m_doc.HighlightRange(m_searchHits[m_currentHighlightedResult].Range, HighlightColorUtility.LanvovexHighlightYellowColor);
     }
 
     public void LowlightCurrentResult()
