@@ -216,8 +216,8 @@ namespace TormeRa.Reader
         void HandleFailedJoinedAccountActivation(RmsdkErrorInformation<ActivationError> error)
         {
             log.Warn("HandleFailedJoinedAccountActivation: Error: {0}: {1}", error.Error, error.Message);
-            string s = String.Format(App.GetString("ActivationForFulfillmentErrorMask"), error.Message);
-            ErrorHandler.Instance.ShowActivationErrorMessage(s, error.Error, true);
+            string message = String.Format(App.GetString("ActivationForFulfillmentErrorMask"), error.Message);
+            ErrorHandler.Instance.ShowActivationErrorMessage(message, error.Error, true);
         }
 
         #region Callbacks

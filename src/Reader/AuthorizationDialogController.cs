@@ -109,8 +109,8 @@ namespace TormeRa.Reader
 
         private void DisplayErrorMessage(RmsdkErrorInformation<ActivationError> error)
         {
-            string s = string.Format(App.GetString("ActivationErrorMask"), error.Message);
-            ErrorHandler.Instance.ShowActivationErrorMessage(s, error.Error, false);
+            string message = string.Format(App.GetString("ActivationErrorMask"), error.Message);
+            ErrorHandler.Instance.ShowActivationErrorMessage(message, error.Error, false);
         }
 
     }
