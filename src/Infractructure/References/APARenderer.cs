@@ -233,7 +233,7 @@ namespace TormeRa.Infractructure.References
 
     private static string ApplyItalic(string text)
     {
-      return String.Format("{0}{1}{2}", "START_ITALIC_LANVOVEX", text, "END_ITALIC_LANVOVEX");
+      return String.Format("{0}{1}{2}", Reference.ItalicStartTag, text, Reference.ItalicEndTag);
     }
   }
 }

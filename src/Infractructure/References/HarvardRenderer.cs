@@ -237,7 +237,7 @@ namespace TormeRa.Infractructure.References
 
     private static string ApplyItalic(string referenceTitle)
     {
-      return string.Format("{0}{1}{2}", "START_ITALIC_LANVOVEX", referenceTitle, "END_ITALIC_LANVOVEX");
+      return string.Format("{0}{1}{2}", Reference.ItalicStartTag, referenceTitle, Reference.ItalicEndTag);
     }
   }
 }

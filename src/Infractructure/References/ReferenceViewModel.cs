@@ -194,16 +194,16 @@ namespace TormeRa.Infractructure.References
 
         private void ExtractReferenceParts()
         {
-            int italicStart = Reference.ReferenceOutput.IndexOf("START_ITALIC_LANVOVEX", StringComparison.Ordinal);
+            int italicStart = Reference.ReferenceOutput.IndexOf(Reference.ItalicStartTag, StringComparison.Ordinal);
             if (italicStart >= 0)
             {
-                int italicEnd = Reference.ReferenceOutput.IndexOf("END_ITALIC_LANVOVEX", StringComparison.Ordinal);
+                int italicEnd = Reference.ReferenceOutput.IndexOf(Reference.ItalicEndTag, StringComparison.Ordinal);
 
                 ReferencePartLeft = Reference.ReferenceOutput.Substring(0, italicStart);
-                ReferencePartMiddle = Reference.ReferenceOutput.Substring(italicStart + "START_ITALIC_LANVOVEX".Length, italicEnd - italicStart - "START_ITALIC_LANVOVEX".Length);
-                ReferencePartRight = Reference.ReferenceOutput.Substring(italicEnd + "END_ITALIC_LANVOVEX".Length, Reference.ReferenceOutput.Length - italicEnd - "END_ITALIC_LANVOVEX".Length);
+                ReferencePartMiddle = Reference.ReferenceOutput.Substring(italicStart + Reference.ItalicStartTag.Length, italicEnd - italicStart - Reference.ItalicStartTag.Length);
+                ReferencePartRight = Reference.ReferenceOutput.Substring(italicEnd + Reference.ItalicEndTag.Length, Reference.ReferenceOutput.Length - italicEnd - Reference.ItalicEndTag.Length);
 
-                ReferencePartRight = ReferencePartRight.Replace("START_LINK_LANVOVEX", "").Replace("END_LINK_LANVOVEX", "");
+                ReferencePartRight = ReferencePartRight.Replace(Reference.LinkStartTag, "").Replace(Reference.LinkEndTag, "");
             } else
             {
                 ReferencePartLeft = Reference.ReferenceOutput;
@@ -212,16 +212,16 @@ namespace TormeRa.Infractructure.References
 
         private void ExtractCitationParts()
         {
-            int italicStart = Reference.CitationOutput.IndexOf("START_ITALIC_LANVOVEX", StringComparison.Ordinal);
+            int italicStart = Reference.CitationOutput.IndexOf(Reference.ItalicStartTag, StringComparison.Ordinal);
             if (italicStart >= 0)
             {
-                int italicEnd = Reference.CitationOutput.IndexOf("END_ITALIC_LANVOVEX", StringComparison.Ordinal);
+                int italicEnd = Reference.CitationOutput.IndexOf(Reference.ItalicEndTag, StringComparison.Ordinal);
 
                 CitationPartLeft = Reference.CitationOutput.Substring(0, italicStart);
-                CitationPartMiddle = Reference.CitationOutput.Substring(italicStart + "START_ITALIC_LANVOVEX".Length, italicEnd - italicStart - "START_ITALIC_LANVOVEX".Length);
-                CitationPartRight = Reference.CitationOutput.Substring(italicEnd + "END_ITALIC_LANVOVEX".Length, Reference.CitationOutput.Length - italicEnd - "END_ITALIC_LANVOVEX".Length);
+                CitationPartMiddle = Reference.CitationOutput.Substring(italicStart + Reference.ItalicStartTag.Length, italicEnd - italicStart - Reference.ItalicStartTag.Length);
+                CitationPartRight = Reference.CitationOutput.Substring(italicEnd + Reference.ItalicEndTag.Length, Reference.CitationOutput.Length - italicEnd - Reference.ItalicEndTag.Length);
 
-                CitationPartRight = CitationPartRight.Replace("START_LINK_LANVOVEX", "").Replace("END_LINK_LANVOVEX", "");
+                CitationPartRight = CitationPartRight.Replace(Reference.LinkStartTag, "").Replace(Reference.LinkEndTag, "");
             } else
             {
                 CitationPartLeft = Reference.CitationOutput;
