@@ -26,7 +26,7 @@ namespace TormeRa.Infractructure.References
         private RelayCommand<ReferenceViewModel> _copyToClipboardSingleCommand;
         private RelayCommand<ReferenceViewModel> _deleteSingleCommand;
         private RelayCommand _copyToClipboardSelectedCommand;
-        private RelayCommand _deleteSeletedCommand;
+        private RelayCommand _deleteSelectedCommand;
 
         #endregion
 
@@ -119,12 +119,12 @@ namespace TormeRa.Infractructure.References
 
         public System.Windows.Input.ICommand CopyToClipboardSelectedCommand
         {
-            get { return _copyToClipboardSelectedCommand ?? (_copyToClipboardSelectedCommand = new RelayCommand(CopyToClipboardSelectedCommandCommandBehaviour)); }
+            get { return _copyToClipboardSelectedCommand ?? (_copyToClipboardSelectedCommand = new RelayCommand(CopyToClipboardSelectedCommandBehaviour)); }
         }
 
         public System.Windows.Input.ICommand DeleteSelectedCommand
         {
-            get { return _deleteSeletedCommand ?? (_deleteSeletedCommand = new RelayCommand(DeleteSelectedCommandBehaviour)); }
+            get { return _deleteSelectedCommand ?? (_deleteSelectedCommand = new RelayCommand(DeleteSelectedCommandBehaviour)); }
         }
 
         #endregion
@@ -177,7 +177,7 @@ namespace TormeRa.Infractructure.References
             }
         }
 
-        private void CopyToClipboardSelectedCommandCommandBehaviour()
+        private void CopyToClipboardSelectedCommandBehaviour()
         {
             if (References.Any(referenceViewModel => referenceViewModel.IsSelected))
             {

@@ -23,7 +23,7 @@ namespace TormeRa.Infractructure.References
         private RelayCommand<ReferenceViewModel> _copyToClipboardSingleCommand;
         private RelayCommand<ReferenceViewModel> _deleteSingleCommand;
         private RelayCommand _copyToClipboardSelectedCommand;
-        private RelayCommand _deleteSeletedCommand;
+        private RelayCommand _deleteSelectedCommand;
 
         #endregion
 
@@ -106,7 +106,7 @@ namespace TormeRa.Infractructure.References
 
         public System.Windows.Input.ICommand CopyToClipboardSingleCommand
         {
-            get { return _copyToClipboardSingleCommand ?? (_copyToClipboardSingleCommand = new RelayCommand<ReferenceViewModel>(CopyToClipboardSingleCommandCommandBehaviour)); }
+            get { return _copyToClipboardSingleCommand ?? (_copyToClipboardSingleCommand = new RelayCommand<ReferenceViewModel>(CopyToClipboardSingleCommandBehaviour)); }
         }
 
         public System.Windows.Input.ICommand DeleteSingleCommand
@@ -121,7 +121,7 @@ namespace TormeRa.Infractructure.References
 
         public System.Windows.Input.ICommand DeleteSelectedCommand
         {
-            get { return _deleteSeletedCommand ?? (_deleteSeletedCommand = new RelayCommand(DeleteSelectedCommandBehaviour)); }
+            get { return _deleteSelectedCommand ?? (_deleteSelectedCommand = new RelayCommand(DeleteSelectedCommandBehaviour)); }
         }
 
         #endregion
@@ -134,7 +134,7 @@ namespace TormeRa.Infractructure.References
 
         #region PRIVATE METHODS
 
-        private static void CopyToClipboardSingleCommandCommandBehaviour(ReferenceViewModel referenceViewModel)
+        private static void CopyToClipboardSingleCommandBehaviour(ReferenceViewModel referenceViewModel)
         {
             string htmlContent = referenceViewModel.GetClipboardHtmlContent(ReferenceClipboardOptions.Excerts | ReferenceClipboardOptions.Citations | ReferenceClipboardOptions.References);
             string textContent = referenceViewModel.GetClipboardTextContent(ReferenceClipboardOptions.Excerts | ReferenceClipboardOptions.Citations | ReferenceClipboardOptions.References);
