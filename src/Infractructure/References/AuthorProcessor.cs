@@ -28,7 +28,7 @@ namespace TormeRa.Infractructure.References
     private static Regex SURNAMES_PATTERN = new Regex(@"([\(\[\{].+[\)\]\}])");
     private static Regex INITIAL_PATTERN = new Regex(@"^([A-Z])\.?$", RegexOptions.Compiled);
     private static Regex PARCELED_INITIALS_PATTERN = new Regex(@"^([A-Z]+)$", RegexOptions.Compiled);
-    private static Regex PARCELED_DOTTINITIALS_PATTERN = new Regex(@"^([A-Z](?:\.[A-Z])+\.?)$", RegexOptions.Compiled);
+    private static Regex PARCELED_DOTTED_INITIALS_PATTERN = new Regex(@"^([A-Z](?:\.[A-Z])+\.?)$", RegexOptions.Compiled);
 
     private static String[] TITLES_TO_REMOVE = new String[]
     {
@@ -117,8 +117,7 @@ namespace TormeRa.Infractructure.References
         {
           author.Suffix += (string.IsNullOrEmpty(author.Suffix) ? "" : " ") + string.Join(" ", titlesFound);
         }
-        var cleaned = SURNAMES_PATTERN.Replace(firstPiecesCompound[1], "").Trim();
-        firstPiecesCompound[1] = cleaned;
+        firstPiecesCompound[1] = SURNAMES_PATTERN.Replace(firstPiecesCompound[1], "").Trim();
       }
       author.Surname = String.Join(" ", firstPiecesCompound);
     }
@@ -140,10 +139,10 @@ namespace TormeRa.Infractructure.References
       {
         var hNameMatch = HYPHENATED_NAME_PATTERN.Match(name);
         var nameMatch = NAME_PATTERN.Match(name);
-        var reverseFullNameMatch = INITIAL_PATTERN.Match(name);
+        var initialMatch = INITIAL_PATTERN.Match(name);
         var parceledInitialsMatch = PARCELED_INITIALS_PATTERN.Match(name);
         var parceledDottedInitialsMatch =
-          PARCELED_DOTTINITIALS_PATTERN.Match(name);
+          PARCELED_DOTTED_INITIALS_PATTERN.Match(name);
         if (nameMatch.Success)
         {
           author.Initials.Add(name.Substring(0, 1));
@@ -152,9 +151,9 @@ namespace TormeRa.Infractructure.References
         {
           author.Initials.Add(ProcessHyphenated(name));
         }
-        else if (reverseFullNameMatch.Success)
+        else if (initialMatch.Success)
         {
-          author.Initials.Add(reverseFullNameMatch.Groups[1].Value);
+          author.Initials.Add(initialMatch.Groups[1].Value);
         }
         else if (parceledInitialsMatch.Success)
         {

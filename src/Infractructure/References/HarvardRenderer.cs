@@ -145,8 +145,7 @@ namespace TormeRa.Infractructure.References
       {
         listString.Add(results[i]);
       }
-      var temp = string.Join(", ", listString);
-      return temp +
+      return string.Join(", ", listString) +
              " and " + results[results.Length - 1];
     }
 
