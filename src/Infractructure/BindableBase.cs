@@ -30,14 +30,14 @@ namespace TormeRa.Infractructure
     /// desired value.</returns>
     protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
     {
-      bool alreadyWasSet = false;
+      bool changed = false;
       if (!Object.Equals(storage, value))
       {
         storage = value;
         this.NotifyPropertyChanged(propertyName);
-        alreadyWasSet = true;
+        changed = true;
       }
-      return alreadyWasSet;
+      return changed;
     }
 
     /// <summary>
