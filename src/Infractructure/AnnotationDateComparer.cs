@@ -14,10 +14,7 @@ namespace TormeRa.Infractructure
             if (!y.Date.HasValue)
                 return 1;
 
-            var x1 = x.Date.Value;
-            var y1 = y.Date.Value;
-
-            return DateTime.Compare(x1, y1);
+            return DateTime.Compare(x.Date.Value, y.Date.Value);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace TormeRa.Infractructure.References
             {
                 _isInitialized = true;
 
-                string referenceDbPath = string.Format("{0}", Path.Combine(AppSettings.ReferencesPath, ReferencesFilename));
+                string referenceDbPath = Path.Combine(AppSettings.ReferencesPath, ReferencesFilename);
         
                 var sqlitePlatform = new SQLitePlatformWin32();
                 var connectionString = new SQLiteConnectionString(referenceDbPath, false);
