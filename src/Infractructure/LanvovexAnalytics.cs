@@ -105,7 +105,7 @@ namespace TormeRa.Infractructure
         {
             System.Threading.Tasks.Task.Run(async () =>
             {
-                var copyEventForDatabase = new LanvovexEventSearchForDatabase
+                var searchEventForDatabase = new LanvovexEventSearchForDatabase
                 {
                     action = "search",
                     category = "reader",
@@ -116,7 +116,7 @@ namespace TormeRa.Infractructure
                     matchesCount = matchesCount
                 };
 
-                await _sqliteConnectionEvents.InsertAsync(copyEventForDatabase);
+                await _sqliteConnectionEvents.InsertAsync(searchEventForDatabase);
             });
         }
 

@@ -51,7 +51,7 @@ namespace TormeRa.Infractructure
     /// <returns></returns>
     public static LanvovexNoteEvent FromAnnotation(Annotation anno, LanvovexNoteEventType evType, int bookId, string bookFormat)
     {
-      var knEvent = new LanvovexNoteEvent(evType, TranslateAnnotationType(anno.Type))
+      var noteEvent = new LanvovexNoteEvent(evType, TranslateAnnotationType(anno.Type))
       {
         excerpt = anno.Excerpt,
         noteText = anno.Content,
@@ -61,13 +61,13 @@ namespace TormeRa.Infractructure
 
       if (anno.Date != null)
       {
-        knEvent.time = Lanvovex.Epoch.ToEpoch(anno.Date.Value).ToString();
+        noteEvent.time = Lanvovex.Epoch.ToEpoch(anno.Date.Value).ToString();
       }
 
-      knEvent.bookType = bookFormat;
-      knEvent.book = bookId;
+      noteEvent.bookType = bookFormat;
+      noteEvent.book = bookId;
       
-      return knEvent;
+      return noteEvent;
     }
 
     private static LanvovexNoteType TranslateAnnotationType(AnnotationType typ)
