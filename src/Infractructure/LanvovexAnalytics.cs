@@ -35,7 +35,7 @@ namespace TormeRa.Infractructure
         {
             await InitializeEventsDatabase();
 
-            _timer = new Timer(OnDispatcherTimerTicked, null, TimeSpan.FromMinutes(TimerElapsedTimeInMinutes), TimeSpan.FromMinutes(TimerElapsedTimeInMinutes));
+            _timer = new Timer(OnTimerTicked, null, TimeSpan.FromMinutes(TimerElapsedTimeInMinutes), TimeSpan.FromMinutes(TimerElapsedTimeInMinutes));
         }
 
         public void AddPageReadEvent(int bookId, double pageNumber, double width)
@@ -146,7 +146,7 @@ namespace TormeRa.Infractructure
             await _sqliteConnectionEvents.CreateTableAsync<LanvovexEventSearchForDatabase>();
         }
 
-        private async void OnDispatcherTimerTicked(object state)
+        private async void OnTimerTicked(object state)
         {
             if (IsInternetAvailable)
             {
