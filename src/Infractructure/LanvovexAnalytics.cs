@@ -35,7 +35,7 @@ namespace TormeRa.Infractructure
         {
             await InitializeEventsDatabase();
 
-            _timer = new Timer(OnDispatcherTimerTicked, null, TimeSpan.FromMinutes(TimerElapsedTimeInMinutes), TimeSpan.FromMinutes(TimerElapsedTimeInMinutes));
+            _timer = new Timer(OnTimerTicked, null, TimeSpan.FromMinutes(TimerElapsedTimeInMinutes), TimeSpan.FromMinutes(TimerElapsedTimeInMinutes));
         }
 
         public void AddPageReadEvent(int bookId, double pageNumber, double width)
@@ -105,7 +105,7 @@ namespace TormeRa.Infractructure
         {
             System.Threading.Tasks.Task.Run(async () =>
             {
-                var copyEventForDatabase = new LanvovexEventSearchForDatabase
+                var searchEventForDatabase = new LanvovexEventSearchForDatabase
                 {
                     action = "search",
                     category = "reader",
@@ -116,7 +116,7 @@ namespace TormeRa.Infractructure
                     matchesCount = matchesCount
                 };
 
-                await _sqliteConnectionEvents.InsertAsync(copyEventForDatabase);
+                await _sqliteConnectionEvents.InsertAsync(searchEventForDatabase);
             });
         }
 
@@ -146,7 +146,7 @@ namespace TormeRa.Infractructure
             await _sqliteConnectionEvents.CreateTableAsync<LanvovexEventSearchForDatabase>();
         }
 
-        private async void OnDispatcherTimerTicked(object state)
+        private async void OnTimerTicked(object state)
         {
             if (IsInternetAvailable)
             {
