@@ -1,50 +1,39 @@
 /*
- * Edits one reference for an annotation through an AddReferenceViewModel. It listens for changes
- * to the reference and citation output strings and renders each into its rich text box. Link
- * markers are removed, and the text between the first italic start and end markers is set in
- * italics. The handler is attached when the window loads and detached when it closes through OK or
- * Cancel.
+ * Shows a book's references through a ReferencesViewModel that the dialog creates as its
+ * DataContext and fills asynchronously once the window has loaded. The copy button first asks the
+ * view model whether copying can go ahead. It then opens an options dialog and, on OK, passes the
+ * chosen excerpt, citation and reference flags to the view model before running its copy command.
  */
-using TormeRa.Infractructure.References;
-using System.Windows;
-using TormeRa.DocumentDescription;
-using TormeRa.ViewModels;
 using System;
+using System.Windows;
+using System.Windows.Media.Animation;
+using TormeRa.Infractructure.References;
+using TormeRa.DocumentDescription;
+using TormeRa.Utilities;
+using TormeRa.ViewModels;
 
 namespace TormeRa.Pages
 {
-    public partial class ReferenceDialogBox : Controls.ReaderDialog
+    public partial class ReferencesDialogBox : Controls.ReaderDialog
     {
-        private AddReferenceViewModel AddReferenceViewModel {
-            get { return (AddReferenceViewModel)DataContext; }
+        private readonly ReaderViewModel _readerViewModel;
+
+        private ReferencesViewModel ReferencesViewModel {
+            // A direct cast, so this throws if the DataContext is replaced with another type.
+            get { return (ReferencesViewModel)DataContext; }
         }
 
-        public ReferenceDialogBox(ReaderViewModel readerViewModel, Annotation annotation)
+        public ReferencesDialogBox(ReaderViewModel readerViewModel)
         {
             InitializeComponent();
-            DataContext = new AddReferenceViewModel(readerViewModel, annotation);
+            _readerViewModel = readerViewModel;
+            DataContext = new ReferencesViewModel();
         }
-
-        protected virtual void OnLoaded(object sender, RoutedEventArgs e)
+        protected virtual async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // The handler is attached before Initialize, so outputs raised during initialization
-            // are rendered too.
-            AddReferenceViewModel.PropertyChanged += OnAddReferenceViewModelPropertyChanged;
-            AddReferenceViewModel.Initialize();
-        }
-
-        void OnAddReferenceViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            switch (e.PropertyName)
-            {
-                case "ReferenceOutput":
-                    RefreshRichEditBox(RichTextBoxReference, AddReferenceViewModel.ReferenceOutput);
-                    break;
-
-                case "CitationOutput":
-                    RefreshRichEditBox(RichTextBoxCitation, AddReferenceViewModel.CitationOutput);
-                    break;
-            }
+           // Loading is awaited from the Loaded handler, so the window appears before the
+           // references arrive.
+           await ReferencesViewModel.Load(_readerViewModel);
         }
 
         private void OnOkClick(object sender, RoutedEventArgs e)
@@ -52,67 +41,33 @@ namespace TormeRa.Pages
             Unload();
         }
 
-        private void OnCancelClick(object sender, RoutedEventArgs e)
-        {
-            Unload();
-        }
-
         private void Unload()
         {
-            // Detaching the handler stops the view model from calling back into this closed
-            // window.
-            AddReferenceViewModel.PropertyChanged -= OnAddReferenceViewModelPropertyChanged;
             Close();
         }
 
-        private static void RefreshRichEditBox(System.Windows.Controls.RichTextBox richTextBox, string content)
+        private void OnButtonCopySelectedReferencesToClipboardClicked(object sender, RoutedEventArgs e)
         {
-            // Link markers are dropped, but their inner text is kept as ordinary text.
-            var removeLinks = "START_LINK_LANVOVEX";
-            content = content.Replace(removeLinks, "");
-            removeLinks = "END_LINK_LANVOVEX";
-            content = content.Replace(removeLinks, "");
-
-            var plainText = content;
-            // Only the first italic pair is formatted; any later markers stay in the text. For
-            // example, "A START_ITALIC_LANVOVEXTitleEND_ITALIC_LANVOVEX p. 5" becomes "A ", italic
-            // "Title", then " p. 5".
-            if (content.Contains("START_ITALIC_LANVOVEX"))
+            // The options dialog is shown only when the view model's check passes.
+            if (ReferencesViewModel.CheckCopyToClipboardSelectedReferences())
             {
-                var italicText = ExtractString(content, "START_ITALIC_LANVOVEX", "END_ITALIC_LANVOVEX");
+                var dialogBox = new CopyReferencesToClipboardOptionsDialogBox { Owner = (Window)Parent };
+                dialogBox.ShowDialog();
 
-                plainText = content.Substring(0, content.IndexOf("START_ITALIC_LANVOVEX", StringComparison.Ordinal));
-                var end = content.IndexOf("END_ITALIC_LANVOVEX", StringComparison.Ordinal);
-                // Length of the text after the end marker. With content of length 40, the end
-                // marker at 20 and a marker length of 19, this gives 1 character.
-                var endCont = content.Length - end - "END_ITALIC_LANVOVEX".Length;
-                var aftertext = content.Substring(content.IndexOf("END_ITALIC_LANVOVEX", StringComparison.Ordinal) + "END_ITALIC_LANVOVEX".Length, endCont);
+                if (dialogBox.DialogResult != null)
+                {
+                    // The three flags are set before the command runs, because the copy command is
+                    // executed right after them with a null parameter.
+                    if (dialogBox.DialogResult.Value)
+                    {
+                        ReferencesViewModel.AreExcerptsSelected = dialogBox.AreExcerptsSelected;
+                        ReferencesViewModel.AreCitationsSelected = dialogBox.AreCitationsSelected;
+                        ReferencesViewModel.AreReferencesSelected = dialogBox.AreReferencesSelected;
 
-                // The document is rebuilt as one paragraph holding the three inlines.
-                richTextBox.Document.Blocks.Clear();
-                var paragraph = new System.Windows.Documents.Paragraph();
-                paragraph.Inlines.Add(plainText);
-                paragraph.Inlines.Add(new System.Windows.Documents.Italic(new System.Windows.Documents.Run(italicText)));
-                paragraph.Inlines.Add(aftertext);
-
-                richTextBox.Document.Blocks.Add(paragraph);
+                        ReferencesViewModel.CopyToClipboardSelectedCommand.Execute(null);
+                    }
+                }
             }
-            else
-            {
-                // Without italics, the document is rebuilt as one paragraph holding the text.
-                richTextBox.Document.Blocks.Clear();
-                richTextBox.Document.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(plainText)));
-            }
-        }
-        private static string ExtractString(string text, string startTag, string endTag)
-        {
-            // Takes the text between the first start tag and the first end tag after it. If the
-            // end tag is missing, IndexOf returns -1 and Substring throws
-            // ArgumentOutOfRangeException.
-            int startPos = text.IndexOf(startTag) + startTag.Length;
-            int endPos = text.IndexOf(endTag, startPos);
-
-            return text.Substring(startPos, endPos - startPos);
         }
     }
 }
