@@ -13,7 +13,7 @@ using TormeRa.ViewModels;
 namespace TormeRa.Pages
 {
     /// <summary>
-    /// The first screen: the library list bound to LibraryViewModel and the controls every library job
+    /// The first screen: the library list bound to LibraryViewModel and the controls every library action
     /// starts from. App sets it as App.LibraryPage before the view model is made, and navigates to it.
     /// </summary>
     public partial class LibraryPage : Page, ILibraryPage
