@@ -215,8 +215,7 @@ namespace TormeRa.Pages
             LogManager.Flush();
 
             var logEvent = new LogEventInfo { TimeStamp = DateTime.Now };
-            var logs = target.FileName.Render(logEvent);
-            return logs;
+            return target.FileName.Render(logEvent);
         }
 
         private static bool m_networkMonitorRunning = false;
@@ -416,8 +415,7 @@ namespace TormeRa.Pages
             try
             {
                 var foundElement = Application.Current.TryFindResource(stringKey);
-                var s = foundElement != null ? foundElement.ToString() : string.Empty;
-                return s;
+                return foundElement != null ? foundElement.ToString() : string.Empty;
             }
             catch (Exception ex)
             {
@@ -431,8 +429,7 @@ namespace TormeRa.Pages
             try
             {
                 object foundColor = Application.Current.TryFindResource(colorKey);
-                var c = foundColor != null && foundColor is Color ? new Color?((Color)foundColor) : null;
-                return c;
+                return foundColor != null && foundColor is Color ? new Color?((Color)foundColor) : null;
             }
             catch (Exception ex)
             {
@@ -957,8 +954,7 @@ namespace TormeRa.Pages
  
         private async Task<DocumentLibraryItem> HandleExternalActivationAcsmIfSameBookOpen(ExternalActivationAcsm externalActivationAcsm)
         {
-            var result = await AcsmService.Download(externalActivationAcsm.Url);
-            var bookMetaData = result;
+            var bookMetaData = await AcsmService.Download(externalActivationAcsm.Url);
             var swappedBook = LibraryViewModel.GetBookFromAdobeId(bookMetaData.Item1, bookMetaData.Item2);
 
             ExternalActivationLocation = externalActivationAcsm.ExternalActivationLocation;
