@@ -79,9 +79,8 @@ namespace TormeRa.Pages
             int i = 0;
             // The font list items are cast to IFont, and i tracks the position of the item whose
             // name matches the saved font.
-            foreach (var _item in FontFamilyList.Items)
+            foreach (IFont item in FontFamilyList.Items)
             {
-                IFont item = (IFont)_item;
                 if (item.Name == UserSettings.Instance.FontFamilySetting.Setting)
                 {
                     m_temporarilyDisableFontChanges = true;
@@ -196,9 +195,9 @@ namespace TormeRa.Pages
                 ThemeComboBox.Visibility = Visibility.Hidden;
                 NoThemeTextBox.Visibility = Visibility.Visible;
 
-                if (UserSettings.Instance.ThemeSetting.Setting != (ThemeSetting.DefaultTheme as ColorTheme).Name)
+                if (UserSettings.Instance.ThemeSetting.Setting != ThemeSetting.DefaultTheme.Name)
                 {
-                    m_documentSettings.ChangeTheme(ThemeSetting.DefaultTheme as ColorTheme);
+                    m_documentSettings.ChangeTheme(ThemeSetting.DefaultTheme);
 
                     m_temporarilyDisableThemeChanges = true;
                     ThemeComboBox.SelectedIndex = 0;
