@@ -29,10 +29,10 @@ namespace TormeRa.Controls
 			try
 			{
 				IntPtr handle = new WindowInteropHelper(wind).Handle;
-				// The mask -524289 keeps every style bit except WS_SYSMENU. The handle is zero
+				// The mask ~WS_SYSMENU keeps every style bit except WS_SYSMENU. The handle is zero
 				// until the window's native source exists, so this must be called after that
 				// point.
-				NativeWindowHelper.SetWindowLong(handle, -16, NativeWindowHelper.GetWindowLong(handle, -16) & -524289);
+				NativeWindowHelper.SetWindowLong(handle, GWL_STYLE, NativeWindowHelper.GetWindowLong(handle, GWL_STYLE) & ~WS_SYSMENU);
 			}
 			catch (Exception ex)
 			{
