@@ -65,13 +65,13 @@ namespace TormeRa.Controls
 		/// </summary>
 		public override object GetCurrentValue(object defaultOriginValue, object defaultDestinationValue, AnimationClock animationClock)
 		{
-			double value = ((GridLength)GetValue(GridLengthAnimation.FromProperty)).Value;
-			double value2 = ((GridLength)GetValue(GridLengthAnimation.ToProperty)).Value;
-			if (value > value2)
+			double fromValue = ((GridLength)GetValue(GridLengthAnimation.FromProperty)).Value;
+			double toValue = ((GridLength)GetValue(GridLengthAnimation.ToProperty)).Value;
+			if (fromValue > toValue)
 			{
-				return new GridLength((1.0 - animationClock.CurrentProgress.Value) * (value - value2) + value2, GridUnitType.Pixel);
+				return new GridLength((1.0 - animationClock.CurrentProgress.Value) * (fromValue - toValue) + toValue, GridUnitType.Pixel);
 			}
-			return new GridLength(animationClock.CurrentProgress.Value * (value2 - value) + value, GridUnitType.Pixel);
+			return new GridLength(animationClock.CurrentProgress.Value * (toValue - fromValue) + fromValue, GridUnitType.Pixel);
 		}
 	}
 }
