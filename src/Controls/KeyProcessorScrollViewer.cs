@@ -18,15 +18,15 @@ namespace TormeRa.Controls
 
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
-			bool flag = false;
+			bool isKeyProcessed = false;
 			if (this.KeyProcessor != null)
 			{
-				flag = this.KeyProcessor.ProcessKey(e.Key);
+				isKeyProcessed = this.KeyProcessor.ProcessKey(e.Key);
 			}
 			// The base handling runs whether or not the processor consumed the key, and the event
 			// is marked handled only afterwards.
 			base.OnKeyDown(e);
-			if (flag)
+			if (isKeyProcessed)
 			{
 				e.Handled = true;
 			}
