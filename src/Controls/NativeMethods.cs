@@ -22,31 +22,31 @@ namespace TormeRa.Controls
 
 		public static string[] CommandLineToArgvW(string cmdLine)
 		{
-			IntPtr zero = IntPtr.Zero;
+			IntPtr argv = IntPtr.Zero;
 			string[] result;
 			try
 			{
-				int num = 0;
-				zero = NativeMethods._CommandLineToArgvW(cmdLine, out num);
-				if (zero == IntPtr.Zero)
+				int numArgs = 0;
+				argv = NativeMethods._CommandLineToArgvW(cmdLine, out numArgs);
+				if (argv == IntPtr.Zero)
 				{
 					throw new Win32Exception();
 				}
-				string[] array = new string[num];
-				for (int i = 0; i < num; i++)
+				string[] args = new string[numArgs];
+				for (int i = 0; i < numArgs; i++)
 				{
 					// The native result is one block of string pointers; entry i sits at i times
 					// the pointer size, so entries are 8 bytes apart in a 64-bit process.
-					IntPtr ptr = Marshal.ReadIntPtr(zero, i * Marshal.SizeOf(typeof(IntPtr)));
-					array[i] = Marshal.PtrToStringUni(ptr);
+					IntPtr ptr = Marshal.ReadIntPtr(argv, i * Marshal.SizeOf(typeof(IntPtr)));
+					args[i] = Marshal.PtrToStringUni(ptr);
 				}
-				result = array;
+				result = args;
 			}
 			finally
 			{
 				// Runs on success and on failure alike, so the block is always passed to
 				// LocalFree.
-				NativeMethods._LocalFree(zero);
+				NativeMethods._LocalFree(argv);
 			}
 			return result;
 		}
