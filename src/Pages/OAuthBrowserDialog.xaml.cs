@@ -112,23 +112,23 @@ namespace TormeRa.Pages
         /// Called after we've navigated to another URL; logs where we ended up.
         /// </summary>
         /// <param name="sender"> The calling object.</param>
-        /// <param name="www"> The navigation arguments.</param>
-        private void BrowserPanelOnNavigated(object sender, NavigationEventArgs www)
+        /// <param name="e"> The navigation arguments.</param>
+        private void BrowserPanelOnNavigated(object sender, NavigationEventArgs e)
         {
-            log.Debug("Browser->NavigatED: Full:{0} LocalPath:{1}", www.Uri, www.Uri.LocalPath);
+            log.Debug("Browser->NavigatED: Full:{0} LocalPath:{1}", e.Uri, e.Uri.LocalPath);
         }
 
         /// <summary>
         /// Called before we've navigated to another URL; if it's the success page, we're good, we stop the navigation and close the browser.
         /// </summary>
         /// <param name="sender"> The calling object.</param>
-        /// <param name="www"> The navigation arguments.</param>
-        private void BrowserPanelOnNavigating(object sender, NavigatingCancelEventArgs www)
+        /// <param name="e"> The navigation arguments.</param>
+        private void BrowserPanelOnNavigating(object sender, NavigatingCancelEventArgs e)
         {
             // Only the local path is matched, so host and query string are ignored; IndexOf lets a
             // marker sit anywhere in the path.
-            var url = www.Uri.LocalPath;
-            log.Debug("Browser->Navigating: Full:{0} LocalPath:{1}", www.Uri, url);
+            var url = e.Uri.LocalPath;
+            log.Debug("Browser->Navigating: Full:{0} LocalPath:{1}", e.Uri, url);
 
             if (url.IndexOf(c_successPath,StringComparison.InvariantCultureIgnoreCase) >= 0)
             {
@@ -160,7 +160,7 @@ namespace TormeRa.Pages
                             "Got noDeviceSession error on authentication - canceling nav, forcing new DeviceApi login and trying again");
                         // Cancels the move to the error page, so the browser stays put while a new
                         // device login is made.
-                        www.Cancel = true;
+                        e.Cancel = true;
                         // A failed login ends the dialog as not authenticated, without retrying.
                         if (!DeviceApi.Login())
                         {
