@@ -49,7 +49,7 @@ namespace TormeRa.Pages
 
         static ConfirmationDialogBox() 
         {
-            // If you add a ConfirmationDialog enum elements (see ConfirmationDialog.cs), you will need to add the matching Text here
+            // If you add a ConfirmationDialog enum elements (see ConfirmationDialogs.cs), you will need to add the matching Text here
             s_dialogTexts = new ConfirmationDialogText[2];
             // The table has length 2, so Delete and Return must cast to 0 or 1, or
             // the type initializer throws.
