@@ -133,7 +133,7 @@ namespace TormeRa.DocumentDescription
         {
             log.Info("SaveFile (ContentRecord): " + m_filename);
             XElement root = new XElement(DocumentXmlNamespaces.DigitalPublishingNamespace + "contentRecord",
-                new XAttribute(XNamespace.Xmlns + DocumentXmlNamespaces.DublinCodePrefix, DocumentXmlNamespaces.DublinCodeUrl),
+                new XAttribute(XNamespace.Xmlns + DocumentXmlNamespaces.DublinCorePrefix, DocumentXmlNamespaces.DublinCoreUrl),
                 new XAttribute(XNamespace.Xmlns + DocumentXmlNamespaces.DigitalEditionsPrefix, DocumentXmlNamespaces.DigitalEditionsUrl),
                 new XAttribute("xmlns", DocumentXmlNamespaces.DigitalPublishingUrl));
 

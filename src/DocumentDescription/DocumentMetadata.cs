@@ -53,10 +53,10 @@ namespace TormeRa.DocumentDescription
 
         public DocumentMetadata(XElement metadata)
         {
-            m_identifier = GetElementValue(metadata, DocumentXmlNamespaces.DublinCodeNamespace, c_identifierName);
-            m_title = WebUtility.HtmlDecode(GetElementValue(metadata, DocumentXmlNamespaces.DublinCodeNamespace, c_titleName));
-            m_author = WebUtility.HtmlDecode(GetElementValue(metadata, DocumentXmlNamespaces.DublinCodeNamespace, c_authorName));
-            m_publisher = WebUtility.HtmlDecode(GetElementValue(metadata, DocumentXmlNamespaces.DublinCodeNamespace, c_publisherName));
+            m_identifier = GetElementValue(metadata, DocumentXmlNamespaces.DublinCoreNamespace, c_identifierName);
+            m_title = WebUtility.HtmlDecode(GetElementValue(metadata, DocumentXmlNamespaces.DublinCoreNamespace, c_titleName));
+            m_author = WebUtility.HtmlDecode(GetElementValue(metadata, DocumentXmlNamespaces.DublinCoreNamespace, c_authorName));
+            m_publisher = WebUtility.HtmlDecode(GetElementValue(metadata, DocumentXmlNamespaces.DublinCoreNamespace, c_publisherName));
         }
     
         public DocumentMetadata(IntPtr document, string forceId = null)
@@ -102,10 +102,10 @@ namespace TormeRa.DocumentDescription
         public override XElement GetXElement(XNamespace digitalPublishingNamespace)
         {
             return new XElement(digitalPublishingNamespace + c_metadataName,
-                new XElement(DocumentXmlNamespaces.DublinCodeNamespace + c_identifierName, Identifier),
-                new XElement(DocumentXmlNamespaces.DublinCodeNamespace + c_titleName, Title),
-                new XElement(DocumentXmlNamespaces.DublinCodeNamespace + c_authorName, Author),
-                new XElement(DocumentXmlNamespaces.DublinCodeNamespace + c_publisherName, Publisher));
+                new XElement(DocumentXmlNamespaces.DublinCoreNamespace + c_identifierName, Identifier),
+                new XElement(DocumentXmlNamespaces.DublinCoreNamespace + c_titleName, Title),
+                new XElement(DocumentXmlNamespaces.DublinCoreNamespace + c_authorName, Author),
+                new XElement(DocumentXmlNamespaces.DublinCoreNamespace + c_publisherName, Publisher));
         }
     }
 }

@@ -11,11 +11,11 @@ namespace TormeRa.DocumentDescription
         private const string c_xhtmlUrl = "http://www.w3.org/1999/xhtml";
         private const string c_digitalPublishingUrl = "http://ns.adobe.com/digitalpublishing";
         private const string c_digitalEditionsUrl = "http://ns.adobe.com/digitaleditions";
-        private const string c_dublinCodeUrl = "http://purl.org/dc/elements/1.1/";
+        private const string c_dublinCoreUrl = "http://purl.org/dc/elements/1.1/";
         private const string c_annotationUrl = "http://ns.adobe.com/digitaleditions/annotations";
         private const string c_xhtmlPrefix = "xhtml";
         private const string c_digitalEditionsPrefix = "de";
-        private const string c_dublinCodePrefix = "dc";
+        private const string c_dublinCorePrefix = "dc";
 
         private static readonly XNamespace s_dpNamespace;
         private static readonly XNamespace s_dcNamespace;
@@ -45,19 +45,19 @@ namespace TormeRa.DocumentDescription
         public static string DigitalPublishingUrl { get { return c_digitalPublishingUrl; } }
 
         /// <summary>
-        /// Namespace for the Dublin Code XML
+        /// Namespace for the Dublin Core XML
         /// </summary>
-        public static XNamespace DublinCodeNamespace { get { return s_dcNamespace; } }
+        public static XNamespace DublinCoreNamespace { get { return s_dcNamespace; } }
 
         /// <summary>
-        /// URL for Dublin Code namespace
+        /// URL for Dublin Core namespace
         /// </summary>
-        public static string DublinCodeUrl { get { return c_dublinCodeUrl; } }
+        public static string DublinCoreUrl { get { return c_dublinCoreUrl; } }
 
         /// <summary>
-        /// Prefix for Dublin Code namespace
+        /// Prefix for Dublin Core namespace
         /// </summary>
-        public static string DublinCodePrefix { get { return c_dublinCodePrefix; } }
+        public static string DublinCorePrefix { get { return c_dublinCorePrefix; } }
 
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace TormeRa.DocumentDescription
         {
             s_dpNamespace = c_digitalPublishingUrl;
             s_deNamespace = c_digitalEditionsUrl;
-            s_dcNamespace = c_dublinCodeUrl;
+            s_dcNamespace = c_dublinCoreUrl;
             s_annotNamespace = c_annotationUrl;
         }
         #endregion Constructors
