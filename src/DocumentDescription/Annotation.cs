@@ -17,13 +17,13 @@ namespace TormeRa.DocumentDescription
         /// <summary>
         /// Base annotation constructor
         /// </summary>
-        public Annotation(string lanvovexId, string colorFromServer, string startPos, string endPos, Range range, string except, string note, string page, DateTime date)
+        public Annotation(string lanvovexId, string colorFromServer, string startPos, string endPos, Range range, string excerpt, string note, string page, DateTime date)
         {
             LanvovexId = lanvovexId;
             HighlightColor = colorFromServer;
             Start = startPos;
             End = endPos;
-            Excerpt = except;
+            Excerpt = excerpt;
             CurrentRange = range;
             Content = note;
             Date = date;

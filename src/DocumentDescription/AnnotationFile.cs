@@ -160,14 +160,14 @@ namespace TormeRa.DocumentDescription
         {
             string startPos = annotation.Start;
             string endPos = annotation.End;
-            string except = annotation.Excerpt;
+            string excerpt = annotation.Excerpt;
 
             LanvovexNote lanvovexNote = await this.InsertAnnotationToDatabase(
                                                 highlightColorWithoutAlpha: annotation.HighlightColor,
                                                 pdfStartPos: annotation.SurfaceInfo,
                                                 startPos: startPos,
                                                 endPos: endPos,
-                                                except: except,
+                                                excerpt: excerpt,
                                                 note: annotation.Content,
                                                 syncStatus: SyncStatus.MarkForCreate,
                                                 serverId: 0,
@@ -175,7 +175,7 @@ namespace TormeRa.DocumentDescription
                                                 date: (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow,
                                                 page: annotation.Page).ConfigureAwait(true);
 
-            this.AddAnnotation(lanvovexNote.LocalId, annotation.HighlightColor, startPos, endPos, except, annotation.Content, (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow, annotation.Page, _isPdf && string.IsNullOrEmpty(endPos) ? annotation.SurfaceInfo : string.Empty);
+            this.AddAnnotation(lanvovexNote.LocalId, annotation.HighlightColor, startPos, endPos, excerpt, annotation.Content, (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow, annotation.Page, _isPdf && string.IsNullOrEmpty(endPos) ? annotation.SurfaceInfo : string.Empty);
             this.SyncAnnotations();
         }
 
@@ -297,20 +297,20 @@ namespace TormeRa.DocumentDescription
             return epoch.AddSeconds(unixTime);
         }
 
-        private Annotation AddAnnotation(string lanvovexId, string colorFromServer, string startPos, string endPos, string except, string note, DateTime date, string page, string surfaceInfo = "")
+        private Annotation AddAnnotation(string lanvovexId, string colorFromServer, string startPos, string endPos, string excerpt, string note, DateTime date, string page, string surfaceInfo = "")
         {
             Range range = new Range(
                 _viewModelDoc.Document.GetLocationFromBookmark(startPos),
                 _viewModelDoc.Document.GetLocationFromBookmark(endPos)) { HighlightType = string.IsNullOrEmpty(endPos) ? HighlightType.Default : HighlightType.Annotation };
 
-            Annotation annotation = new Annotation(lanvovexId, colorFromServer, startPos, endPos, range, except, note, page, date) { SurfaceInfo = surfaceInfo };
+            Annotation annotation = new Annotation(lanvovexId, colorFromServer, startPos, endPos, range, excerpt, note, page, date) { SurfaceInfo = surfaceInfo };
 
             _annotations.Add(annotation);
             FixAllAnnotationsIndexes();
             return annotation;
         }
 
-        private async Task<LanvovexNote> InsertAnnotationToDatabase(string highlightColorWithoutAlpha, string pdfStartPos, string startPos, string endPos, string except, string note, SyncStatus syncStatus, int serverId, string localId, DateTime date, string page)
+        private async Task<LanvovexNote> InsertAnnotationToDatabase(string highlightColorWithoutAlpha, string pdfStartPos, string startPos, string endPos, string excerpt, string note, SyncStatus syncStatus, int serverId, string localId, DateTime date, string page)
         {
             var localNote = new LanvovexNote
             {
@@ -321,7 +321,7 @@ namespace TormeRa.DocumentDescription
                 time = date.Ticks.ToString(),
                 colour = highlightColorWithoutAlpha,
                 noteText = note,
-                excerpt = except,
+                excerpt = excerpt,
                 publicFlag = true,
                 noteType = "note",
                 page = page
@@ -434,7 +434,7 @@ namespace TormeRa.DocumentDescription
                                 pdfStartPos: serverNote.startPos,
                                 startPos: annotation.Start,
                                 endPos: annotation.End,
-                                except: annotation.Excerpt,
+                                excerpt: annotation.Excerpt,
                                 note: annotation.Content,
                                 syncStatus: SyncStatus.Synced,
                                 serverId: serverNote.id, localId: serverNote.LocalId, date: (annotation.Date != null) ? annotation.Date.GetValueOrDefault() : DateTime.UtcNow,
