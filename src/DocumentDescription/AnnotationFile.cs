@@ -62,9 +62,8 @@ namespace TormeRa.DocumentDescription
             this._viewModelDoc.PropertyChanged += OnReaderViewModelPropertyChanged;
             _annotations.Clear();
 
-            var vm = _viewModelDoc;
-            _lanvovexBook = vm.LanvovexBook;
-            _isPdf = vm.IsPdf;
+            _lanvovexBook = _viewModelDoc.LanvovexBook;
+            _isPdf = _viewModelDoc.IsPdf;
 
             await InitializeAnnotationsDatabase();
             await LoadAnnotations();
