@@ -212,9 +212,9 @@ namespace TormeRa.DocumentDescription
 
             if (!string.IsNullOrEmpty(SurfaceInfo))
             {
-                var s = SurfaceInfo.Split(';');  // e.g. "20:3:0;1;9;43;260" 
+                var fields = SurfaceInfo.Split(';');  // e.g. "20:3:0;1;9;43;260" 
 
-                if (s.Length > 1 && int.TryParse(s[1], out pageNo))
+                if (fields.Length > 1 && int.TryParse(fields[1], out pageNo))
                     // In the surface info, page numbers begin at index 0
                     pageNo = pageNo + 1;
             }
@@ -273,8 +273,8 @@ namespace TormeRa.DocumentDescription
             List<string> list = new List<string>();
             foreach (var item in surface.Split(';'))
             {
-                double db = 0;
-                list.Add(!item.Contains(',') && double.TryParse(item, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out db) ? ((int)db).ToString() : item);
+                double number = 0;
+                list.Add(!item.Contains(',') && double.TryParse(item, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out number) ? ((int)number).ToString() : item);
             }
             return string.Join(";", list);
         }
