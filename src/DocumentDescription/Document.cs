@@ -80,7 +80,7 @@ namespace TormeRa.DocumentDescription
             for (int idx = 0; idx < siblingCount; ++idx)
             {
                 IntPtr depthChild = NativeCommandExecutor.Instance.GetTOCChildAtIndex(tocRoot, idx);
-                StringBuilder sb = new StringBuilder((int)(NativeCommandExecutor.Instance.GetTOCTitleSize(depthChild)) + 2);
+                StringBuilder sb = new StringBuilder(NativeCommandExecutor.Instance.GetTOCTitleSize(depthChild) + 2);
                 NativeCommandExecutor.Instance.GetTOCTitle(depthChild, sb, sb.Capacity);                
                 Location location = new Location(NativeCommandExecutor.Instance.GetTOCLocation(depthChild));               
                 if (location == IntPtr.Zero)
@@ -498,7 +498,7 @@ namespace TormeRa.DocumentDescription
                 locationEndCfi = GetCfiFromLocation(range.End);
                 log.Debug("Start: {0} End: {1}", locationStartCfi, locationEndCfi);
 
-                StringBuilder sb = new StringBuilder((int)(NativeCommandExecutor.Instance.GetTextSize(m_doc, range.Beginning, range.End)) + 2);
+                StringBuilder sb = new StringBuilder(NativeCommandExecutor.Instance.GetTextSize(m_doc, range.Beginning, range.End) + 2);
                 NativeCommandExecutor.Instance.GetText(m_doc, range.Beginning, range.End, sb, sb.Capacity);
 
                 rangeText = sb.ToString();
@@ -531,7 +531,7 @@ namespace TormeRa.DocumentDescription
 
             if (beginning != null && end != null)
             {
-                StringBuilder sb = new StringBuilder((int)(NativeCommandExecutor.Instance.GetTextSize(m_doc, beginning, end)) + 2);
+                StringBuilder sb = new StringBuilder(NativeCommandExecutor.Instance.GetTextSize(m_doc, beginning, end) + 2);
                 NativeCommandExecutor.Instance.GetText(m_doc, beginning, end, sb, sb.Capacity);
                 currentText = sb.ToString();
             }
@@ -610,7 +610,7 @@ namespace TormeRa.DocumentDescription
 
         public string GetText(Range range)
         {
-            StringBuilder retVal = new StringBuilder((int)(NativeCommandExecutor.Instance.GetTextSize(m_doc, range.Beginning, range.End)) + 2);
+            StringBuilder retVal = new StringBuilder(NativeCommandExecutor.Instance.GetTextSize(m_doc, range.Beginning, range.End) + 2);
             NativeCommandExecutor.Instance.GetText(m_doc, range.Beginning, range.End, retVal, retVal.Capacity);
             return retVal.ToString();
         }
