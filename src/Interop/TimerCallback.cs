@@ -46,7 +46,7 @@ namespace TormeRa.Interop
 
             if (milliseconds > 0)
             {
-                m_timer.Interval = (double)milliseconds;
+                m_timer.Interval = milliseconds;
                 m_timer.Enabled = true;
             }
             else
