@@ -26,7 +26,7 @@ namespace TormeRa.DocumentDescription
         /// <summary>
         /// The name of the node containing the date at hwich the document was added.
         /// </summary>
-        private const string c_addDataName = "AddDate";
+        private const string c_addDateName = "AddDate";
 
         /// <summary>
         /// The name of the node containing the original load result for the document (for example, arter having trying to load it).
@@ -196,7 +196,7 @@ namespace TormeRa.DocumentDescription
             this.m_filename = filenameElement.Value;
 
             // Read the date and time at which the document has been added to the library.
-            var addDateElement = rootElement.Element(UnloadedDocumentLibraryItem.c_addDataName);
+            var addDateElement = rootElement.Element(UnloadedDocumentLibraryItem.c_addDateName);
             this.m_addDate = XmlConvert.ToDateTime(addDateElement.Value, XmlDateTimeSerializationMode.RoundtripKind);
 
             var originalFilenameElement = rootElement.Element(UnloadedDocumentLibraryItem.c_originalFilenameName);
@@ -292,7 +292,7 @@ namespace TormeRa.DocumentDescription
             var rootElement =
                 new XElement( "UnloadedDocumentRecord",
                     new XElement(UnloadedDocumentLibraryItem.c_filenameName, this.m_filename),
-                    new XElement(UnloadedDocumentLibraryItem.c_addDataName, XmlConvert.ToString(this.m_addDate, XmlDateTimeSerializationMode.RoundtripKind)),
+                    new XElement(UnloadedDocumentLibraryItem.c_addDateName, XmlConvert.ToString(this.m_addDate, XmlDateTimeSerializationMode.RoundtripKind)),
                     new XElement(UnloadedDocumentLibraryItem.c_loadResultName, (int)this.m_docLoadResult),
                     new XElement(UnloadedDocumentLibraryItem.c_originalFilenameName, this.m_originalFilename),
                     new XElement(UnloadedDocumentLibraryItem.c_originalTimestampName, this.m_originalTimestamp.Value.Ticks.ToString()),
