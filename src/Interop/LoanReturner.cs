@@ -184,8 +184,8 @@ namespace TormeRa.Interop
         /// <param name="errorCode">A string containing the display message.</param>
         private void LoanUpdaterWorkflowError(uint workflow, [MarshalAs(UnmanagedType.LPWStr)] string errorCode)
         {
-            int num = m_accounts.Length - 1;
-            if (m_currentAccountIndex < num)
+            int lastAccountIndex = m_accounts.Length - 1;
+            if (m_currentAccountIndex < lastAccountIndex)
             {
                 ++m_currentAccountIndex;
                 NativeCommandExecutor.Instance.ReturnLoanForUser(m_loanReturner, m_loanId, m_accounts[m_currentAccountIndex]);
@@ -194,7 +194,7 @@ namespace TormeRa.Interop
             {
                 // If this is the last account, it becomes designated 'any account' per RUSDK.
 
-                if (m_currentAccountIndex == num)
+                if (m_currentAccountIndex == lastAccountIndex)
                 {
                     ++m_currentAccountIndex;
                     NativeCommandExecutor.Instance.ReturnLoan(m_loanReturner, m_loanId);
