@@ -79,12 +79,12 @@ namespace TormeRa.Interop
                 }
             }
 
-            foreach (string fontFile in folderFiles)
+            foreach (string fileName in folderFiles)
             {
-                string localAppDataFilePath = Path.Combine(localAppDataResourceFolder, fontFile);
+                string localAppDataFilePath = Path.Combine(localAppDataResourceFolder, fileName);
                 if (!File.Exists(localAppDataFilePath))
                 {
-                    string commonDataFilePath = Path.Combine(commonDataFolderPath, folderName, fontFile);
+                    string commonDataFilePath = Path.Combine(commonDataFolderPath, folderName, fileName);
                     try
                     {
                         File.Copy(commonDataFilePath, localAppDataFilePath);
