@@ -31,8 +31,7 @@ namespace TormeRa.Interop
                 throw new ArgumentException("The parameter 'fullErrorMsg' should be a valid string.");
             }
 
-            RmsdkErrorAction<T> errorAction = m_errorActionList.FirstOrDefault(e => e.Matches(fullErrorMsg));
-            return errorAction;
+            return m_errorActionList.FirstOrDefault(e => e.Matches(fullErrorMsg));
         }
 
         #endregion
