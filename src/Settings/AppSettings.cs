@@ -140,9 +140,9 @@ namespace TormeRa.Settings
             return bitmap;
         }
 
-        public static string ConvertDateTimeToFormattedString(DateTime now)
+        public static string ConvertDateTimeToFormattedString(DateTime dateTime)
         {
-            return now.ToString("g", CultureInfo.CurrentCulture);
+            return dateTime.ToString("g", CultureInfo.CurrentCulture);
         }
 
         public static long? ConvertDateTimeToUnixTimestamp(DateTime utcNow)
