@@ -571,7 +571,7 @@ namespace TormeRa.DocumentDescription
 
                 NativeCommandExecutor.Instance.AddHighlight(m_renderer, range);
 
-                NativeCommandExecutor.Instance.SetHighlightColor(m_renderer, range, HighlightColorUtility.GetColor(range.HighlightType, "#FFC400"));
+                NativeCommandExecutor.Instance.SetHighlightColor(m_renderer, range, HighlightColorUtility.GetColor(range.HighlightType, HighlightColorUtility.LanvovexHighlightYellowColor));
 
                 NativeCommandExecutor.Instance.NavigateToHighlight(m_renderer, range);
             }
@@ -601,7 +601,7 @@ namespace TormeRa.DocumentDescription
             NativeCommandExecutor.Instance.RemoveHighlight(m_renderer, range);
         }
 
-        public void HighlightRange(Range range, string highlightColors = "#FFC400")
+        public void HighlightRange(Range range, string highlightColors = HighlightColorUtility.LanvovexHighlightYellowColor)
         {
             NativeCommandExecutor.Instance.AddHighlight(m_renderer, range);
 
